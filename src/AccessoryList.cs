@@ -96,6 +96,8 @@ public class AccessoryList : ListViewControls<CollectibleDto>
         base.OnDisable();
    }
 
+    public override List<CollectibleDto> fetchItems(int index) => new List<CollectibleDto>();
+
     protected override void fetchData(int index) {
         SearchParameters searchParams = new SearchParameters();
         // Only collectibles associated with the current user are fetched, in pages of 20, starting

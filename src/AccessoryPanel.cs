@@ -147,12 +147,12 @@ public class AccessoryPanel : ListViewControls<Guid>
 
         var entry = cardFactories.InstantiateAccessoryEntry(
             id: id,
-            Title: sceneUI.sceneObjectManager.ids_names[id],
-            SelectEntry: SelectEntry,
-            RemoveEntry: RemoveEntry,
+            name: sceneUI.sceneObjectManager.ids_names[id],
+            Selected: SelectEntry,
+            Remove: RemoveEntry,
             RenameEntry: sceneUI.sceneObjectManager.SetItemName,
-            image: dto.urlIconS3,
-            activeIcon: activeIcon);
+            imageUrl: dto.urlIconS3,
+            currentlySelected: activeIcon);
         entry.AddToClassList("width_percent_100");
         CollectibleDto collec = sceneUI.sceneObjectManager.GetDtoByItemId(id);
         // A status other than 1 means the bundle is not fully downloaded; the spinner stays until
@@ -247,7 +247,7 @@ public class AccessoryPanel : ListViewControls<Guid>
         GameObject placeholderInstance = sceneUI.sceneObjectManager.SetPlaceholder();
 
         NetworkManager.Instance()._assetCRUD.OpenItemForEditAsync(SceneAssetDto.FromCollectible(itemData),
-            edit: sceneUI.editMode, toSceneInst: SceneManager.sceneInstance, finish: (GameObject item) =>
+            editMode: sceneUI.editMode, sceneInstance: SceneManager.sceneInstance, OnSuccess: (GameObject item) =>
             {
                 if (item != null)
                 {

@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using AssetBundleDto;
+using static AssetBundleDto;
 using UnityEngine;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
-using Inventory;
 
 public class AnalyticCRUD : CRUDBase
 {

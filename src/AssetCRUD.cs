@@ -1,6 +1,4 @@
 using Battlehub.RTCommon;
-using Battlehub.RTSaveLoad2;
-using Battlehub.RTSaveLoad2.Interface;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -10,7 +8,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
-using Utilities.Encoding.Wav.Stream;
 
 public class AssetCRUD : CRUDBase
 {
@@ -420,7 +417,7 @@ public class AssetCRUD : CRUDBase
     #region Open Item in Scene
 
 
-    public void LoadUnitySceneFromUrlBundle(EnvironmentDto dto, Guid sceneInstance, Action finishCallback, NetworkManager.HttpReaction OnFailure, Action<float, string> loaderCall)
+    public void LoadUnitySceneFromUrlBundle(EnvironmentDto dto, Guid sceneInstance, Action finishCallback, NetworkManager.HttpReaction OnFailure, Action<float, string> loaderCall = null)
     {
         FetchAssetBundleAsync(dto.getAssetBundle(), async (bundle, openHash) => 
         {
@@ -525,7 +522,7 @@ public class AssetCRUD : CRUDBase
         foreach (AttachmentDto attachment in attachments)
         {
             Action<GameObject> AttachObject;
-            if (attachment.targetObject == null && attachment.type == AttachmentDto.AttachmentType.Slider)
+            if (attachment.targetObject == null && attachment.type == AttachmentDto.Type.signature)
             {
                 attachment.targetObject = "AnimatedSignature";
             }
@@ -548,7 +545,7 @@ public class AssetCRUD : CRUDBase
                     obj.transform.localScale = Vector3.one;
 
                     //Apply material to the attachment model if it doesn't exist
-                    if (attachment.type == AttachmentDto.AttachmentType.Slider)
+                    if (attachment.type == AttachmentDto.Type.signature)
                     {
                         SpriteRenderer holderRenderer = holder.GetComponent<SpriteRenderer>();
                         SpriteRenderer objRenderer = obj.GetComponentInChildren<SpriteRenderer>();

@@ -1,4 +1,3 @@
-using AnotherFileBrowser.Windows;
 using Battlehub.RTCommon;
 using Battlehub.RTHandles;
 using System;

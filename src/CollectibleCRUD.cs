@@ -1,9 +1,7 @@
-using Battlehub.RTSaveLoad2.Interface;
 using Newtonsoft.Json;
 using static NetworkManager;
 using System;
 using System.Collections.Generic;
-using static PageCanvas;
 
 public class CollectibleCRUD : CRUDBase
 {

@@ -126,6 +126,8 @@ public class FriendsListUI : ListViewControls<UserDto>
         fetching = false;
     }
 
+    public override List<UserDto> fetchItems(int index) => new List<UserDto>();
+
     protected override void fetchData(int index)
     {
         if (pollingFollowers)

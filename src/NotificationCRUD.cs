@@ -1,7 +1,4 @@
 using Battlehub.RTCommon;
-using Battlehub.RTCommon.Examples.SceneSerializer;
-using Battlehub.RTSaveLoad2;
-using Battlehub.RTSaveLoad2.Interface;
 using System;
 using System.Collections.Generic;
 using static NetworkManager;

@@ -111,6 +111,8 @@ public class PlacementPanelUI : ListViewControls<CollectibleDto>
         
     }
 
+    public override List<CollectibleDto> fetchItems(int index) => new List<CollectibleDto>();
+
     protected override void fetchData(int index)
     {
         var searchParameters = new SearchParameters();

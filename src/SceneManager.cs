@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using Battlehub.RTCommon;
 using Battlehub.RTEditor;
 using Battlehub.RTHandles;
-using Battlehub.RTSL.Interface;
-using Ralmeto_Scripts;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
@@ -863,7 +861,7 @@ public class SceneManager : TrackedPage
         }
         else
         {
-            objectPlacer.SetHeldObject(null);
+            objectPlacer.SetHeldObject(null, false);
             toolbarFunctions.toolsEnabled = false;
         }
     }

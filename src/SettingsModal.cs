@@ -477,7 +477,7 @@ public class SettingsModal : ModalUI
         // match the project's quality levels.
         QualitySettings.SetQualityLevel(qualitySetting.index);
 
-        foreach (Scene sc in SceneManager.GetAllScenes())
+        foreach (Scene sc in UnityEngine.SceneManagement.SceneManager.GetAllScenes())
         {
             qualitySwitcher.ChangeSceneQuality(sc, qualitySetting.index);
         }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
-using RaycastExtensions;
 using System.Linq;
 using Battlehub.RTCommon;
 

@@ -130,7 +130,7 @@ public class ToolbarFunctions : MonoBehaviour
         {
             System.IO.Directory.CreateDirectory(System.Environment.GetFolderPath (System.Environment.SpecialFolder.MyDocuments) + "/MeltaFenToysDigital/Screenshots/");
         }
-        sceneManager.holdItem();
+        sceneManager.holdItem(null);
         ui.HideUI(true);
         CamCapture(filePath);
         ui.HideUI(false);

@@ -77,6 +77,8 @@ public class UserListUI : ListViewControls<UserDto>
         fetching = false;
     }
 
+    public override List<UserDto> fetchItems(int index) => new List<UserDto>();
+
     protected override void fetchData(int index)
     {
         NetworkManager.Instance()._userCRUD.GetFriends(index, 20, parameters, finishFetch, ToasterFactory.Instance().GlobalErrorToaster);

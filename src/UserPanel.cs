@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
-using WelmeviaEnums;
 
 /// <summary>
 /// Profile page for one user. Loads a page DTO from the network, fills the header, stats and follow

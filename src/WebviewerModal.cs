@@ -38,7 +38,7 @@ public class WebViewerModal : ModalUI
         rt.anchoredPosition3D = Vector3.zero;
         rt.offsetMin = Vector2.zero;
         rt.offsetMax = Vector2.zero;
-        if (Configurations.platform == AssetBundleDto.Platforms.win || Configurations.platform == AssetBundleDto.Platforms.win32)
+        if (Configurations.platform == AssetBundleDto.Platforms.windows)
         {
             canvasWebViewPrefab.transform.localScale = new Vector3(.7f, .7f, 1f);
         }
