@@ -22,7 +22,7 @@ public sealed class Backend : IDisposable
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         Url = "http://localhost:" + port + "/";
-        string dll = Directory.GetFiles(Path.Combine(ProgramSession.Root, "stubs", "Backend", "bin"), "Backend.dll", SearchOption.AllDirectories).First();
+        string dll = Path.Combine(AppContext.BaseDirectory, "Backend.dll");
         process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port) { RedirectStandardOutput = true, RedirectStandardError = true });
         process.OutputDataReceived += (s, e) => { };
         process.BeginOutputReadLine();
@@ -45,16 +45,6 @@ public sealed class Backend : IDisposable
 
 public static class ProgramSession
 {
-    public static string Root
-    {
-        get
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "Program.slnx"))) dir = dir.Parent;
-            return dir.FullName;
-        }
-    }
-
     public static string NewDataFolder()
     {
         string path = Path.Combine(Path.GetTempPath(), "program-test-" + Guid.NewGuid().ToString("N"));
