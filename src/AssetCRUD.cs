@@ -307,7 +307,7 @@ public class AssetCRUD : CRUDBase
             // This claim is released at the bottom of the loop on any pass that does not return.
             // After a successful open it is released by CloseAssetBundle.
             AssetBundleUsageCount[fileKey]++;
-            while (NetworkManager.GetRequestStatus(fileKey) != 1  && Application.isPlaying) 
+            while (NetworkManager.GetRequestStatus(bundle.fileName) != 1  && Application.isPlaying) 
             {
                 Debug.Log($"Download yield");
                 await Task.Yield();

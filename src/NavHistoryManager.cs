@@ -37,6 +37,7 @@ public class NavHistoryManager : MonoBehaviour
         navBarUI.backButtonClicked = Back; 
         navBarUI.forwardButtonClicked = Forward;
         navBarUI.refreshButtonClicked = Refresh;
+        TextResize.CalculateNewWindowSize();
     }
 
 
@@ -64,6 +65,13 @@ public class NavHistoryManager : MonoBehaviour
         {
             EvaluateNavIcons();
             refreshNavButtons = false;
+        }
+        if (UpdateWindowSize)
+        {
+            TextResize.CalculateNewWindowSize();
+            foreach (UnityEngine.UIElements.UIDocument document in FindObjectsOfType<UnityEngine.UIElements.UIDocument>())
+                TextResize.resize(document.rootVisualElement);
+            UpdateWindowSize = false;
         }
     }
 

@@ -130,6 +130,8 @@ public class NotificationsDropdown : ListViewControls<NotificationDto>
 
     public override VisualElement instantiateItem(NotificationDto itemData, bool last)
     {
+        if (itemData == null)
+            return new VisualElement();
         return cardFactories.InstantiateNotificationEntry(itemData, OpenModal);
     }
 

@@ -159,6 +159,8 @@ public class PlacementPanelUI : ListViewControls<CollectibleDto>
 
     public override VisualElement instantiateItem(CollectibleDto itemData, bool last)
     {
+        if (itemData == null)
+            return new VisualElement();
 
         var card = cardFactories.InstantiateCollectiblePlacementCard(itemData,
             (evt, toggle) => cardClickedAsync(evt, itemData));

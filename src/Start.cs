@@ -74,9 +74,11 @@ public class MenusScene
 
     static void Load()
     {
+        UnityEngine.SceneManagement.SceneManager.SetActiveScene(UnityEngine.SceneManagement.SceneManager.CreateScene("Menus"));
         // The editor's host objects, found by name and type by EditorCameraHandler and CameraSwitcher.
         GameObject cameraObject = new GameObject("Main Camera");
         cameraObject.tag = "MainCamera";
+        cameraObject.layer = LayerMask.NameToLayer("Camera");
         Camera camera = cameraObject.AddComponent<Camera>();
         cameraObject.AddComponent<CharacterController>();
         FreeFlyCamera freeFly = cameraObject.AddComponent<FreeFlyCamera>();
@@ -104,6 +106,7 @@ public class MenusScene
         player.verticalSpeed = 2;
         GameObject plinth = GameObject.CreatePrimitive(PrimitiveType.Cube);
         plinth.name = "Plinth";
+        plinth.layer = LayerMask.NameToLayer("Collectibles");
         plinth.transform.SetParent(prefabs.transform);
         player.gameObject.SetActive(true);
 
@@ -146,6 +149,7 @@ public class MenusScene
         toaster.consentModal = Add<ConfirmModal>("ConsentModal", "ConsentModal");
         ToSModal tos = Add<ToSModal>("ToSModal", "ToSModal");
         tos.webViewCanvas = tos.webViewContainer = new GameObject("ToSWebView");
+        tos.webViewContainer.transform.SetParent(tos.transform);
         XPModal xp = Add<XPModal>("XPModal", "XPModal");
         SettingsModal settings = Add<SettingsModal>("SettingsModal", "SettingsModal");
         settings.qualitySwitcher = quality;
@@ -170,8 +174,12 @@ public class MenusScene
         }
         WalletModal wallets = Add<WalletModal>("WalletModal", "WalletModal");
         wallets.cardFactories = cards;
-        ConnectWalletModal connectWallet = Add<ConnectWalletModal>("ConnectWalletModal", "ConnectWalletModal");
-        wallets.walletModal = connectWallet.gameObject;
+        // The connect modal sits active under the holder that the wallet list shows and that closing it hides.
+        GameObject connectHolder = new GameObject("ConnectWalletCanvas");
+        connectHolder.SetActive(false);
+        ConnectWalletModal connectWallet = Add<ConnectWalletModal>("ConnectWalletModal", "ConnectWalletModal", connectHolder.transform);
+        connectWallet.gameObject.SetActive(true);
+        wallets.walletModal = connectHolder;
         RedemptionModalv2 redeem = Add<RedemptionModalv2>("RedemptionModal", "RedemptionModal");
         redeem.walletModal = wallets;
         Entry(redeem, "EmailEntry", "Email");
@@ -188,7 +196,7 @@ public class MenusScene
         WebViewerModal webViewer = Add<WebViewerModal>("WebViewerModal", "WebViewerModal");
         webViewer.webViewCanvas = new GameObject("WebViewerCanvas");
         Entry(Add<OTPModal>("OTPModal", "OTPModal"), "OTPEntry", "One-time password", false, true);
-        Add<ExplenationModal>("ExplenationModal", "ExplenationModal");
+        ExplenationModal explanation = Add<ExplenationModal>("ExplenationModal", "ExplenationModal");
         VersionModal version = Add<VersionModal>("VersionModal", "VersionModal");
 
         // The login screens.
@@ -209,6 +217,8 @@ public class MenusScene
 
         NavBarUI navBar = Add<NavBarUI>("NavBar", "NavBar");
         navBar.gameObject.AddComponent<WindowButtons>().navHistoryManager = history;
+        navBar.maximizeImage = Resources.Load<Texture2D>("Maximize");
+        navBar.unmaximizeImage = Resources.Load<Texture2D>("Unmaximize");
         LoadingSplashManager loadingSplash = Add<LoadingSplashManager>("LoadingSplash", "LoadingSplash");
         DownloadProgress downloads = Add<DownloadProgress>("DownloadProgress", "DownloadProgress");
         Add<blockerScript>("Blocker", "Blocker");
@@ -258,10 +268,10 @@ public class MenusScene
         alerts.notifModal = notification;
         alerts.cardFactories = cards;
         notification.notificationsDropdown = alerts;
-        UserListUI users = Add<UserListUI>("UserListUI", "UserListUI", menu);
+        // The user list shares the friends panel and its search bar: it shows the matches while a name is searched.
+        UserListUI users = friends.gameObject.AddComponent<UserListUI>();
         users.itemListName = "UserList";
         users.cardFactory = cards;
-        SearchBar(users, "Search users");
 
         // The creation editor: hidden until a creation is opened.
         SceneManager scene = Add<SceneManager>("SceneManager");
@@ -347,7 +357,7 @@ public class MenusScene
         string backend = Setting("backend", "BACKEND_URL", "http://localhost:3000/");
         NetworkManager.Instance().UrlBase = backend.EndsWith("/") ? backend : backend + "/";
         foreach (Component component in new Component[] { overlay, tooltips, analytics, cameraSwitcher, editorCamera,
-                 playerCamera, quality, coroutines, engagement, notifications, toaster, history, cards, ui, navBar, downloads, deeplink, splash, login, version })
+                 playerCamera, quality, coroutines, engagement, notifications, toaster, history, cards, ui, navBar, downloads, deeplink, splash, login, version, xp, notification, explanation })
         {
             component.gameObject.SetActive(true);
         }

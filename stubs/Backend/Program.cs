@@ -272,10 +272,15 @@ Route("GET", "assets/getS3AssetURL/{fileName}", r =>
 Route("GET", "files/bundles/{fileName}", r =>
 {
     var b = db.AllBundles().FirstOrDefault(x => x.fileName == r.Route("fileName"));
-    if (b == null) return Reply.Text("File not found.", 404);
-    var a = db.Asset(b.assetId);
+    var a = db.Asset(b?.assetId);
+    if (b == null || (a != null && a.fileMissing)) return Reply.Text("File not found.", 404);
     string content = a != null && a.kind == "environment" ? "scene Assets/Scenes/" + b.assetId + ".unity" : "asset assets/" + b.assetId + ".prefab";
-    return Reply.Bytes(Encoding.UTF8.GetBytes("UnityFS placeholder " + b.fileName + "\n" + content + "\n"), "application/octet-stream");
+    var data = Encoding.UTF8.GetBytes("UnityFS placeholder " + b.fileName + "\n" + content + "\n");
+    // A bundle with a size in the seed is that long and arrives at a network's pace (32 KB every 50 ms).
+    if (a != null && a.size > data.Length) Array.Resize(ref data, a.size);
+    var reply = Reply.Bytes(data, "application/octet-stream");
+    reply.pace = a != null && a.size > 0 ? 32768 : 0;
+    return reply;
 });
 Route("GET", "assets/getFBXAssetURL/{collectibleId}", r =>
 {
@@ -434,8 +439,8 @@ class Asset
 {
     public string id, kind, type, title, artist, description, collectibleRarity, collectibleRarityIconUrl, rarityColor, urlIconS3, urlModelS3;
     public string mintedDate, address, tokenId, FBXToS, updatedAt;
-    public bool global, urlFBX, featured;
-    public int version = 1;
+    public bool global, urlFBX, featured, fileMissing;
+    public int version = 1, size;
     public float minScale = 1, maxScale = 1;
     public List<string> owners = new List<string>();
     public List<JObject> images = new List<JObject>();
@@ -712,6 +717,7 @@ class Reply
     public int status = 200;
     public string contentType;
     public byte[] body;
+    public int pace;
 
     public static Reply Text(string text, int status = 200, string type = "text/plain; charset=utf-8")
     {
@@ -725,6 +731,18 @@ class Reply
     {
         c.Response.StatusCode = status;
         c.Response.ContentType = contentType;
-        return c.Response.Body.WriteAsync(body, 0, body.Length);
+        if (pace == 0) return c.Response.Body.WriteAsync(body, 0, body.Length);
+        return WritePaced(c);
+    }
+
+    async Task WritePaced(HttpContext c)
+    {
+        c.Response.ContentLength = body.Length;
+        for (int i = 0; i < body.Length; i += pace)
+        {
+            await c.Response.Body.WriteAsync(body, i, Math.Min(pace, body.Length - i));
+            await c.Response.Body.FlushAsync();
+            await Task.Delay(50);
+        }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the Universal Deep Linking plug-in (ImaginationOverflow.UniversalDeepLinking): the
-// manager that raises LinkActivated for a deep link given to the program. Activate(url) is how a link
-// arrives from outside (the start, the device); an activation made before anyone listens is kept and
+// manager that raises LinkActivated for a deep link given to the program. A link on the command line, or
+// Activate(url), is how a link arrives from outside; an activation made before anyone listens is kept and
 // raised to the first listener, so a link the program was started with is not lost.
 using System;
 using System.Collections.Generic;
@@ -39,6 +39,20 @@ namespace ImaginationOverflow.UniversalDeepLinking
         public static DeepLinkManager Instance
         {
             get { return s_instance ?? (s_instance = new DeepLinkManager()); }
+        }
+
+        // As on the desktop, a link the program was started with is one of its command-line arguments
+        // (a URI of the app's own scheme, not a web or file address).
+        private DeepLinkManager()
+        {
+            foreach (string arg in Environment.GetCommandLineArgs())
+            {
+                System.Uri uri;
+                if (System.Uri.TryCreate(arg, UriKind.Absolute, out uri) && uri.Scheme != "http" && uri.Scheme != "https" && uri.Scheme != "file")
+                {
+                    m_pending = new LinkActivation(arg);
+                }
+            }
         }
 
         public event LinkActivationHandler LinkActivated

@@ -177,7 +177,8 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object { return (T)LoadAsset(name, typeof(T)); }
 
-        // A GameObject asset is a blank template (a prefab: in no scene, never awake); other art is a blank placeholder.
+        // A GameObject asset is a blank template (a prefab: in no scene, never awake) drawn as a unit box (its mesh
+        // is missing); other art is a blank placeholder.
         public Object LoadAsset(string name, Type type)
         {
             string key = (name ?? "").ToLowerInvariant();
@@ -192,6 +193,8 @@ namespace UnityEngine
                 {
                     t = new GameObject(Path.GetFileNameWithoutExtension(key));
                     t.isPrefabAsset = true;
+                    t.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = t.name, bounds = new Bounds(Vector3.zero, Vector3.one) };
+                    t.AddComponent<MeshRenderer>();
                     templates[key] = t;
                 }
                 return t;

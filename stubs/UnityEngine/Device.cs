@@ -2,7 +2,8 @@
 // one a line, applied on the main thread by the frame loop (PlayerLoop calls Device.Tick every frame).
 // Commands: show | click NAME | type NAME TEXT | key NAME KEY | hover NAME | leave NAME | blur NAME |
 // select NAME VALUE | wait SECONDS | until TEXT [SECONDS] | send OBJECT MESSAGE [ARG] | mouse X Y |
-// file PATH | quit. Each command is echoed as "> COMMAND"; the end of input acts as quit.
+// file PATH | scene | call TYPE METHOD | press NAME | release NAME (a mouse button held on NAME) | window (the
+// window's state) | quit. An element's background image shows as [image NAME] when its texture has a name. Each command is echoed as "> COMMAND"; the end of input acts as quit.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -118,6 +119,18 @@ namespace UnityEngine
                 case "send":
                     Send(name, rest);
                     return;
+                case "call":
+                    // A public static method of the program's that no screen reaches, called as code would call it.
+                    System.Reflection.Assembly.GetEntryAssembly().GetType(name).GetMethod(rest).Invoke(null, null);
+                    return;
+                case "scene":
+                    PrintScenes();
+                    return;
+                case "window":
+                    Console.WriteLine("Window " + global::Window.X + "," + global::Window.Y + " " + global::Window.Width + "x" + global::Window.Height
+                        + " min " + global::Window.MinWidth + "x" + global::Window.MinHeight + (global::Window.Maximized ? " maximized" : "")
+                        + (global::Window.Minimized ? " minimized" : "") + (global::Window.Borderless ? " borderless" : ""));
+                    return;
             }
             VisualElement e = Find(name);
             if (e == null)
@@ -129,6 +142,12 @@ namespace UnityEngine
             {
                 case "click":
                     Click(e);
+                    break;
+                case "press":
+                    e.SendEvent(new MouseDownEvent { button = 0 });
+                    break;
+                case "release":
+                    e.SendEvent(new MouseUpEvent { button = 0 });
                     break;
                 case "type":
                     TypeText(e, rest);
@@ -199,6 +218,33 @@ namespace UnityEngine
             target.SendMessage("On" + words[0], new InputSystem.InputValue(value), SendMessageOptions.DontRequireReceiver);
         }
 
+        // `scene`: each loaded scene (the active one marked) with its active objects and their positions.
+        static void PrintScenes()
+        {
+            SceneManagement.Scene active = SceneManagement.SceneManager.GetActiveScene();
+            foreach (SceneManagement.Scene s in SceneManagement.SceneManager.GetAllScenes())
+            {
+                Console.WriteLine("Scene " + s.name + (s == active ? " (active)" : ""));
+                foreach (GameObject g in s.GetRootGameObjects())
+                {
+                    PrintObject(g.transform, 1);
+                }
+            }
+        }
+
+        static void PrintObject(Transform t, int depth)
+        {
+            if (!t.gameObject.activeInHierarchy)
+            {
+                return;
+            }
+            Console.WriteLine(new string(' ', depth * 2) + t.gameObject.name + " " + t.position + " L" + t.gameObject.layer + " " + string.Join(",", t.gameObject.GetComponents<Component>().Select(c => c.GetType().Name + (c is Collider ? ((Collider)c).bounds.ToString() : "") + (c is Camera ? ((Camera)c).enabled + "" + t.forward : ""))));
+            for (int i = 0; i < t.childCount; i++)
+            {
+                PrintObject(t.GetChild(i), depth + 1);
+            }
+        }
+
         // ----- what is on screen -----
 
         // A shown document's root fills the window (in panel units); a change of size sends GeometryChangedEvent.
@@ -251,6 +297,12 @@ namespace UnityEngine
                 {
                     Print(child, 1, false, text);
                 }
+            }
+            // A web view (the web view plug-in's stand-in) shows the page it was given: its URL or HTML.
+            foreach (Vuplex.WebView.CanvasWebViewPrefab w in Object.FindObjectsOfType<Vuplex.WebView.CanvasWebViewPrefab>())
+            {
+                text.Append("WebView #").Append(w.transform.parent != null ? w.transform.parent.name : w.name)
+                    .Append(" \"").Append(w.WebView.Url ?? w.WebView.Html).Append("\"\n");
             }
             return text.ToString();
         }
@@ -310,6 +362,11 @@ namespace UnityEngine
             if (!e.enabledSelf)
             {
                 s.Append(" [disabled]");
+            }
+            Texture2D image = e.style.backgroundImage.texture;
+            if (image != null && !string.IsNullOrEmpty(image.name))
+            {
+                s.Append(" [image ").Append(image.name).Append(']');
             }
             return s.ToString();
         }

@@ -846,12 +846,10 @@ namespace UnityEngine
                     PlayerLoop.StopCoroutines((MonoBehaviour)c, r => true);
                 }
             }
+            // Every child: one set inactive by an OnDisable above is still enabled until it is deactivated here.
             foreach (Transform child in g.transform.children.ToArray())
             {
-                if (child.gameObject.activeSelf)
-                {
-                    Deactivate(child.gameObject);
-                }
+                Deactivate(child.gameObject);
             }
         }
     }

@@ -239,6 +239,11 @@ namespace UnityEngine
                     continue;
                 }
                 Bounds b = c.bounds;
+                // As in Unity, a ray does not detect a collider that its origin is inside.
+                if (halfExtents == Vector3.zero && b.Contains(origin))
+                {
+                    continue;
+                }
                 b.extents += halfExtents;
                 RaycastHit h;
                 if (Hit(c, b, ray, maxDistance, out h))

@@ -141,7 +141,26 @@ namespace UnityEngine.UIElements
 
     public abstract class BaseBoolField : BaseField<bool>
     {
-        public string text { get; set; }
+        Label textLabel;
+
+        // As in Unity, the text shows in a Label of the field's own, made when a text is first given.
+        public string text
+        {
+            get => textLabel?.text;
+            set
+            {
+                if (textLabel == null && !string.IsNullOrEmpty(value))
+                {
+                    textLabel = new Label { isInternal = true };
+                    textLabel.AddToClassList("unity-toggle__text");
+                    AddInternal(textLabel);
+                }
+                if (textLabel != null)
+                {
+                    textLabel.text = value;
+                }
+            }
+        }
     }
 
     public class Toggle : BaseBoolField

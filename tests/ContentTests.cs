@@ -1,0 +1,134 @@
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+public class ContentTests
+{
+    // Logs in (agreeing to the terms on a fresh data folder), waits for the home page, then runs the rest.
+    static string[] Login(string user, string password, params string[] then)
+    {
+        return new[] { "until LoginButton", "type UsernameEntry " + user, "type PasswordEntry " + password, "click LoginButton",
+            "until ToSModal_Agree", "click ToSModal_SignToggle", "click ToSModal_Agree", "until NavPanel_Home" }.Concat(then).ToArray();
+    }
+
+    static JToken[] Events(Backend backend, string name)
+    {
+        return JObject.Parse(backend.Get("debug/state"))["analytics"].Select(a => a["Item2"][0]).Where(e => (string)e["name"] == name).ToArray();
+    }
+
+    static string After(string output, string command)
+    {
+        return output.Substring(output.IndexOf("> " + command));
+    }
+
+    [Fact]
+    public void UninstallDeletesASpaceAndInstallDownloadsItKeepsItsVersionAndReportsIt()
+    {
+        using var backend = new Backend();
+        string data = ProgramSession.NewDataFolder();
+        string bundle = Path.Combine(data, "env-city-windows-high", "high");
+        string output = ProgramSession.Run(backend, data, Login("alice", "alice-pass1",
+            "until SpaceCard_Uninstall_env-city", "click SpaceCard_Uninstall_env-city", "wait 0.3", "show",
+            "click SpaceCard_Install_env-city", "until Successfully", "wait 0.3", "show"));
+
+        Assert.DoesNotContain("[Exception]", output);
+        string uninstalled = After(output, "click SpaceCard_Uninstall_env-city");
+        Assert.Contains("Button #SpaceCard_Install_env-city", uninstalled.Substring(0, uninstalled.IndexOf("> click SpaceCard_Install")));
+        string installed = After(output, "click SpaceCard_Install_env-city");
+        Assert.Contains("Label #ToasterMessage \"Successfully installed Night City.\"", installed);
+        Assert.Contains("Button #SpaceCard_Uninstall_env-city", installed);
+        Assert.StartsWith("UnityFS", File.ReadAllText(bundle));
+        Assert.Equal(2, (int)JObject.Parse(File.ReadAllText(Path.Combine(data, "PlayerPrefs.json")))["ints"][bundle]);
+        var downloads = Events(backend, "DownloadEvent").Where(e => (string)e["params"]["assetId"] == "env-city" && (string)e["params"]["quality"] == "high");
+        Assert.Equal(new[] { "Begin", "Complete", "Begin", "Complete" }, downloads.Select(e => (string)e["params"]["status"]));
+    }
+
+    [Fact]
+    public void CollectibleDetailsShowItsInfoWithReadMoreAndSendTheViewEvent()
+    {
+        using var backend = new Backend();
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+            "click NavPanel_MyCollectibles", "until CollectibleCard_OpenDetails_col-robot", "click CollectibleCard_OpenDetails_col-robot",
+            "until ReadMore", "show", "click ReadMore", "show"));
+
+        Assert.DoesNotContain("[Exception]", output);
+        string details = After(output, "click CollectibleCard_OpenDetails_col-robot");
+        Assert.Contains("Label #Title \"Golden Robot\"", details);
+        Assert.Contains("Label #RarityLabel \"Legendary\"", details);
+        Assert.Contains("Label #Description \"A shiny robot figure. Cast in gold-coloured metal", details);
+        Assert.Contains("Its chest p...\"\n    Button #ReadMore \"Read more\"", details);
+        Assert.Contains("Label #MintId \"05/02/2024\"", details);
+        Assert.Contains("Label #Blockchain \"eth\"\n      Label #Address \"0xC011EC7AB1E0000000000000000000000000000A\"", details);
+        string full = After(output, "click ReadMore");
+        Assert.Contains("Place it anywhere in your creations.\"\n    Button #ShowLess \"Show less\"", full);
+        Assert.Contains(Events(backend, "ViewCollectible"), e => (string)e["params"]["assetId"] == "col-robot");
+    }
+
+    [Fact]
+    public void ExportShowsTheModelsTermsThenOpensTheFbxLink()
+    {
+        using var backend = new Backend();
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+            "click NavPanel_MyCollectibles", "until ExportButton", "click ExportButton", "until ToSModal_Agree", "show",
+            "click ToSModal_SignToggle", "click ToSModal_Agree", "until OpenURL"));
+
+        string terms = After(output, "click ExportButton");
+        Assert.Contains("<p>The model is for personal use only.</p>\"", terms);
+        Assert.Contains("OpenURL: " + backend.Url + "files/fbx/col-robot.fbx", After(output, "click ToSModal_Agree"));
+    }
+
+    [Fact]
+    public void ShareShowsTheCreationAndPostsTheTweetIntent()
+    {
+        using var backend = new Backend();
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+            "until CreationCard_Share_scene-gallery", "click CreationCard_Share_scene-gallery", "until ShareModal_TwitterPost", "show",
+            "click ShareModal_TwitterPost", "wait 0.3"));
+
+        Assert.Contains("TextField #ShareText = \"Bob's Gallery by bob on MeltaFen Toys Digital\"", output);
+        string url = "http://twitter.com/intent/tweet?text=Bob%27s+Gallery+by+bob+on+MeltaFen+Toys+Digital%0A&url=http%3A%2F%2Fpublic-assets.meltafendigital.example%2Fscene-gallery.png&hashtags=MeltaFenToysDigital";
+        Assert.Contains("OpenURL: " + url, output);
+        Assert.Contains(Events(backend, "ExternalPageView"), e => (string)e["params"]["url"] == url);
+    }
+
+    [Fact]
+    public void MarketplaceOpensTheWebViewerWhichAsksBeforeLeavingAndClosesOnClickOff()
+    {
+        using var backend = new Backend();
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+            "click NavPanel_MarketPlace", "until ConfirmModal_Confirm", "show", "click ConfirmModal_Confirm", "wait 0.3", "show",
+            "click NavPanel_MarketPlace", "until ConfirmModal_Confirm", "click MarketplaceModal_ClickOff", "wait 0.3", "show"));
+
+        string asked = After(output, "click NavPanel_MarketPlace");
+        Assert.Contains("UIDocument #WebViewerModal", asked.Substring(0, asked.IndexOf("> click ConfirmModal_Confirm")));
+        Assert.Contains("Label #Header \"Now leaving MeltaFen Toys Digital\"", asked);
+        string left = After(output, "click ConfirmModal_Confirm");
+        Assert.Contains("OpenURL: https://collectibles-market.example/", left);
+        Assert.DoesNotContain("UIDocument #WebViewerModal", left.Substring(0, left.IndexOf("> click NavPanel_MarketPlace")));
+        Assert.Contains(Events(backend, "ExternalPageView"), e => (string)e["params"]["url"] == "https://collectibles-market.example/");
+        Assert.DoesNotContain("UIDocument #WebViewerModal", After(output, "click MarketplaceModal_ClickOff"));
+    }
+
+    [Fact]
+    public void CancelDuringADownloadAbortsItAndLeavesNoFileAndAFailedDownloadKeepsNoVersion()
+    {
+        using var backend = new Backend();
+        string data = ProgramSession.NewDataFolder();
+        string output = ProgramSession.Run(backend, data, Login("dave", "dave-pass4",
+            "click NavPanel_MyCollectibles", "until CollectibleCard_CancelInstall_col-lamp", "wait 0.3", "show",
+            "click CollectibleCard_CancelInstall_col-lamp", "wait 0.5",
+            "click CollectibleCard_Uninstall_col-vase", "wait 0.3", "click CollectibleCard_Install_col-vase", "wait 1"));
+
+        string downloading = After(output, "wait 0.3");
+        Assert.Contains("ProgressBar #DownloadProgress \"Updating Assets", downloading);
+        Assert.Contains("Button #CollectibleCard_CancelInstall_col-lamp .tooltipholder\n            Label #ActionTitle \"Downloading\"\n            ProgressBar #DownloadProgress", downloading);
+        Assert.False(File.Exists(Path.Combine(data, "col-lamp-windows-high", "high")));
+        var prefs = JObject.Parse(File.ReadAllText(Path.Combine(data, "PlayerPrefs.json")))["ints"];
+        Assert.Equal(0, (int?)prefs[Path.Combine(data, "col-lamp-windows-high", "high")] ?? 0);
+        Assert.Contains("[Warning] HTTP/1.1 404 Not Found", After(output, "click CollectibleCard_Install_col-vase"));
+        Assert.Equal(0, (int)prefs[Path.Combine(data, "col-vase-windows-high", "high")]);
+        var vase = Events(backend, "DownloadEvent").Where(e => (string)e["params"]["assetId"] == "col-vase" && (string)e["params"]["quality"] == "high");
+        Assert.Equal(new[] { "Begin", "Begin" }, vase.Select(e => (string)e["params"]["status"]));
+    }
+}
