@@ -132,8 +132,6 @@ public class AccessoryList : ListViewControls<CollectibleDto>
 
     public override VisualElement instantiateItem(CollectibleDto itemData, bool last)
     {
-        if (itemData == null)
-            return new VisualElement();
 
         // A card is selected when its DTO has a scene object whose id matches that of the editor's
         // active object.

@@ -76,6 +76,7 @@ public class DeeplinkListener : MonoBehaviour
                         uiManager.logout();
 
                         loggedin = await NetworkManager.Instance()._userCRUD.RedeemLogin(username, deepLinkCall.QueryString["code"]);
+                        if (loggedin != null) uiManager.resolveLogin(loggedin);
                     });
                 }
                 else

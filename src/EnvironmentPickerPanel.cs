@@ -91,8 +91,6 @@ public class EnvironmentPickerPanel : ListViewControls<EnvironmentDto>
 
     public override VisualElement instantiateItem(EnvironmentDto itemData, bool last)
     {
-        if (itemData == null)
-            return new VisualElement();
         VisualElement card = cardFactories.InstantiateEnvironmentSelectionCard(itemData, (evt, a) => cardClicked(evt, a, itemData));
         card.style.alignContent = Align.Center;
         card.AddToClassList("width_percent_100");

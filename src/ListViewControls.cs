@@ -60,7 +60,7 @@ public abstract class ListViewControls<T> : TrackedPage
 
                 if ( item == null )
                 {
-                    var emptyPanel = instantiateItem( default, true );
+                    var emptyPanel = new VisualElement();
                     emptyPanel.style.alignSelf = Align.FlexStart;
                     panel.Add( emptyPanel );
                     continue;

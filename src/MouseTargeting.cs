@@ -71,7 +71,7 @@ public class MouseTargeting : MonoBehaviour
         CameraPosition = MainCam.transform.position;
         CameraRotation = MainCam.transform.rotation;
 
-        hasHitResult = Physics.Raycast(MainCam.ScreenPointToRay(mousePos), out hitResult); Debug.Log("DBG " + MainCam.name + MainCam.transform.position + MainCam.transform.forward + mousePos + hasHitResult + (hasHitResult ? hitResult.collider.name : ""));
+        hasHitResult = Physics.Raycast(MainCam.ScreenPointToRay(mousePos), out hitResult);
 
         if (!hasHitResult)
         {

@@ -130,8 +130,6 @@ public class NotificationsDropdown : ListViewControls<NotificationDto>
 
     public override VisualElement instantiateItem(NotificationDto itemData, bool last)
     {
-        if (itemData == null)
-            return new VisualElement();
         return cardFactories.InstantiateNotificationEntry(itemData, OpenModal);
     }
 

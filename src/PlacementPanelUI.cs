@@ -159,8 +159,6 @@ public class PlacementPanelUI : ListViewControls<CollectibleDto>
 
     public override VisualElement instantiateItem(CollectibleDto itemData, bool last)
     {
-        if (itemData == null)
-            return new VisualElement();
 
         var card = cardFactories.InstantiateCollectiblePlacementCard(itemData,
             (evt, toggle) => cardClickedAsync(evt, itemData));

@@ -77,6 +77,7 @@ public class MenusScene
         UnityEngine.SceneManagement.SceneManager.SetActiveScene(UnityEngine.SceneManagement.SceneManager.CreateScene("Menus"));
         // The editor's host objects, found by name and type by EditorCameraHandler and CameraSwitcher.
         GameObject cameraObject = new GameObject("Main Camera");
+        cameraObject.transform.SetParent(new GameObject("CameraRig").transform);
         cameraObject.tag = "MainCamera";
         cameraObject.layer = LayerMask.NameToLayer("Camera");
         Camera camera = cameraObject.AddComponent<Camera>();

@@ -116,11 +116,11 @@ public class ContentTests
         using var backend = new Backend();
         string data = ProgramSession.NewDataFolder();
         string output = ProgramSession.Run(backend, data, Login("dave", "dave-pass4",
-            "click NavPanel_MyCollectibles", "until CollectibleCard_CancelInstall_col-lamp", "wait 0.3", "show",
+            "click NavPanel_MyCollectibles", "until CollectibleCard_CancelInstall_col-lamp", "until Updating Assets", "show",
             "click CollectibleCard_CancelInstall_col-lamp", "wait 0.5",
             "click CollectibleCard_Uninstall_col-vase", "wait 0.3", "click CollectibleCard_Install_col-vase", "wait 1"));
 
-        string downloading = After(output, "wait 0.3");
+        string downloading = After(output, "until Updating Assets");
         Assert.Contains("ProgressBar #DownloadProgress \"Updating Assets", downloading);
         Assert.Contains("Button #CollectibleCard_CancelInstall_col-lamp .tooltipholder\n            Label #ActionTitle \"Downloading\"\n            ProgressBar #DownloadProgress", downloading);
         Assert.False(File.Exists(Path.Combine(data, "col-lamp-windows-high", "high")));

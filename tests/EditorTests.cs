@@ -1,8 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
-// The creation editor: opening it (new creation, a space, a saved creation), leaving it.
+// The creation editor: opening it (new creation, a space, a saved creation), leaving it; placing and editing items.
 public class EditorTests
 {
     static readonly string[] Login =
@@ -17,9 +18,16 @@ public class EditorTests
         "until SpaceSelectionCard_Select_env-cave = True 10", "wait 1"
     };
 
+    static readonly string[] Continue = { "click EnvironmentPanel_Continue", "until CollectiblePlacementCard_Select_col-robot 5" };
+
     static string Run(Backend backend, params string[][] parts)
     {
-        return ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login.Concat(parts.SelectMany(p => p)).ToArray());
+        return RunIn(ProgramSession.NewDataFolder(), backend, parts);
+    }
+
+    static string RunIn(string data, Backend backend, params string[][] parts)
+    {
+        return ProgramSession.Run(backend, data, Login.Concat(parts.SelectMany(p => p)).ToArray());
     }
 
     // No fault other than the notification list's (another job's) empty trailing row.
@@ -35,6 +43,13 @@ public class EditorTests
     static string After(string output, string command)
     {
         return output.Substring(output.IndexOf("> " + command));
+    }
+
+    // The objects that the first `scene` listing in text shows in the named scene.
+    static string Scene(string text, string name)
+    {
+        int start = text.IndexOf("Scene " + name);
+        return start < 0 ? "" : text.Substring(start, text.IndexOf("\n>", start) - start);
     }
 
     [Fact]
@@ -76,7 +91,7 @@ public class EditorTests
 
         AssertNoFaults(output);
         string own = After(output, "scene");
-        Assert.Contains("Scene env-meadow (active)\n  col-robot(Clone)plinth (1.00, 0.00, 2.00)", own.Replace("\r", ""));
+        Assert.Contains("col-robot(Clone)plinth (1.00, 0.00, 2.00)", Scene(own, "env-meadow (active)"));
         Assert.Contains("Label \"Used\"", own);
         Assert.Contains("Button #SceneToolbar_SaveScene \"Save\"\n", own.Replace("\r", ""));
         string other = After(output, "click CreationCard_Open_scene-gallery");
@@ -103,9 +118,76 @@ public class EditorTests
         string asked = After(output, "show");
         Assert.Contains("Label #Header \"Leave Creation Editor?\"", asked);
         string stayed = After(output, "click ConfirmModal_Cancel");
-        Assert.Contains("Scene env-cave (active)\n  col-robot(Clone)plinth", stayed.Replace("\r", ""));
+        Assert.Contains("col-robot(Clone)plinth", Scene(stayed, "env-cave (active)"));
         string left = After(output, "click ConfirmModal_Confirm");
         Assert.Contains("Scene Menus (active)", left);
         Assert.DoesNotContain("col-robot", left);
+    }
+
+    [Fact]
+    public void PlacedItemIsHeldToolsSwitchGrabMovesItAndTheHoverCardDeletesIt()
+    {
+        using var backend = new Backend();
+        string data = ProgramSession.NewDataFolder();
+        string output = RunIn(data, backend, NewCreationInTheCave, Continue, new[]
+        {
+            "click CollectiblePlacementCard_Select_col-robot", "until \"Used\" 5", "scene", "click SceneToolbar_RotateToolToggle", "show",
+            "send SceneToolbar PlacementHold true", "mouse 616 300", "wait 1", "send SceneToolbar Grab", "wait 1", "send SceneToolbar PlacementHold false", "scene",
+            "mouse 616 295", "until CollectibleName 5", "show", "click DeleteButton", "wait 1", "scene", "click SceneToolbar_HoverCardToggle"
+        });
+
+        AssertNoFaults(output);
+        Assert.Contains("col-robot(Clone)plinth (0.00, 0.00, 0.33)", Scene(After(output, "scene"), "env-cave (active)"));
+        Assert.Contains("Toggle #CollectiblePlacementCard_Select_col-robot = True", After(output, "show"));
+        Assert.Contains("RadioButton #SceneToolbar_RotateToolToggle \"Rotate\" = True", After(output, "show"));
+        Assert.Contains("col-robot(Clone)plinth (0.00, -0.03, 0.80)", After(output, "send SceneToolbar Grab"));
+        string card = After(output, "mouse 616 295");
+        Assert.Contains("Label #CollectibleName \"Golden Robot\"", card);
+        Assert.Contains("Button #DeleteButton \"Delete\"", card);
+        Assert.DoesNotContain("col-robot(Clone)", After(output, "click DeleteButton"));
+        Assert.Contains("\"HoverCardEnabled\": 0", File.ReadAllText(Path.Combine(data, "PlayerPrefs.json")));
+    }
+
+    [Fact]
+    public void AccessoryPanelAddsRenamesAndRemovesCopies()
+    {
+        using var backend = new Backend();
+        string output = Run(backend, NewCreationInTheCave, Continue, new[]
+        {
+            "click AccessoryPlacementCard_Select_acc-balloon", "click AccessoryPanel_Add", "until \"Placed (1)\" 5", "click AccessoryPanel_Add", "until \"Placed (2)\" 5",
+            "click AccessoryInstance_Rename", "type RenameEntry Left balloon", "blur RenameEntry", "show", "click AccessoryInstance_Delete", "wait 1", "show", "scene"
+        });
+
+        AssertNoFaults(output);
+        Assert.Contains("Foldout #asset \"Accessories (3)\"", output);
+        string two = After(output, "show");
+        Assert.Contains("Label #ItemCount \"2\"", two);
+        Assert.Contains("Label #EntryLabel \"Left balloon\"", two);
+        Assert.Contains("Label #EntryLabel \"Red Balloon:1\"", two);
+        string one = After(output, "click AccessoryInstance_Delete");
+        Assert.Contains("Label #AccessoryEntriesLabel \"Placed (1)\"", one);
+        Assert.DoesNotContain("Left balloon", one);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(After(one, "scene"), "acc-balloon\\(Clone\\)plinth"));
+    }
+
+    [Fact]
+    public void FirstPersonMovesThePlayerResetViewAndFlyModeBringTheCameraBack()
+    {
+        using var backend = new Backend();
+        string output = Run(backend, NewCreationInTheCave, Continue, new[]
+        {
+            "click SceneToolbar_PlayerMode", "wait 2", "show", "send Player(Clone) Move 0,0,1", "wait 1", "send Player(Clone) Move 0,0,0", "scene",
+            "click SceneToolbar_ResetView", "wait 1", "scene", "click SceneToolbar_EditorMode", "wait 1", "scene", "show"
+        });
+
+        AssertNoFaults(output);
+        Assert.Contains("RadioButton #SceneToolbar_PlayerMode \"First person\" = True", After(output, "show"));
+        Assert.DoesNotContain("UIDocument #PlacementPanel", After(output, "show").Split("> send")[0]);
+        Assert.Matches(@"Player\(Clone\) \(0\.00, [0-9.]+, [1-9][0-9.]*\)", After(output, "send Player(Clone) Move 0,0,1").Split("> click")[0]);
+        Assert.Contains("Player(Clone) (0.00, 1.50, 0.00)", After(output, "click SceneToolbar_ResetView"));
+        string fly = After(output, "click SceneToolbar_EditorMode");
+        Assert.Contains("  Main Camera (0.00, 1.50, 0.00)", fly);
+        Assert.Contains("RadioButton #SceneToolbar_EditorMode \"Fly\" = True", fly);
+        Assert.Contains("UIDocument #PlacementPanel", fly);
     }
 }

@@ -4,19 +4,27 @@ using Xunit;
 
 public class MenuTests
 {
-    // Logs in as a user who has not agreed to the terms in this backend yet, closes the important
-    // news that opens after login, then runs the commands.
+    // Logs in as a user who has not agreed to the terms in this backend yet, closes what opens on
+    // the first login (the XP gained, if any, then the important news), then runs the commands.
     internal static string[] LoggedIn(string user, string password, params string[] then)
     {
         return new[] { "until LoginButton", "type UsernameEntry " + user, "type PasswordEntry " + password, "click LoginButton",
-            "until ToSModal_Agree", "click ToSModal_SignToggle", "click ToSModal_Agree", "until NotificationModal_ClickOff",
-            "click NotificationModal_ClickOff", "until Home_MyCreations" }.Concat(then).ToArray();
+            "until ToSModal_Agree", "click ToSModal_SignToggle", "click ToSModal_Agree", "until Home_MyCreations", "wait 0.5",
+            "click XPModal_Close", "until NotificationModal_Close", "click NotificationModal_Close" }.Concat(then).ToArray();
     }
 
     // What each `show` printed, in order.
     internal static string[] Shows(string output)
     {
         return output.Split("> show\n").Skip(1).Select(s => s.Contains("\n> ") ? s.Substring(0, s.IndexOf("\n> ")) : s).ToArray();
+    }
+
+    // What one document printed in a `show`.
+    internal static string Doc(string show, string name)
+    {
+        string start = show.Substring(show.IndexOf("UIDocument #" + name + "\n"));
+        int end = start.IndexOf("\nUIDocument #", 1);
+        return end < 0 ? start : start.Substring(0, end);
     }
 
     [Fact]
@@ -42,7 +50,7 @@ public class MenuTests
         string all = shows[2];
         Assert.Contains("Label #PageWords \"ALL CREATIONS (3)\"", all);
         Assert.Contains("RadioButton #NavPanel_PopularScenes \"All Creations\" = True", all);
-        Assert.DoesNotContain("Work in progress", all.Substring(all.IndexOf("UIDocument #SearchPanel")));
+        Assert.DoesNotContain("Work in progress", Doc(all, "SearchPanel"));
 
         // A user with no creations sees the empty display on the home page.
         output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), LoggedIn("dave", "dave-pass4", "show"));
@@ -60,7 +68,7 @@ public class MenuTests
             "type SearchBar zzz", "blur SearchBar", "until MY CREATIONS (0)", "show"));
 
         string[] shows = Shows(output);
-        string found = shows[0].Substring(shows[0].IndexOf("UIDocument #SearchPanel"));
+        string found = Doc(shows[0], "SearchPanel");
         Assert.Contains("Label #CardTitle .SceneCardMiniTitle \"Alice's Garden\"", found);
         Assert.DoesNotContain("Work in progress", found);
         string none = shows[1];
@@ -79,7 +87,8 @@ public class MenuTests
         string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), LoggedIn("alice", "alice-pass1",
             "click NavPanel_MyCreations", "until MY CREATIONS (", "click NavPanel_Leaderboard", "until Leaderboard_UserLink_u-bob",
             "click NavBar_Back", "until MY CREATIONS (", "show", "click NavBar_Back", "until Home_MyCreations", "show",
-            "click NavBar_Forward", "until MY CREATIONS (", "click NavBar_Home", "until Home_MyCreations", "click NavBar_Home", "wait 0.3", "show",
+            "click NavBar_Forward", "until MY CREATIONS (", "click NavBar_Refresh", "wait 0.5",
+            "click NavBar_Home", "until Home_MyCreations", "click NavBar_Home", "wait 0.3", "show",
             "hover DropMenu", "click UserDrop_LogoutButton", "until LoginButton", "type UsernameEntry alice", "type PasswordEntry alice-pass1", "click LoginButton", "until Home_MyCreations", "show"));
 
         string[] shows = Shows(output);
@@ -94,9 +103,12 @@ public class MenuTests
         Assert.Contains("Button #NavBar_Forward .tooltipholder \"Forward\" [disabled]", logo);
         Assert.Contains("UIDocument #HomePanel", shows[3]);
 
+        // My Creations was fetched when opened, on Back, on Forward and on Refresh.
+        var state = JObject.Parse(backend.Get("debug/state"));
+        Assert.Equal(4, state["log"].Count(l => (string)l == "GET /gallery?type=Scene&limit=21&offset=0&associated_user_id=u-alice"));
         // Each recorded page is sent with its text; consecutive equal pages are recorded once, and
         // home is recorded again after the new login because the history was cleared.
-        var pages = JObject.Parse(backend.Get("debug/state"))["analytics"].Select(a => a["Item2"][0])
+        var pages = state["analytics"].Select(a => a["Item2"][0])
             .Where(e => (string)e["name"] == "PageOpened").Select(e => (string)e["params"]["page"]).ToList();
         Assert.Equal(new[] { "Home", "Searching My Creations", "Leaderboard", "Home", "Home" }, pages);
     }

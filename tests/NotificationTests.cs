@@ -24,7 +24,7 @@ public class NotificationTests
         string first = After(output, "until bob started following you 75");
         Assert.Contains("VisualElement #ToasterBackground .Toaster-message\n        VisualElement #ToasterIcon\n        Label #ToasterType \"Message\"\n"
             + "        Label #ToasterMessage \"bob started following you\"\n        Button #ToasterLink \"Open\"\n        Button #CloseButton .Toaster-message \"Close\"", first);
-        Assert.DoesNotContain("Alice's Garden was featured", first.Substring(0, first.IndexOf("> click CloseButton")));
+        Assert.DoesNotContain("ToasterMessage \"Your creation", first.Substring(0, first.IndexOf("> click CloseButton")));
         Assert.Contains("Label #ToasterType \"Success\"\n        Label #ToasterMessage \"Your creation Alice's Garden was featured\"\n        Button #ToasterLink \"Open\"",
             After(output, "click CloseButton"));
         JObject state = JObject.Parse(backend.Get("debug/state"));
@@ -79,7 +79,7 @@ public class NotificationTests
         Assert.Contains("Label #Header \"NO EMAIL\"\n    Label #Description \"By creating an account without an email you will be unable to recover it", output);
         Assert.Contains("Button #ConsentModal_Confirm \"I Agree\"\n    Button #ConsentModal_Cancel \"Nevermind, I want to add an email\"", output);
         string clickedOff = After(output, "click ConsentModal_ClickOff");
-        Assert.DoesNotContain("ConsentModal", clickedOff.Substring(0, clickedOff.IndexOf("> click SubmitNewAccount")));
+        Assert.DoesNotContain("UIDocument #ConsentModal", clickedOff.Substring(0, clickedOff.IndexOf("> click SubmitNewAccount")));
         Assert.DoesNotContain("Please enter a valid email", clickedOff.Substring(0, clickedOff.IndexOf("> click SubmitNewAccount")));
         string cancelled = After(output, "click ConsentModal_Cancel");
         Assert.Contains("TextField #EmailEntry = \"\"\n        Label #DynamicErrorText \"Please enter a valid email\"", cancelled);

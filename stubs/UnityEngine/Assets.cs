@@ -413,7 +413,7 @@ namespace UnityEngine.SceneManagement
             return new Scene { id = order.FirstOrDefault(id => scenes[id].loaded && scenes[id].path == scenePath) };
         }
 
-        // Scenes that can be loaded are those of the loaded asset bundles; they load empty (their art is missing).
+        // Scenes that can be loaded are those of the loaded asset bundles; they load blank (their art is missing).
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
             string path = AssetBundle.ScenePath(sceneName);
@@ -433,6 +433,16 @@ namespace UnityEngine.SceneManagement
                     }
                 }
                 Scene s = Add(Path.GetFileNameWithoutExtension(path), path, true);
+                // The scene's art is missing: it holds a blank ground (a box whose top is at height 0) and the
+                // player's spawn point above it.
+                GameObject ground = new GameObject("Ground");
+                ground.MoveToScene(s);
+                BoxCollider box = ground.AddComponent<BoxCollider>();
+                box.size = new Vector3(100, 1, 100);
+                box.center = new Vector3(0, -0.5f, 0);
+                GameObject spawn = new GameObject("PlayerSpawn");
+                spawn.MoveToScene(s);
+                spawn.transform.position = new Vector3(0, 1.5f, 0);
                 if (mode == LoadSceneMode.Single)
                 {
                     SetActiveScene(s);

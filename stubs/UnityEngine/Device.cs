@@ -3,7 +3,7 @@
 // Commands: show | click NAME | type NAME TEXT | key NAME KEY | hover NAME | leave NAME | blur NAME |
 // select NAME VALUE | wait SECONDS | until TEXT [SECONDS] | send OBJECT MESSAGE [ARG] | mouse X Y |
 // file PATH | scene | call TYPE METHOD | press NAME | release NAME (a mouse button held on NAME) | window (the
-// window's state) | quit. An element's background image shows as [image NAME] when its texture has a name. Each command is echoed as "> COMMAND"; the end of input acts as quit.
+// window's state) | link URL (a deep link opened while the program runs) | quit. An element's background image shows as [image NAME] when its texture has a name. Each command is echoed as "> COMMAND"; the end of input acts as quit.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -126,6 +126,9 @@ namespace UnityEngine
                 case "scene":
                     PrintScenes();
                     return;
+                case "link":
+                    ImaginationOverflow.UniversalDeepLinking.DeepLinkManager.Instance.Activate(Unquote(line.Substring(words[0].Length).Trim()));
+                    return;
                 case "window":
                     Console.WriteLine("Window " + global::Window.X + "," + global::Window.Y + " " + global::Window.Width + "x" + global::Window.Height
                         + " min " + global::Window.MinWidth + "x" + global::Window.MinHeight + (global::Window.Maximized ? " maximized" : "")
@@ -210,8 +213,8 @@ namespace UnityEngine
             object value = 1f;
             if (words.Length > 1)
             {
-                float[] n = words[1].Split(',').Select(Number).ToArray();
                 string arg = words[1].ToLowerInvariant();
+                float[] n = arg == "true" || arg == "false" ? null : words[1].Split(',').Select(Number).ToArray();
                 value = arg == "true" ? 1f : arg == "false" ? 0f
                     : n.Length == 1 ? (object)n[0] : n.Length == 2 ? new Vector2(n[0], n[1]) : (object)new Vector3(n[0], n[1], n[2]);
             }
@@ -238,7 +241,7 @@ namespace UnityEngine
             {
                 return;
             }
-            Console.WriteLine(new string(' ', depth * 2) + t.gameObject.name + " " + t.position + " L" + t.gameObject.layer + " " + string.Join(",", t.gameObject.GetComponents<Component>().Select(c => c.GetType().Name + (c is Collider ? ((Collider)c).bounds.ToString() : "") + (c is Camera ? ((Camera)c).enabled + "" + t.forward : ""))));
+            Console.WriteLine(new string(' ', depth * 2) + t.gameObject.name + " " + t.position);
             for (int i = 0; i < t.childCount; i++)
             {
                 PrintObject(t.GetChild(i), depth + 1);

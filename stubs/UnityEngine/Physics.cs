@@ -219,6 +219,13 @@ namespace UnityEngine
             bool any = false;
             foreach (RaycastHit h in CastAll(origin, halfExtents, direction, maxDistance, layerMask, q, ignore))
             {
+                // As in Unity, a ray or a box does not detect a collider that it starts inside (or touching).
+                Bounds b = h.collider.bounds;
+                b.extents += halfExtents;
+                if (b.Contains(origin))
+                {
+                    continue;
+                }
                 if (!any || h.distance < nearest.distance)
                 {
                     nearest = h;
@@ -239,11 +246,6 @@ namespace UnityEngine
                     continue;
                 }
                 Bounds b = c.bounds;
-                // As in Unity, a ray does not detect a collider that its origin is inside.
-                if (halfExtents == Vector3.zero && b.Contains(origin))
-                {
-                    continue;
-                }
                 b.extents += halfExtents;
                 RaycastHit h;
                 if (Hit(c, b, ray, maxDistance, out h))

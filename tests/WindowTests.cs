@@ -1,0 +1,164 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+public class WindowTests
+{
+    static string[] Login(string user, string password, params string[] then)
+    {
+        return new[] { "until LoginButton", "type UsernameEntry " + user, "type PasswordEntry " + password, "click LoginButton",
+            "until ToSModal_Agree", "click ToSModal_SignToggle", "click ToSModal_Agree", "until NavPanel_Home" }.Concat(then).ToArray();
+    }
+
+    // Starts the program (file: "dotnet" or an executable) with its settings and extra arguments, sends the commands, then quit.
+    static Process Launch(Backend backend, string file, string extra, string tmp, System.Text.StringBuilder output, params string[] commands)
+    {
+        string dll = file == "dotnet" ? "\"" + Path.Combine(AppContext.BaseDirectory, "Program.dll") + "\" " : "";
+        var info = new ProcessStartInfo(file, dll + "--backend " + backend.Url + " --data \"" + ProgramSession.NewDataFolder() + "\" " + extra)
+            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        if (tmp != null) info.Environment["TMPDIR"] = tmp;
+        var process = Process.Start(info);
+        process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        foreach (var command in commands.Append("quit")) process.StandardInput.WriteLine(command);
+        return process;
+    }
+
+    static string Finish(Process process, System.Text.StringBuilder output)
+    {
+        if (!process.WaitForExit(120000)) { process.Kill(); throw new Exception("program did not quit:\n" + output); }
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+        lock (output) return output.ToString();
+    }
+
+    static string Between(string output, string from, string to)
+    {
+        int start = output.IndexOf("> " + from);
+        return output.Substring(start, output.IndexOf("> " + to, start) - start);
+    }
+
+    [Fact]
+    public void WindowButtonsMaximiseRestoreDragResizeMinimiseAndClose()
+    {
+        using var backend = new Backend();
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), "until LoginButton", "window",
+            "click NavBar_Maximize", "wait 0.2", "window", "show", "click NavBar_Maximize", "wait 0.2", "window", "show",
+            "mouse 100 500", "press NavBar_DragWindow", "mouse 150 450", "release NavBar_DragWindow", "window",
+            "press ResizeBorder_Right", "mouse 250 450", "release ResizeBorder_Right", "window",
+            "press ResizeBorder_Top", "mouse 250 500", "release ResizeBorder_Top", "window",
+            "press ResizeBorder_Corner", "mouse 300 400", "release ResizeBorder_Corner", "window",
+            "press ResizeBorder_Left", "mouse 200 400", "release ResizeBorder_Left", "window",
+            "press ResizeBorder_Bottom", "mouse 200 300", "release ResizeBorder_Bottom", "window",
+            "click NavBar_Minimize", "window", "click NavBar_Close", "show");
+
+        Assert.DoesNotContain("[Exception]", output);
+        string[] windows = output.Split('\n').Where(l => l.StartsWith("Window ")).ToArray();
+        Assert.Equal(new[] { "Window 344,180 1232x720 min 1232x720 borderless", "Window 0,0 1920x1080 min 1232x720 maximized borderless",
+            "Window 0,0 1232x720 min 1232x720 borderless", "Window 50,50 1232x720 min 1232x720 borderless",
+            "Window 50,50 1332x720 min 1232x720 borderless", "Window 50,0 1332x770 min 1232x720 borderless",
+            "Window 50,0 1382x870 min 1232x720 borderless", "Window -50,0 1482x870 min 1232x720 borderless",
+            "Window -50,0 1482x970 min 1232x720 borderless", "Window -50,0 1482x970 min 1232x720 minimized borderless" }, windows);
+        string maximised = Between(output, "show", "click NavBar_Maximize\n");
+        Assert.Contains("VisualElement #MaximizeIcon [image Unmaximize]", maximised);
+        Assert.DoesNotContain("ResizeBorder_Top", maximised);
+        Assert.Contains("VisualElement #MaximizeIcon [image Maximize]", output.Substring(output.LastIndexOf("> show", output.IndexOf("> mouse 100 500"))));
+        Assert.DoesNotContain("UIDocument", output.Substring(output.IndexOf("> click NavBar_Close")));
+    }
+
+    [Fact]
+    public void LinkBeforeLoginIsAppliedAfterItAndOpensTheCollectible()
+    {
+        using var backend = new Backend();
+        var text = new System.Text.StringBuilder();
+        string output = Finish(Launch(backend, "dotnet", "meltafentoysdigital://open?type=viewCollectible&id=col-robot", null, text,
+            Login("alice", "alice-pass1", "until CollectibleDetailsModal_Close", "show")), text);
+
+        Assert.DoesNotContain("[Exception]", output);
+        Assert.DoesNotContain("CollectibleDetailsModal", output.Substring(0, output.IndexOf("> click LoginButton")));
+        Assert.Contains("UIDocument #CollectibleDetailsModal", output.Substring(output.LastIndexOf("> show")));
+        Assert.Contains("Label #Title \"Golden Robot\"", output.Substring(output.LastIndexOf("> show")));
+    }
+
+    [Fact]
+    public void ASecondStartWithALinkHandsItToTheRunningProgramAndQuits()
+    {
+        // The program finds itself running by its product's name, which its executable bears as in the built player.
+        string exe = Path.Combine(AppContext.BaseDirectory, "MeltaFen Toys Digital");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Program"), exe, true);
+        string tmp = ProgramSession.NewDataFolder();
+        using var backend = new Backend();
+        var first = new System.Text.StringBuilder();
+        var running = Launch(backend, exe, "", tmp, first, Login("alice", "alice-pass1", "until CollectibleDetailsModal_Close 30", "show"));
+        System.Threading.Thread.Sleep(3000);
+        var second = new System.Text.StringBuilder();
+        string secondOutput = Finish(Launch(backend, exe, "meltafentoysdigital://open?type=viewCollectible&id=col-robot", tmp, second), second);
+        string output = Finish(running, first);
+
+        Assert.DoesNotContain("UIDocument", secondOutput);
+        Assert.Contains("UIDocument #CollectibleDetailsModal", output.Substring(output.LastIndexOf("> show")));
+        Assert.Contains("Label #Title \"Golden Robot\"", output.Substring(output.LastIndexOf("> show")));
+    }
+
+    [Fact]
+    public void LinksOpenAUserOneselfANotificationTheWalletsAndACreation()
+    {
+        using var backend = new Backend();
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1", "wait 0.5",
+            "link meltafentoysdigital://open?type=viewUser&id=u-bob", "until UserPanel", "show",
+            "link meltafentoysdigital://open?type=viewUser&id=u-alice", "until EditProfilePanel", "show",
+            "link meltafentoysdigital://open?type=viewNotif&id=gn-maint", "until Maintenance", "show",
+            "link meltafentoysdigital://open?type=linkWallet", "wait 0.5",
+            "link meltafentoysdigital://open?type=viewScene&id=scene-gallery", "wait 1"));
+
+        Assert.DoesNotContain("[Exception]", output);
+        Assert.Contains("UIDocument #UserPanel\n  ", Between(output, "link meltafentoysdigital://open?type=viewUser&id=u-bob", "link meltafentoysdigital://open?type=viewUser&id=u-alice"));
+        Assert.Contains("Label #Username \"bob\"", Between(output, "link meltafentoysdigital://open?type=viewUser&id=u-bob", "link meltafentoysdigital://open?type=viewUser&id=u-alice"));
+        Assert.Contains("UIDocument #EditProfilePanel", Between(output, "link meltafentoysdigital://open?type=viewUser&id=u-alice", "link meltafentoysdigital://open?type=viewNotif"));
+        Assert.Contains("Label #Title \"Maintenance\"", Between(output, "link meltafentoysdigital://open?type=viewNotif", "link meltafentoysdigital://open?type=linkWallet"));
+        var log = JObject.Parse(backend.Get("debug/state"))["log"].Select(l => (string)l).ToList();
+        Assert.Single(log, l => l.StartsWith("GET /users/profile/wallets"));
+        Assert.Contains("GET /Scenes/LoadScene/scene-gallery", log);
+    }
+
+    [Fact]
+    public void LoginLinkAsksBeforeLoggingOutAnotherUserThenLogsInWithTheCode()
+    {
+        using var backend = new Backend();
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("bob", "bob-pass2", "wait 0.5",
+            "link meltafentoysdigital://open?user=alice&code=246810", "until ConfirmModal_Confirm", "show",
+            "click ConfirmModal_Confirm", "until NavPanel_Home", "wait 0.5", "show"));
+
+        string asked = Between(output, "until ConfirmModal_Confirm", "click ConfirmModal_Confirm");
+        Assert.Contains("Foldout #DropMenu \"bob\"", asked);
+        Assert.Contains("Label #Header \"You are being logged out.\"", asked);
+        Assert.Contains("Foldout #DropMenu \"alice\"", output.Substring(output.LastIndexOf("> show")));
+        Assert.Contains("POST /users/verifyPreauthorizedLogin", backend.Get("debug/state"));
+    }
+
+    [Fact]
+    public void ButtonToggleAndRadioPressesReachTheBackendWithSessionUserAndPage()
+    {
+        using var backend = new Backend();
+        ProgramSession.Run(backend, ProgramSession.NewDataFolder(), new[] { "until LoginButton", "click Login_RememberToggle" }
+            .Concat(Login("alice", "alice-pass1", "click NavPanel_Leaderboard", "wait 0.5", "click NavPanel_Settings", "wait 0.5").Skip(1)).ToArray());
+
+        var events = JObject.Parse(backend.Get("debug/state"))["analytics"].ToArray();
+        Assert.Single(events.Select(e => (string)e["Item1"]).Distinct());
+        var all = events.Select(e => e["Item2"][0]).ToArray();
+        Assert.Equal("ApplicationLaunchEvent", (string)all[0]["name"]);
+        JToken toggle = all.First(e => (string)e["params"]["button"] == "Login_RememberToggle");
+        Assert.Equal(new[] { "ButtonPress", "True", "", "Login" }, new[] { (string)toggle["name"], (string)toggle["params"]["value"], (string)toggle["params"]["uid"], (string)toggle["params"]["page"] });
+        Assert.Contains(all, e => (string)e["name"] == "Login");
+        JToken radio = all.First(e => (string)e["params"]["button"] == "NavPanel_Leaderboard");
+        Assert.Equal("alice", (string)radio["params"]["uid"]);
+        Assert.Contains(all, e => (string)e["name"] == "PageOpened" && (string)e["params"]["page"] != "Login");
+        Assert.Contains(all, e => (string)e["name"] == "SettingsOpened" && (string)e["params"]["uid"] == "alice");
+        Assert.Contains(all, e => (string)e["params"]["button"] == "NavPanel_Settings");
+    }
+}
