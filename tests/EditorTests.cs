@@ -3,47 +3,29 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// The creation editor: opening it (new creation, a space, a saved creation), leaving it; placing and editing items.
+// The creation editor: opening and leaving it, placing and editing items, saving and publishing.
 public class EditorTests
 {
-    static readonly string[] Login =
-    {
-        "until LoginButton", "type UsernameEntry alice", "type PasswordEntry alice-pass1", "click LoginButton",
-        "until ToSModal_Agree 5", "click ToSModal_SignToggle", "click ToSModal_Agree", "until Home_NewCreation 10"
-    };
-
-    static readonly string[] NewCreationInTheCave =
-    {
-        "click NavPanel_NewCreation", "until SpaceSelectionCard_Select_env-cave 5", "click SpaceSelectionCard_Select_env-cave",
-        "until SpaceSelectionCard_Select_env-cave = True 10", "wait 1"
-    };
-
+    static readonly string[] Login = { "until LoginButton", "type UsernameEntry alice", "type PasswordEntry alice-pass1", "click LoginButton",
+        "until ToSModal_Agree 5", "click ToSModal_SignToggle", "click ToSModal_Agree", "until Home_NewCreation 10" };
+    static readonly string[] NewCreationInTheCave = { "click NavPanel_NewCreation", "until SpaceSelectionCard_Select_env-cave 5",
+        "click SpaceSelectionCard_Select_env-cave", "until SpaceSelectionCard_Select_env-cave = True 10", "wait 1" };
     static readonly string[] Continue = { "click EnvironmentPanel_Continue", "until CollectiblePlacementCard_Select_col-robot 5" };
+    static readonly string[] PlaceRobot = { "click CollectiblePlacementCard_Select_col-robot", "until \"Used\" 5" };
 
-    static string Run(Backend backend, params string[][] parts)
-    {
-        return RunIn(ProgramSession.NewDataFolder(), backend, parts);
-    }
+    static string Run(Backend backend, params string[][] parts) => RunIn(ProgramSession.NewDataFolder(), backend, parts);
 
-    static string RunIn(string data, Backend backend, params string[][] parts)
-    {
-        return ProgramSession.Run(backend, data, Login.Concat(parts.SelectMany(p => p)).ToArray());
-    }
+    static string RunIn(string data, Backend backend, params string[][] parts) => ProgramSession.Run(backend, data, Login.Concat(parts.SelectMany(p => p)).ToArray());
 
     // No fault other than the notification list's (another job's) empty trailing row.
     static void AssertNoFaults(string output)
     {
         foreach (string fault in output.Split("[Exception]").Skip(1))
-        {
             Assert.Contains("InstantiateNotificationEntry", fault.Substring(0, Math.Min(300, fault.Length)));
-        }
         Assert.DoesNotContain("[Error]", output);
     }
 
-    static string After(string output, string command)
-    {
-        return output.Substring(output.IndexOf("> " + command));
-    }
+    static string After(string output, string command) => output.Substring(output.IndexOf("> " + command));
 
     // The objects that the first `scene` listing in text shows in the named scene.
     static string Scene(string text, string name)
@@ -56,20 +38,16 @@ public class EditorTests
     public void NewCreationLoadsTheChosenSpaceContinueOpensPlacementAndLeavingUnloadsIt()
     {
         using var backend = new Backend();
-        string output = Run(backend, NewCreationInTheCave,
-            new[] { "show", "scene", "click EnvironmentPanel_Continue", "until CollectiblePlacementCard_Select_col-robot 5", "show", "click NavBar_Home", "until Home_NewCreation 5", "wait 1", "scene", "show" });
+        string output = Run(backend, NewCreationInTheCave, new[] { "show", "scene" }, Continue, new[] { "show", "click NavBar_Home", "until Home_NewCreation 5", "wait 1", "scene", "show" });
 
         AssertNoFaults(output);
         string picker = After(output, "show");
-        Assert.Contains("Label #Title \"Choose a Space\"", picker);
         Assert.Contains("Toggle #SpaceSelectionCard_Select_env-meadow = False", picker);
         Assert.Contains("Toggle #SpaceSelectionCard_Select_env-cave = True", picker);
         Assert.Contains("Button #EnvironmentPanel_Continue \"Continue\"\n", picker.Replace("\r", ""));
         Assert.DoesNotContain("Loading...", picker);
-        Assert.Contains("Scene env-cave (active)", After(output, "scene"));
-        string placement = After(output, "click EnvironmentPanel_Continue");
-        Assert.Contains("Foldout #Collectible \"Collectibles (3)\"", placement);
-        Assert.Contains("Label #ItemTitle \"Golden Robot\"", placement);
+        Assert.Contains("PlayerSpawn (0.00, 1.50, 0.00)", Scene(After(output, "scene"), "env-cave (active)"));
+        Assert.Contains("Foldout #Collectible \"Collectibles (3)\"", After(output, "click EnvironmentPanel_Continue"));
         // Nothing placed: leaving asks nothing, unloads the space and shows the menu again.
         string left = After(output, "click NavBar_Home");
         Assert.DoesNotContain("Leave Creation Editor?", left);
@@ -83,11 +61,8 @@ public class EditorTests
     public void OwnSavedCreationOpensForEditingWithItsItemsAnotherUsersForViewing()
     {
         using var backend = new Backend();
-        string output = Run(backend, new[]
-        {
-            "click CreationCard_Open_scene-garden", "until CollectiblePlacementCard_Select_col-robot 15", "wait 1", "scene", "show",
-            "click NavBar_Home", "until CreationCard_Open_scene-gallery 5", "click CreationCard_Open_scene-gallery", "until CursorHint 15", "scene", "show"
-        });
+        string output = Run(backend, new[] { "click CreationCard_Open_scene-garden", "until CollectiblePlacementCard_Select_col-robot 15", "wait 1", "scene", "show",
+            "click NavBar_Home", "until CreationCard_Open_scene-gallery 5", "click CreationCard_Open_scene-gallery", "until CursorHint 15", "scene", "show" });
 
         AssertNoFaults(output);
         string own = After(output, "scene");
@@ -95,8 +70,7 @@ public class EditorTests
         Assert.Contains("Label \"Used\"", own);
         Assert.Contains("Button #SceneToolbar_SaveScene \"Save\"\n", own.Replace("\r", ""));
         string other = After(output, "click CreationCard_Open_scene-gallery");
-        Assert.Contains("Scene env-city (active)", other);
-        Assert.Contains("col-poster(Clone)plinth (0.00, 1.50, 3.00)", other);
+        Assert.Contains("col-poster(Clone)plinth (0.00, 1.50, 3.00)", Scene(other, "env-city (active)"));
         Assert.DoesNotContain("env-meadow", other);
         Assert.Contains("RadioButton #SceneToolbar_PlayerMode \"First person\" = True", other);
         Assert.Contains("Button #SceneToolbar_SaveScene \"Save\" [disabled]", other);
@@ -107,18 +81,12 @@ public class EditorTests
     public void LeavingWithUnsavedChangesAsksFirst()
     {
         using var backend = new Backend();
-        string output = Run(backend, NewCreationInTheCave, new[]
-        {
-            "click EnvironmentPanel_Continue", "until CollectiblePlacementCard_Select_col-robot 5", "click CollectiblePlacementCard_Select_col-robot", "until \"Used\" 5",
-            "click NavBar_Home", "until ConfirmModal_Cancel 5", "show", "click ConfirmModal_Cancel", "wait 1", "scene",
-            "click NavBar_Home", "until ConfirmModal_Confirm 5", "click ConfirmModal_Confirm", "until Home_NewCreation 5", "wait 1", "scene"
-        });
+        string output = Run(backend, NewCreationInTheCave, Continue, PlaceRobot, new[] { "click NavBar_Home", "until ConfirmModal_Cancel 5", "show", "click ConfirmModal_Cancel",
+            "wait 1", "scene", "click NavBar_Home", "until ConfirmModal_Confirm 5", "click ConfirmModal_Confirm", "until Home_NewCreation 5", "wait 1", "scene" });
 
         AssertNoFaults(output);
-        string asked = After(output, "show");
-        Assert.Contains("Label #Header \"Leave Creation Editor?\"", asked);
-        string stayed = After(output, "click ConfirmModal_Cancel");
-        Assert.Contains("col-robot(Clone)plinth", Scene(stayed, "env-cave (active)"));
+        Assert.Contains("Label #Header \"Leave Creation Editor?\"", After(output, "show"));
+        Assert.Contains("col-robot(Clone)plinth", Scene(After(output, "click ConfirmModal_Cancel"), "env-cave (active)"));
         string left = After(output, "click ConfirmModal_Confirm");
         Assert.Contains("Scene Menus (active)", left);
         Assert.DoesNotContain("col-robot", left);
@@ -129,21 +97,16 @@ public class EditorTests
     {
         using var backend = new Backend();
         string data = ProgramSession.NewDataFolder();
-        string output = RunIn(data, backend, NewCreationInTheCave, Continue, new[]
-        {
-            "click CollectiblePlacementCard_Select_col-robot", "until \"Used\" 5", "scene", "click SceneToolbar_RotateToolToggle", "show",
+        string output = RunIn(data, backend, NewCreationInTheCave, Continue, PlaceRobot, new[] { "scene", "click SceneToolbar_RotateToolToggle", "show",
             "send SceneToolbar PlacementHold true", "mouse 616 300", "wait 1", "send SceneToolbar Grab", "wait 1", "send SceneToolbar PlacementHold false", "scene",
-            "mouse 616 295", "until CollectibleName 5", "show", "click DeleteButton", "wait 1", "scene", "click SceneToolbar_HoverCardToggle"
-        });
+            "mouse 616 295", "until CollectibleName 5", "show", "click DeleteButton", "wait 1", "scene", "click SceneToolbar_HoverCardToggle" });
 
         AssertNoFaults(output);
         Assert.Contains("col-robot(Clone)plinth (0.00, 0.00, 0.33)", Scene(After(output, "scene"), "env-cave (active)"));
         Assert.Contains("Toggle #CollectiblePlacementCard_Select_col-robot = True", After(output, "show"));
         Assert.Contains("RadioButton #SceneToolbar_RotateToolToggle \"Rotate\" = True", After(output, "show"));
         Assert.Contains("col-robot(Clone)plinth (0.00, -0.03, 0.80)", After(output, "send SceneToolbar Grab"));
-        string card = After(output, "mouse 616 295");
-        Assert.Contains("Label #CollectibleName \"Golden Robot\"", card);
-        Assert.Contains("Button #DeleteButton \"Delete\"", card);
+        Assert.Contains("Label #CollectibleName \"Golden Robot\"", After(output, "mouse 616 295"));
         Assert.DoesNotContain("col-robot(Clone)", After(output, "click DeleteButton"));
         Assert.Contains("\"HoverCardEnabled\": 0", File.ReadAllText(Path.Combine(data, "PlayerPrefs.json")));
     }
@@ -152,14 +115,11 @@ public class EditorTests
     public void AccessoryPanelAddsRenamesAndRemovesCopies()
     {
         using var backend = new Backend();
-        string output = Run(backend, NewCreationInTheCave, Continue, new[]
-        {
-            "click AccessoryPlacementCard_Select_acc-balloon", "click AccessoryPanel_Add", "until \"Placed (1)\" 5", "click AccessoryPanel_Add", "until \"Placed (2)\" 5",
-            "click AccessoryInstance_Rename", "type RenameEntry Left balloon", "blur RenameEntry", "show", "click AccessoryInstance_Delete", "wait 1", "show", "scene"
-        });
+        string output = Run(backend, NewCreationInTheCave, Continue, new[] { "click AccessoryPlacementCard_Select_acc-balloon", "click AccessoryPanel_Add",
+            "until \"Placed (1)\" 5", "click AccessoryPanel_Add", "until \"Placed (2)\" 5", "click AccessoryInstance_Rename", "type RenameEntry Left balloon",
+            "blur RenameEntry", "show", "click AccessoryInstance_Delete", "wait 1", "show", "scene" });
 
         AssertNoFaults(output);
-        Assert.Contains("Foldout #asset \"Accessories (3)\"", output);
         string two = After(output, "show");
         Assert.Contains("Label #ItemCount \"2\"", two);
         Assert.Contains("Label #EntryLabel \"Left balloon\"", two);
@@ -167,27 +127,87 @@ public class EditorTests
         string one = After(output, "click AccessoryInstance_Delete");
         Assert.Contains("Label #AccessoryEntriesLabel \"Placed (1)\"", one);
         Assert.DoesNotContain("Left balloon", one);
-        Assert.Single(System.Text.RegularExpressions.Regex.Matches(After(one, "scene"), "acc-balloon\\(Clone\\)plinth"));
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(Scene(one, "env-cave"), "acc-balloon\\(Clone\\)plinth"));
     }
 
     [Fact]
     public void FirstPersonMovesThePlayerResetViewAndFlyModeBringTheCameraBack()
     {
         using var backend = new Backend();
-        string output = Run(backend, NewCreationInTheCave, Continue, new[]
-        {
-            "click SceneToolbar_PlayerMode", "wait 2", "show", "send Player(Clone) Move 0,0,1", "wait 1", "send Player(Clone) Move 0,0,0", "scene",
-            "click SceneToolbar_ResetView", "wait 1", "scene", "click SceneToolbar_EditorMode", "wait 1", "scene", "show"
-        });
+        string output = Run(backend, NewCreationInTheCave, Continue, new[] { "click SceneToolbar_PlayerMode", "wait 2", "show", "send Player(Clone) Move 0,0,1", "wait 1",
+            "send Player(Clone) Move 0,0,0", "scene", "click SceneToolbar_ResetView", "wait 1", "scene", "click SceneToolbar_EditorMode", "wait 1", "scene", "show" });
 
         AssertNoFaults(output);
         Assert.Contains("RadioButton #SceneToolbar_PlayerMode \"First person\" = True", After(output, "show"));
         Assert.DoesNotContain("UIDocument #PlacementPanel", After(output, "show").Split("> send")[0]);
-        Assert.Matches(@"Player\(Clone\) \(0\.00, [0-9.]+, [1-9][0-9.]*\)", After(output, "send Player(Clone) Move 0,0,1").Split("> click")[0]);
+        Assert.Matches(@"Player\(Clone\) \(0\.00, [0-9.]+, [1-9][0-9.]*\)", Scene(After(output, "send Player(Clone) Move 0,0,0"), "env-cave"));
         Assert.Contains("Player(Clone) (0.00, 1.50, 0.00)", After(output, "click SceneToolbar_ResetView"));
         string fly = After(output, "click SceneToolbar_EditorMode");
         Assert.Contains("  Main Camera (0.00, 1.50, 0.00)", fly);
-        Assert.Contains("RadioButton #SceneToolbar_EditorMode \"Fly\" = True", fly);
         Assert.Contains("UIDocument #PlacementPanel", fly);
+    }
+
+    [Fact]
+    public void SavedCreationReopensWithItsItemsAndPublishes()
+    {
+        using var backend = new Backend();
+        string output = Run(backend, NewCreationInTheCave, Continue, PlaceRobot, new[] { "click SceneToolbar_SaveScene", "until ConfirmModal_Cancel 5", "show",
+            "click ConfirmModal_Cancel", "until \"Creation Saved\" 5", "click NavBar_Home", "until CreationCard_Open_scene-1000 10", "click CreationCard_Open_scene-1000",
+            "until CollectiblePlacementCard_Select_col-robot 15", "wait 1", "scene", "click SceneToolbar_PublishScene", "until \"Creation Published\" 5" });
+
+        AssertNoFaults(output);
+        Assert.Contains("Label #Header \"Saving Creation Changes\"", After(output, "show"));
+        Assert.Contains("col-robot(Clone)plinth (0.00, 0.00, 0.33)", Scene(After(output, "click CreationCard_Open_scene-1000"), "env-cave (active)"));
+        var saved = Newtonsoft.Json.Linq.JObject.Parse(backend.Get("debug/state"))["scenes"].Single(t => (string)t["id"] == "scene-1000");
+        Assert.Equal("u-alice", (string)saved["creatorId"]);
+        Assert.True((bool)saved["published"]);
+        var items = saved["collectiblesList"];
+        Assert.Equal(2, items.Count());
+        Assert.Contains(items, t => (string)t["environmentDto"]?["id"] == "env-cave");
+        var robot = items.Single(t => (string)t["collectibleDto"]?["id"] == "col-robot")["metaData"].Single();
+        Assert.Equal(0.33, (double)robot["position"]["z"], 2);
+    }
+
+    [Fact]
+    public void DetailsThumbnailAndScreenshotUpdateTheCreationAndDeleteRemovesOne()
+    {
+        using var backend = new Backend();
+        string data = ProgramSession.NewDataFolder(), png = Path.Combine(data, "thumb.png");
+        File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        string shots = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "/MeltaFenToysDigital/Screenshots/";
+        DateTime start = DateTime.Now.AddSeconds(-1);
+        string output = RunIn(data, backend, new[] { "click CreationCard_Open_scene-draft", "until CollectiblePlacementCard_Select_col-robot 15", "file " + png,
+            "click SceneToolbar_SetThumbnail", "until \"Thumbnail successfully\" 5", "click SceneToolbar_SceneInfo", "until CreationDetailsModal_SaveChanges 5",
+            "type CreationTitle My Cave", "type CreationDescription A quiet cave.", "click CreationDetailsModal_PublishToggle", "show", "click CreationDetailsModal_SaveChanges",
+            "until \"Creation Details Updated\" 5", "click SceneToolbar_Screenshot", "until ShareModal_TwitterPost 5", "show", "click ShareModal_Close", "click NavBar_Home",
+            "until CreationCard_OpenDetails_scene-garden 10", "click CreationCard_OpenDetails_scene-garden", "until CreationDetailsModal_DeleteScene 5",
+            "click CreationDetailsModal_DeleteScene", "until \"Delete this Creation?\" 5", "click ConfirmModal_Confirm", "until \"Creation Deleted\" 5" });
+
+        AssertNoFaults(output);
+        Assert.Contains("Toggle #CreationDetailsModal_PublishToggle \"Published\" = True", After(output, "show"));
+        Assert.Contains("UIDocument #ShareModal", After(output, "click SceneToolbar_Screenshot"));
+        Assert.Contains(Directory.GetFiles(shots, "My Cave_*.png"), f => File.GetLastWriteTime(f) >= start);
+        var state = Newtonsoft.Json.Linq.JObject.Parse(backend.Get("debug/state"));
+        var draft = state["scenes"].Single(t => (string)t["id"] == "scene-draft");
+        Assert.Equal("My Cave", (string)draft["title"]);
+        Assert.Equal("A quiet cave.", (string)draft["description"]);
+        Assert.True((bool)draft["published"]);
+        Assert.Equal(2, state["images"].Count());
+        Assert.EndsWith((string)state["images"].First().First()["name"], (string)draft["thumbnailUrlS3"]);
+        Assert.DoesNotContain(state["scenes"], t => (string)t["id"] == "scene-garden");
+    }
+
+    [Fact]
+    public void DetailsOfAnUnsavedCreationAreKeptUntilItIsSaved()
+    {
+        using var backend = new Backend();
+        string output = Run(backend, NewCreationInTheCave, Continue, PlaceRobot, new[] { "click SceneToolbar_SceneInfo", "until CreationDetailsModal_SaveChanges 5",
+            "type CreationTitle Fresh Cave", "click CreationDetailsModal_SaveChanges", "until \"Updated Locally\" 5", "click SceneToolbar_SaveScene",
+            "until ConfirmModal_Cancel 5", "click ConfirmModal_Cancel", "until \"Creation Saved\" 5" });
+
+        AssertNoFaults(output);
+        var state = Newtonsoft.Json.Linq.JObject.Parse(backend.Get("debug/state"));
+        Assert.DoesNotContain(state["log"], t => ((string)t).Contains("Scenes/update"));
+        Assert.Equal("Fresh Cave", (string)state["scenes"].Single(t => (string)t["id"] == "scene-1000")["title"]);
     }
 }

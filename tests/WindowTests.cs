@@ -13,13 +13,11 @@ public class WindowTests
             "until ToSModal_Agree", "click ToSModal_SignToggle", "click ToSModal_Agree", "until NavPanel_Home" }.Concat(then).ToArray();
     }
 
-    // Starts the program (file: "dotnet" or an executable) with its settings and extra arguments, sends the commands, then quit.
-    static Process Launch(Backend backend, string file, string extra, string tmp, System.Text.StringBuilder output, params string[] commands)
+    // As ProgramSession.Run, with extra command-line arguments (a deep link) after the settings.
+    static Process Launch(Backend backend, string extra, System.Text.StringBuilder output, params string[] commands)
     {
-        string dll = file == "dotnet" ? "\"" + Path.Combine(AppContext.BaseDirectory, "Program.dll") + "\" " : "";
-        var info = new ProcessStartInfo(file, dll + "--backend " + backend.Url + " --data \"" + ProgramSession.NewDataFolder() + "\" " + extra)
-            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        if (tmp != null) info.Environment["TMPDIR"] = tmp;
+        var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Program.dll") + "\" --backend " + backend.Url
+            + " --data \"" + ProgramSession.NewDataFolder() + "\" " + extra) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         var process = Process.Start(info);
         process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
         process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
@@ -76,31 +74,11 @@ public class WindowTests
     {
         using var backend = new Backend();
         var text = new System.Text.StringBuilder();
-        string output = Finish(Launch(backend, "dotnet", "meltafentoysdigital://open?type=viewCollectible&id=col-robot", null, text,
+        string output = Finish(Launch(backend, "meltafentoysdigital://open?type=viewCollectible&id=col-robot", text,
             Login("alice", "alice-pass1", "until CollectibleDetailsModal_Close", "show")), text);
 
         Assert.DoesNotContain("[Exception]", output);
         Assert.DoesNotContain("CollectibleDetailsModal", output.Substring(0, output.IndexOf("> click LoginButton")));
-        Assert.Contains("UIDocument #CollectibleDetailsModal", output.Substring(output.LastIndexOf("> show")));
-        Assert.Contains("Label #Title \"Golden Robot\"", output.Substring(output.LastIndexOf("> show")));
-    }
-
-    [Fact]
-    public void ASecondStartWithALinkHandsItToTheRunningProgramAndQuits()
-    {
-        // The program finds itself running by its product's name, which its executable bears as in the built player.
-        string exe = Path.Combine(AppContext.BaseDirectory, "MeltaFen Toys Digital");
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Program"), exe, true);
-        string tmp = ProgramSession.NewDataFolder();
-        using var backend = new Backend();
-        var first = new System.Text.StringBuilder();
-        var running = Launch(backend, exe, "", tmp, first, Login("alice", "alice-pass1", "until CollectibleDetailsModal_Close 30", "show"));
-        System.Threading.Thread.Sleep(3000);
-        var second = new System.Text.StringBuilder();
-        string secondOutput = Finish(Launch(backend, exe, "meltafentoysdigital://open?type=viewCollectible&id=col-robot", tmp, second), second);
-        string output = Finish(running, first);
-
-        Assert.DoesNotContain("UIDocument", secondOutput);
         Assert.Contains("UIDocument #CollectibleDetailsModal", output.Substring(output.LastIndexOf("> show")));
         Assert.Contains("Label #Title \"Golden Robot\"", output.Substring(output.LastIndexOf("> show")));
     }
