@@ -6,12 +6,6 @@ using Xunit;
 public class ContentTests
 {
     // Logs in (agreeing to the terms on a fresh data folder), waits for the home page, then runs the rest.
-    static string[] Login(string user, string password, params string[] then)
-    {
-        return new[] { "until LoginButton", "type UsernameEntry " + user, "type PasswordEntry " + password, "click LoginButton",
-            "until ToSModal_Agree", "click ToSModal_SignToggle", "click ToSModal_Agree", "until NavPanel_Home" }.Concat(then).ToArray();
-    }
-
     static JToken[] Events(Backend backend, string name)
     {
         return JObject.Parse(backend.Get("debug/state"))["analytics"].Select(a => a["Item2"][0]).Where(e => (string)e["name"] == name).ToArray();
@@ -28,7 +22,7 @@ public class ContentTests
         using var backend = new Backend();
         string data = ProgramSession.NewDataFolder();
         string bundle = Path.Combine(data, "env-city-windows-high", "high");
-        string output = ProgramSession.Run(backend, data, Login("alice", "alice-pass1",
+        string output = ProgramSession.Run(backend, data, ProgramSession.Login("alice", "alice-pass1", "until NavPanel_Home",
             "until SpaceCard_Uninstall_env-city", "click SpaceCard_Uninstall_env-city", "wait 0.3", "show",
             "click SpaceCard_Install_env-city", "until Successfully", "wait 0.3", "show"));
 
@@ -48,7 +42,7 @@ public class ContentTests
     public void CollectibleDetailsShowItsInfoWithReadMoreAndSendTheViewEvent()
     {
         using var backend = new Backend();
-        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until NavPanel_Home",
             "click NavPanel_MyCollectibles", "until CollectibleCard_OpenDetails_col-robot", "click CollectibleCard_OpenDetails_col-robot",
             "until ReadMore", "show", "click ReadMore", "show"));
 
@@ -69,7 +63,7 @@ public class ContentTests
     public void ExportShowsTheModelsTermsThenOpensTheFbxLink()
     {
         using var backend = new Backend();
-        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until NavPanel_Home",
             "click NavPanel_MyCollectibles", "until ExportButton", "click ExportButton", "until ToSModal_Agree", "show",
             "click ToSModal_SignToggle", "click ToSModal_Agree", "until OpenURL"));
 
@@ -82,7 +76,7 @@ public class ContentTests
     public void ShareShowsTheCreationAndPostsTheTweetIntent()
     {
         using var backend = new Backend();
-        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until NavPanel_Home",
             "until CreationCard_Share_scene-gallery", "click CreationCard_Share_scene-gallery", "until ShareModal_TwitterPost", "show",
             "click ShareModal_TwitterPost", "wait 0.3"));
 
@@ -96,7 +90,7 @@ public class ContentTests
     public void MarketplaceOpensTheWebViewerWhichAsksBeforeLeavingAndClosesOnClickOff()
     {
         using var backend = new Backend();
-        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until NavPanel_Home",
             "click NavPanel_MarketPlace", "until ConfirmModal_Confirm", "show", "click ConfirmModal_Confirm", "wait 0.3", "show",
             "click NavPanel_MarketPlace", "until ConfirmModal_Confirm", "click MarketplaceModal_ClickOff", "wait 0.3", "show"));
 
@@ -115,7 +109,7 @@ public class ContentTests
     {
         using var backend = new Backend();
         string data = ProgramSession.NewDataFolder();
-        string output = ProgramSession.Run(backend, data, Login("dave", "dave-pass4",
+        string output = ProgramSession.Run(backend, data, ProgramSession.Login("dave", "dave-pass4", "until NavPanel_Home",
             "click NavPanel_MyCollectibles", "until CollectibleCard_CancelInstall_col-lamp", "until Updating Assets", "show",
             "click CollectibleCard_CancelInstall_col-lamp", "wait 0.5",
             "click CollectibleCard_Uninstall_col-vase", "wait 0.3", "click CollectibleCard_Install_col-vase", "wait 1"));

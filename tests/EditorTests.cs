@@ -6,8 +6,7 @@ using Xunit;
 // The creation editor: opening and leaving it, placing and editing items, saving and publishing.
 public class EditorTests
 {
-    static readonly string[] Login = { "until LoginButton", "type UsernameEntry alice", "type PasswordEntry alice-pass1", "click LoginButton",
-        "until ToSModal_Agree 5", "click ToSModal_SignToggle", "click ToSModal_Agree", "until Home_NewCreation 10" };
+    static readonly string[] Login = ProgramSession.Login("alice", "alice-pass1", "until Home_NewCreation 10");
     static readonly string[] NewCreationInTheCave = { "click NavPanel_NewCreation", "until SpaceSelectionCard_Select_env-cave 5",
         "click SpaceSelectionCard_Select_env-cave", "until SpaceSelectionCard_Select_env-cave = True 10", "wait 1" };
     static readonly string[] Continue = { "click EnvironmentPanel_Continue", "until CollectiblePlacementCard_Select_col-robot 5" };
@@ -17,11 +16,9 @@ public class EditorTests
 
     static string RunIn(string data, Backend backend, params string[][] parts) => ProgramSession.Run(backend, data, Login.Concat(parts.SelectMany(p => p)).ToArray());
 
-    // No fault other than the notification list's (another job's) empty trailing row.
     static void AssertNoFaults(string output)
     {
-        foreach (string fault in output.Split("[Exception]").Skip(1))
-            Assert.Contains("InstantiateNotificationEntry", fault.Substring(0, Math.Min(300, fault.Length)));
+        Assert.DoesNotContain("[Exception]", output);
         Assert.DoesNotContain("[Error]", output);
     }
 

@@ -5,19 +5,13 @@ using Xunit;
 public class NotificationTests
 {
     // Logs a user in on a new data folder (agreeing to the terms), then the given commands.
-    static string[] Login(string user, string password, params string[] then)
-    {
-        return new[] { "until LoginButton", "type UsernameEntry " + user, "type PasswordEntry " + password, "click LoginButton",
-            "until ToSModal_Agree", "click ToSModal_SignToggle", "click ToSModal_Agree", "until DropMenu" }.Concat(then).ToArray();
-    }
-
     static string After(string output, string command) => output.Substring(output.IndexOf("> " + command + "\n"));
 
     [Fact]
     public void UnreadUserNotificationsArriveAsToastsOneAfterAnotherAndAreMarkedRead()
     {
         using var backend = new Backend();
-        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until DropMenu",
             "until bob started following you 75", "show", "click CloseButton", "until Alice's Garden was featured 2", "show"));
 
         Assert.DoesNotContain("[Exception]", output);
@@ -38,7 +32,7 @@ public class NotificationTests
     public void ImportantNotificationOpensItselfAndTheDropdownListOpensEntriesInThePagingModal()
     {
         using var backend = new Backend();
-        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until DropMenu",
             "until XPModal_Close", "show", "click XPModal_Close", "until NotificationModal_Close", "show", "click NotificationModal_ImageLink",
             "click NotificationModal_Close", "hover AlertsIcon", "show", "click Notification_gn-maint", "wait 0.3", "show",
             "click NotificationModal_Previous", "wait 0.3", "show"));

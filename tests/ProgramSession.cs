@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -15,7 +17,8 @@ public sealed class Backend : IDisposable
     readonly Process process;
     readonly HttpClient http = new HttpClient();
 
-    public Backend()
+    // seed: another seed file than the backend's own.
+    public Backend(string seed = null)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -23,8 +26,8 @@ public sealed class Backend : IDisposable
         listener.Stop();
         Url = "http://localhost:" + port + "/";
         string dll = Path.Combine(AppContext.BaseDirectory, "Backend.dll");
-        process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port) { RedirectStandardOutput = true, RedirectStandardError = true });
-        process.OutputDataReceived += (s, e) => { };
+        process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + (seed == null ? "" : " \"" + seed + "\""))
+            { RedirectStandardOutput = true, RedirectStandardError = true });
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         for (int i = 0; i < 100; i++)
@@ -52,24 +55,47 @@ public static class ProgramSession
         return path;
     }
 
-    // Starts the program, sends the commands (then quit), and returns all it printed.
-    public static string Run(Backend backend, string dataFolder, params string[] commands)
+    // The commands of a first login (the terms of use are agreed to), then the given ones.
+    public static string[] Login(string user, string password, params string[] then)
     {
-        var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Program.dll") + "\" --backend " + backend.Url + " --data \"" + dataFolder + "\"")
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        using var process = Process.Start(info);
-        var output = new System.Text.StringBuilder();
+        return new[] { "until LoginButton", "type UsernameEntry " + user, "type PasswordEntry " + password, "click LoginButton",
+            "until ToSModal_Agree", "click ToSModal_SignToggle", "click ToSModal_Agree" }.Concat(then).ToArray();
+    }
+
+    // Starts the program with the settings (and extra arguments) and sends it the commands.
+    public static Process Start(string backendUrl, string dataFolder, string extra, StringBuilder output, IEnumerable<string> commands)
+    {
+        var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Program.dll") + "\" --backend " + backendUrl
+            + " --data \"" + dataFolder + "\" " + extra) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        var process = Process.Start(info);
         process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
         process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         foreach (var command in commands) process.StandardInput.WriteLine(command);
+        return process;
+    }
+
+    // Sends quit, waits for the program to end with exit code 0 and returns all it printed.
+    public static string Finish(Process process, StringBuilder output)
+    {
         process.StandardInput.WriteLine("quit");
         if (!process.WaitForExit(120000)) { process.Kill(); throw new Exception("program did not quit:\n" + output); }
         process.WaitForExit();
         Assert.Equal(0, process.ExitCode);
         lock (output) return output.ToString();
+    }
+
+    public static string Run(string backendUrl, string dataFolder, string extra, params string[] commands)
+    {
+        var output = new StringBuilder();
+        using var process = Start(backendUrl, dataFolder, extra, output, commands);
+        return Finish(process, output);
+    }
+
+    // Starts the program, sends the commands (then quit), and returns all it printed.
+    public static string Run(Backend backend, string dataFolder, params string[] commands)
+    {
+        return Run(backend.Url, dataFolder, "", commands);
     }
 }

@@ -1,11 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -26,24 +21,10 @@ public class SettingsTests
     // The backend stand-in started from a copy of its seed that asks for a newer app than this one (1.0.0).
     static string RunAgainstNewerAppVersion(params string[] commands)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
         string seed = Path.Combine(ProgramSession.NewDataFolder(), "seed.json");
         File.WriteAllText(seed, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")).Replace("\"appVersion\": \"0.1.0\"", "\"appVersion\": \"2.0.0\""));
-        using var backend = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Backend.dll") + "\" " + port + " \"" + seed + "\"") { RedirectStandardOutput = true });
-        string url = "http://localhost:" + port + "/";
-        using var http = new HttpClient();
-        for (int i = 0; i < 100 && !Answers(http, url + "preferences/app-version", "2.0.0"); i++) Thread.Sleep(200);
-        try { return WalletTests.RunProgram(url, "", commands); }
-        finally { backend.Kill(); }
-    }
-
-    static bool Answers(HttpClient http, string url, string text)
-    {
-        try { return http.GetStringAsync(url).Result == text; }
-        catch (Exception) { return false; }
+        using var backend = new Backend(seed);
+        return ProgramSession.Run(backend, ProgramSession.NewDataFolder(), commands);
     }
 
     [Fact]

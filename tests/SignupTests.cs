@@ -1,7 +1,6 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -25,24 +24,11 @@ public class SignupTests
     // from what the backend holds at that time follow (e.g. a code the backend has just sent).
     static string RunThen(Backend backend, string[] commands, string marker, Func<string[]> then)
     {
-        var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Program.dll") + "\" --backend " + backend.Url + " --data \"" + ProgramSession.NewDataFolder() + "\"")
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        using var process = Process.Start(info);
-        var output = new System.Text.StringBuilder();
-        process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-        process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        foreach (var command in commands) process.StandardInput.WriteLine(command);
+        var output = new StringBuilder();
+        using var process = ProgramSession.Start(backend.Url, ProgramSession.NewDataFolder(), "", output, commands);
         for (int i = 0; i < 600 && !output.ToString().Contains(marker); i++) Thread.Sleep(100);
         foreach (var command in then()) process.StandardInput.WriteLine(command);
-        process.StandardInput.WriteLine("quit");
-        if (!process.WaitForExit(120000)) { process.Kill(); throw new Exception("program did not quit:\n" + output); }
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
-        lock (output) return output.ToString();
+        return ProgramSession.Finish(process, output);
     }
 
     [Fact]

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -9,37 +7,16 @@ public class WalletTests
     const string Eth = "eth:0xA11CE00000000000000000000000000000000001";
     const string Sol = "sol:7xKXtg2CW87d97TXJSDpbD5jBkheTqA83TZRuJosgAsU";
 
-    static string[] Login(string user, string password, params string[] then)
-    {
-        return new[] { "until LoginButton", "type UsernameEntry " + user, "type PasswordEntry " + password, "click LoginButton",
-            "until ToSModal_Agree", "click ToSModal_SignToggle", "click ToSModal_Agree", "until NavPanel_ManageWallets" }.Concat(then).ToArray();
-    }
-
     static JObject User(Backend backend, string name)
     {
         return (JObject)JObject.Parse(backend.Get("debug/state"))["users"].First(u => (string)u["username"] == name);
-    }
-
-    // As ProgramSession.Run, against any backend address and with more settings of the start
-    // (e.g. --network Backup, the configuration in which Add Wallet shows).
-    internal static string RunProgram(string backendUrl, string arguments, params string[] commands)
-    {
-        var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(System.AppContext.BaseDirectory, "Program.dll") + "\" --backend " + backendUrl
-            + " --data \"" + ProgramSession.NewDataFolder() + "\" " + arguments) { RedirectStandardInput = true, RedirectStandardOutput = true };
-        using var process = Process.Start(info);
-        foreach (var command in commands) process.StandardInput.WriteLine(command);
-        process.StandardInput.WriteLine("quit");
-        var output = process.StandardOutput.ReadToEndAsync();
-        if (!process.WaitForExit(120000)) process.Kill();
-        Assert.Equal(0, process.ExitCode);
-        return output.Result;
     }
 
     [Fact]
     public void WalletListShowsTheWalletsAndChoosingAnotherMakesItPreferred()
     {
         using var backend = new Backend();
-        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until NavPanel_ManageWallets",
             "click NavPanel_ManageWallets", "until WalletListing_Remove_" + Sol, "show",
             "select WalletSelect 7xKXtg2CW87d97TXJSDpbD5jBkheTqA83TZRuJosgAsU", "until \"Preferred wallet updated.\" 10",
             "click WalletManagementModal_Refresh", "wait 1", "show"));
@@ -59,11 +36,11 @@ public class WalletTests
     public void AddWalletConnectsThroughTheBrowserAndListsTheNewWallet()
     {
         using var backend = new Backend();
-        string development = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("dave", "dave-pass4",
+        string development = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("dave", "dave-pass4", "until NavPanel_ManageWallets",
             "click NavPanel_ManageWallets", "until WalletManagementModal_Refresh", "show"));
         Assert.DoesNotContain("WalletManagmentModal_AddWallet", development);
 
-        string output = RunProgram(backend.Url, "--network Backup", Login("dave", "dave-pass4",
+        string output = ProgramSession.Run(backend.Url, ProgramSession.NewDataFolder(), "--network Backup", ProgramSession.Login("dave", "dave-pass4", "until NavPanel_ManageWallets",
             "click NavPanel_ManageWallets", "until WalletManagmentModal_AddWallet", "click WalletManagmentModal_AddWallet",
             "until ConnectWalletModal_Close", "show", "until \"Wallets Updated Successfully!\" 10", "wait 1", "show"));
 
@@ -81,7 +58,7 @@ public class WalletTests
     public void RedeemToAWalletShowsTheSentCollectible()
     {
         using var backend = new Backend();
-        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until NavPanel_ManageWallets",
             "click NavPanel_Redeem", "until RedeemModal_WalletSelection_Continue", "click RedeemModal_WalletSelection_Continue",
             "type CodeEntry TROPHY-2024", "click RedeemModal_Submit", "until CollectibleName 10", "wait 0.5", "show"));
 
@@ -98,7 +75,7 @@ public class WalletTests
     public void RedeemByEmailRefusesMismatchedEmailsAndAnUnknownCode()
     {
         using var backend = new Backend();
-        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("bob", "bob-pass2",
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("bob", "bob-pass2", "until NavPanel_ManageWallets",
             "click NavPanel_Redeem", "until RedeemModal_MethodSelect_Email", "click RedeemModal_MethodSelect_Email",
             "type EmailEntry bob@example.com", "type EmailConfirmEntry bob@example.org", "show",
             "type EmailConfirmEntry bob@example.com", "click RedeemModal_EmailConnection_Continue",
@@ -118,7 +95,7 @@ public class WalletTests
     public void RemovingAWalletAsksThenRemovesIt()
     {
         using var backend = new Backend();
-        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1",
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until NavPanel_ManageWallets",
             "click NavPanel_ManageWallets", "until WalletListing_Remove_" + Sol, "click WalletListing_Remove_" + Sol,
             "until ConfirmModal_Confirm", "show", "click ConfirmModal_Confirm", "until \"Removed wallet.\" 10", "show"));
 

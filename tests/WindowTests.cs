@@ -1,40 +1,10 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 public class WindowTests
 {
-    static string[] Login(string user, string password, params string[] then)
-    {
-        return new[] { "until LoginButton", "type UsernameEntry " + user, "type PasswordEntry " + password, "click LoginButton",
-            "until ToSModal_Agree", "click ToSModal_SignToggle", "click ToSModal_Agree", "until NavPanel_Home" }.Concat(then).ToArray();
-    }
-
-    // As ProgramSession.Run, with extra command-line arguments (a deep link) after the settings.
-    static Process Launch(Backend backend, string extra, System.Text.StringBuilder output, params string[] commands)
-    {
-        var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Program.dll") + "\" --backend " + backend.Url
-            + " --data \"" + ProgramSession.NewDataFolder() + "\" " + extra) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        var process = Process.Start(info);
-        process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-        process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        foreach (var command in commands.Append("quit")) process.StandardInput.WriteLine(command);
-        return process;
-    }
-
-    static string Finish(Process process, System.Text.StringBuilder output)
-    {
-        if (!process.WaitForExit(120000)) { process.Kill(); throw new Exception("program did not quit:\n" + output); }
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
-        lock (output) return output.ToString();
-    }
-
     static string Between(string output, string from, string to)
     {
         int start = output.IndexOf("> " + from);
@@ -73,9 +43,8 @@ public class WindowTests
     public void LinkBeforeLoginIsAppliedAfterItAndOpensTheCollectible()
     {
         using var backend = new Backend();
-        var text = new System.Text.StringBuilder();
-        string output = Finish(Launch(backend, "meltafentoysdigital://open?type=viewCollectible&id=col-robot", text,
-            Login("alice", "alice-pass1", "until CollectibleDetailsModal_Close", "show")), text);
+        string output = ProgramSession.Run(backend.Url, ProgramSession.NewDataFolder(), "meltafentoysdigital://open?type=viewCollectible&id=col-robot",
+            ProgramSession.Login("alice", "alice-pass1", "until NavPanel_Home", "until CollectibleDetailsModal_Close", "show"));
 
         Assert.DoesNotContain("[Exception]", output);
         Assert.DoesNotContain("CollectibleDetailsModal", output.Substring(0, output.IndexOf("> click LoginButton")));
@@ -87,7 +56,7 @@ public class WindowTests
     public void LinksOpenAUserOneselfANotificationTheWalletsAndACreation()
     {
         using var backend = new Backend();
-        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("alice", "alice-pass1", "wait 0.5",
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until NavPanel_Home", "wait 0.5",
             "link meltafentoysdigital://open?type=viewUser&id=u-bob", "until UserPanel", "show",
             "link meltafentoysdigital://open?type=viewUser&id=u-alice", "until EditProfilePanel", "show",
             "link meltafentoysdigital://open?type=viewNotif&id=gn-maint", "until Maintenance", "show",
@@ -108,7 +77,7 @@ public class WindowTests
     public void LoginLinkAsksBeforeLoggingOutAnotherUserThenLogsInWithTheCode()
     {
         using var backend = new Backend();
-        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), Login("bob", "bob-pass2", "wait 0.5",
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("bob", "bob-pass2", "until NavPanel_Home", "wait 0.5",
             "link meltafentoysdigital://open?user=alice&code=246810", "until ConfirmModal_Confirm", "show",
             "click ConfirmModal_Confirm", "until NavPanel_Home", "wait 0.5", "show"));
 
@@ -124,7 +93,7 @@ public class WindowTests
     {
         using var backend = new Backend();
         ProgramSession.Run(backend, ProgramSession.NewDataFolder(), new[] { "until LoginButton", "click Login_RememberToggle" }
-            .Concat(Login("alice", "alice-pass1", "click NavPanel_Leaderboard", "wait 0.5", "click NavPanel_Settings", "wait 0.5").Skip(1)).ToArray());
+            .Concat(ProgramSession.Login("alice", "alice-pass1", "until NavPanel_Home", "click NavPanel_Leaderboard", "wait 0.5", "click NavPanel_Settings", "wait 0.5").Skip(1)).ToArray());
 
         var events = JObject.Parse(backend.Get("debug/state"))["analytics"].ToArray();
         Assert.Single(events.Select(e => (string)e["Item1"]).Distinct());
