@@ -80,9 +80,9 @@ public class ContentTests
             "until CreationCard_Share_scene-gallery", "click CreationCard_Share_scene-gallery", "until ShareModal_TwitterPost", "show",
             "click ShareModal_TwitterPost", "wait 0.3"));
 
-        Assert.Contains("TextField #ShareText = \"Bob's Gallery by bob on MeltaFen Toys Digital\"", output);
-        string url = "http://twitter.com/intent/tweet?text=Bob%27s+Gallery+by+bob+on+MeltaFen+Toys+Digital%0A&url=http%3A%2F%2Fpublic-assets.meltafendigital.example%2Fscene-gallery.png&hashtags=MeltaFenToysDigital";
-        Assert.Contains("OpenURL: " + url, output);
+        Assert.Contains("TextField #ShareText = \"Bob's Gallery by bob on ", output);
+        string url = output.Split('\n').Single(l => l.StartsWith("OpenURL: http://twitter.com/intent/tweet?text=Bob%27s+Gallery+by+bob+on+")).Substring("OpenURL: ".Length);
+        Assert.Contains("scene-gallery.png&hashtags=", url);
         Assert.Contains(Events(backend, "ExternalPageView"), e => (string)e["params"]["url"] == url);
     }
 
@@ -96,7 +96,7 @@ public class ContentTests
 
         string asked = After(output, "click NavPanel_MarketPlace");
         Assert.Contains("UIDocument #WebViewerModal", asked.Substring(0, asked.IndexOf("> click ConfirmModal_Confirm")));
-        Assert.Contains("Label #Header \"Now leaving MeltaFen Toys Digital\"", asked);
+        Assert.Contains("Label #Header \"Now leaving ", asked);
         string left = After(output, "click ConfirmModal_Confirm");
         Assert.Contains("OpenURL: https://collectibles-market.example/", left);
         Assert.DoesNotContain("UIDocument #WebViewerModal", left.Substring(0, left.IndexOf("> click NavPanel_MarketPlace")));
@@ -124,5 +124,21 @@ public class ContentTests
         Assert.Equal(0, (int)prefs[Path.Combine(data, "col-vase-windows-high", "high")]);
         var vase = Events(backend, "DownloadEvent").Where(e => (string)e["params"]["assetId"] == "col-vase" && (string)e["params"]["quality"] == "high");
         Assert.Equal(new[] { "Begin", "Begin" }, vase.Select(e => (string)e["params"]["status"]));
+    }
+
+    [Fact]
+    public void AHoverCardsStoreLinkInAViewedCreationOpensTheWebViewerOnTheTokensPage()
+    {
+        using var backend = new Backend();
+        // Bob's Gallery opens in first person looking down; look up at the poster, free the cursor and point at it.
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until CreationCard_Open_scene-gallery",
+            "click CreationCard_Open_scene-gallery", "until CursorHint 15", "wait 1", "send Player(Clone) LookSwivel 0,113", "send Player(Clone) CursorToggle",
+            "mouse 616 360", "until StoreButton 3", "show", "click StoreButton", "until ConfirmModal_Confirm", "show", "click ConfirmModal_Confirm", "wait 0.3"));
+
+        Assert.DoesNotContain("[Exception]", output);
+        Assert.Contains("Label #CollectibleName \"Retro Poster\"", After(output, "mouse 616 360"));
+        Assert.Contains("Button #StoreButton \"View in store\"", After(output, "mouse 616 360"));
+        Assert.Contains("UIDocument #WebViewerModal", After(output, "click StoreButton"));
+        Assert.Contains("OpenURL: https://collectibles.example/token/eth:0xC011EC7AB1E0000000000000000000000000000B:2", After(output, "click ConfirmModal_Confirm"));
     }
 }

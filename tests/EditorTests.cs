@@ -104,8 +104,23 @@ public class EditorTests
         Assert.Contains("RadioButton #SceneToolbar_RotateToolToggle \"Rotate\" = True", After(output, "show"));
         Assert.Contains("col-robot(Clone)plinth (0.00, -0.03, 0.80)", After(output, "send SceneToolbar Grab"));
         Assert.Contains("Label #CollectibleName \"Golden Robot\"", After(output, "mouse 616 295"));
+        Assert.Contains("Button #ResetButton \"Reset\" [disabled]", After(output, "mouse 616 295")); // not in the loaded creation
         Assert.DoesNotContain("col-robot(Clone)", After(output, "click DeleteButton"));
         Assert.Contains("\"HoverCardEnabled\": 0", File.ReadAllText(Path.Combine(data, "PlayerPrefs.json")));
+    }
+
+    // Reset acts only on an item saved in the loaded creation, so it needs a saved one moved.
+    [Fact]
+    public void HoverCardResetPutsAMovedSavedItemBackAsLoaded()
+    {
+        using var backend = new Backend();
+        string output = Run(backend, new[] { "click CreationCard_Open_scene-garden", "until CollectiblePlacementCard_Select_col-robot 15", "wait 1",
+            "click CollectiblePlacementCard_Select_col-robot", "send SceneToolbar PlacementHold true", "mouse 616 300", "wait 1", "send SceneToolbar Grab", "wait 1",
+            "send SceneToolbar PlacementHold false", "scene", "mouse 616 295", "until CollectibleName 5", "click ResetButton", "wait 1", "scene" });
+
+        AssertNoFaults(output);
+        Assert.Contains("col-robot(Clone)plinth (0.00, -0.09, 0.80)", Scene(After(output, "send SceneToolbar PlacementHold false"), "env-meadow (active)"));
+        Assert.Contains("col-robot(Clone)plinth (1.00, 0.00, 2.00)", Scene(After(output, "click ResetButton"), "env-meadow (active)"));
     }
 
     [Fact]

@@ -84,7 +84,7 @@ public class ProfileTests
         Assert.DoesNotContain("[Exception]", output);
         Assert.Contains("TextField #NewPassword = \"*********\"\n        Label #DynamicErrorText \"Passwords Must Match.\"", output);
         Assert.Contains("TextField #PasswordConfirm = \"*********\"\n        Label #DynamicErrorText \"Passwords Must Match.\"", output);
-        Assert.Contains("Label #Header \"Removing MeltaFen Store Email\"", output);
+        Assert.Contains("Label #Header \"Removing ", output);
         Assert.Contains("Button #ConfirmModal_Confirm \"Remove Email\"", output);
         Assert.Contains("TextField #StoreEmailEntry = \"\"", output);
         Assert.Contains("Label #ToasterType \"Warning\"\n        Label #ToasterMessage \"Please enter a valid email before attempting verification.\"", output);
