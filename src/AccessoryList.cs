@@ -96,7 +96,10 @@ public class AccessoryList : ListViewControls<CollectibleDto>
         base.OnDisable();
    }
 
-    public override List<CollectibleDto> fetchItems(int index) => new List<CollectibleDto>();
+    public override List<CollectibleDto> fetchItems(int index)
+    {
+        return new List<CollectibleDto>();
+    }
 
     protected override void fetchData(int index) {
         SearchParameters searchParams = new SearchParameters();

@@ -126,7 +126,10 @@ public class FriendsListUI : ListViewControls<UserDto>
         fetching = false;
     }
 
-    public override List<UserDto> fetchItems(int index) => new List<UserDto>();
+    public override List<UserDto> fetchItems(int index)
+    {
+        return new List<UserDto>();
+    }
 
     protected override void fetchData(int index)
     {

@@ -111,7 +111,10 @@ public class PlacementPanelUI : ListViewControls<CollectibleDto>
         
     }
 
-    public override List<CollectibleDto> fetchItems(int index) => new List<CollectibleDto>();
+    public override List<CollectibleDto> fetchItems(int index)
+    {
+        return new List<CollectibleDto>();
+    }
 
     protected override void fetchData(int index)
     {

@@ -126,7 +126,10 @@ public class SearchPanel : ListViewControls<object>
         return container;
     }
 
-    public override System.Collections.Generic.List<object> fetchItems(int index) => new System.Collections.Generic.List<object>();
+    public override System.Collections.Generic.List<object> fetchItems(int index)
+    {
+        return new System.Collections.Generic.List<object>();
+    }
 
     protected override void fetchData(int index)
     {

@@ -77,7 +77,10 @@ public class UserListUI : ListViewControls<UserDto>
         fetching = false;
     }
 
-    public override List<UserDto> fetchItems(int index) => new List<UserDto>();
+    public override List<UserDto> fetchItems(int index)
+    {
+        return new List<UserDto>();
+    }
 
     protected override void fetchData(int index)
     {

@@ -21,11 +21,6 @@ namespace Battlehub.RTCommon
     {
         private static readonly Dictionary<Type, object> s_registered = new Dictionary<Type, object>();
 
-        public static void Register<T>(T instance)
-        {
-            s_registered[typeof(T)] = instance;
-        }
-
         public static T Resolve<T>()
         {
             object instance;

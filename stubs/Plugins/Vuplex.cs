@@ -78,15 +78,6 @@ namespace Vuplex.WebView
             return m_pageLoad.Task;
         }
 
-        // What a page's window.vuplex.postMessage(message) does.
-        public void PostMessageFromPage(string message)
-        {
-            if (MessageEmitted != null)
-            {
-                MessageEmitted(this, new EventArgs<string>(message));
-            }
-        }
-
         private void StartLoad()
         {
             IsLoading = true;

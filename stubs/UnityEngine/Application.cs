@@ -22,9 +22,7 @@ namespace UnityEngine
 
         public static bool isPlaying { get; internal set; }
         public static bool isFocused { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
         public static RuntimePlatform platform { get { return RuntimePlatform.WindowsPlayer; } }
-        public static string dataPath { get { return Path.Combine(AppContext.BaseDirectory, "Data"); } }
         public static SystemLanguage systemLanguage
         {
             get { return CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "en" ? SystemLanguage.English : SystemLanguage.Unknown; }

@@ -65,11 +65,6 @@ namespace UnityEngine
         public AssetBundle assetBundle { get; internal set; }
     }
 
-    public class AssetBundleRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-    }
-
     public class AssetBundleRecompressOperation : AsyncOperation
     {
         public bool success { get; internal set; }
@@ -132,7 +127,6 @@ namespace UnityEngine
         }
 
         public static AssetBundle LoadFromFile(string path) { return Open(Read(path), path); }
-        public static AssetBundle LoadFromMemory(byte[] binary) { return Open(binary, null); }
 
         public static AssetBundleCreateRequest LoadFromFileAsync(string path)
         {
@@ -140,15 +134,6 @@ namespace UnityEngine
             request.CompleteNextFrame(() => request.assetBundle = LoadFromFile(path));
             return request;
         }
-
-        public static AssetBundleCreateRequest LoadFromMemoryAsync(byte[] binary)
-        {
-            AssetBundleCreateRequest request = new AssetBundleCreateRequest();
-            request.CompleteNextFrame(() => request.assetBundle = LoadFromMemory(binary));
-            return request;
-        }
-
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() { return loaded.ToArray(); }
 
         // Rewrites the file with another compression: the content stays as it is.
         public static AssetBundleRecompressOperation RecompressAssetBundleAsync(string inputBundlePath, string outputBundlePath, BuildCompression method, uint expectedCRC = 0, ThreadPriority priority = ThreadPriority.Low)
@@ -211,11 +196,6 @@ namespace UnityEngine
             }
             templates.Clear();
             destroyed = true;
-        }
-
-        internal static bool HoldsScene(string nameOrPath)
-        {
-            return loaded.Any(b => b.scenePaths.Any(p => p == nameOrPath || Path.GetFileNameWithoutExtension(p) == nameOrPath));
         }
 
         internal static string ScenePath(string nameOrPath)
@@ -367,7 +347,6 @@ namespace UnityEngine.SceneManagement
 
         // The scenes in the player's list (the DontDestroyOnLoad scene is not one of them).
         public static int sceneCount { get { return order.Count(id => scenes[id].loaded); } }
-        public static Scene GetSceneAt(int index) { return new Scene { id = order.Where(id => scenes[id].loaded).ElementAt(index) }; }
         public static Scene[] GetAllScenes() { return order.Where(id => scenes[id].loaded).Select(id => new Scene { id = id }).ToArray(); }
 
         // The scene new GameObjects go into; a first, unnamed scene exists until the start creates its own.

@@ -24,28 +24,10 @@ namespace UnityEngine
         public static CursorLockMode lockState { get; set; }
     }
 
-    // The old input API reads a state that the device stand-in sets (mousePosition, keys and buttons held).
+    // The old input API reads the mouse position that the device stand-in sets.
     public static class Input
     {
-        private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-
         public static Vector3 mousePosition { get; set; }
-
-        // Stand-in only: the device presses and releases keys and mouse buttons.
-        public static void SetKey(KeyCode key, bool down)
-        {
-            if (down)
-            {
-                held.Add(key);
-            }
-            else
-            {
-                held.Remove(key);
-            }
-        }
-
-        public static bool GetKey(KeyCode key) { return held.Contains(key); }
-        public static bool GetMouseButton(int button) { return held.Contains(KeyCode.Mouse0 + button); }
     }
 
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }

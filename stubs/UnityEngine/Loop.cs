@@ -409,7 +409,6 @@ namespace UnityEngine
     {
         internal MonoBehaviour owner;
         internal IEnumerator routine;
-        internal string methodName;
         internal bool done;
         internal object waitFor;
         internal float waitUntilTime = -1f;
@@ -473,6 +472,5 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup { get { Start(); return (float)clock.Elapsed.TotalSeconds; } }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the small Unity namespaces the code imports: UnityEngine.Events (UnityEvent, UnityAction),
 // UnityEngine.Rendering and .Rendering.HighDefinition (volumes and HDRP's per-object data, plain stored values),
-// UnityEngine.UI (Image), UnityEngine.XR, UnityEngine.Experimental.GlobalIllumination and TMPro.
+// UnityEngine.UI (Image), UnityEngine.XR and UnityEngine.Experimental.GlobalIllumination.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -146,13 +146,6 @@ namespace UnityEngine.XR
 namespace UnityEngine.Experimental.GlobalIllumination
 {
     public enum FalloffType { InverseSquared, InverseSquaredNoRangeAttenuation, Linear, Legacy, Undefined }
-}
-
-namespace TMPro
-{
-    public class TextMeshProUGUI : UnityEngine.MonoBehaviour
-    {
-    }
 }
 
 namespace UnityEngine

@@ -419,7 +419,6 @@ namespace UnityEngine.UIElements
 
         public Vector2 scrollOffset { get; set; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public ScrollerVisibility verticalScrollerVisibility { get; set; }
     }
 
     // Builds every item (no virtualisation): makeItem for each entry of itemsSource, then bindItem.

@@ -20,7 +20,6 @@ namespace UnityEngine.UIElements
         public IEventHandler currentTarget { get; internal set; }
         public bool isPropagationStopped { get; private set; }
         public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
         internal virtual bool bubbles => true;
 
         public void StopPropagation()
@@ -32,11 +31,6 @@ namespace UnityEngine.UIElements
         {
             isPropagationStopped = true;
             isImmediatePropagationStopped = true;
-        }
-
-        public void PreventDefault()
-        {
-            isDefaultPrevented = true;
         }
     }
 
