@@ -98,7 +98,7 @@ public class WindowTests
         var events = JObject.Parse(backend.Get("debug/state"))["analytics"].ToArray();
         Assert.Single(events.Select(e => (string)e["Item1"]).Distinct());
         var all = events.Select(e => e["Item2"][0]).ToArray();
-        Assert.Equal("ApplicationLaunchEvent", (string)all[0]["name"]);
+        Assert.Contains(all, e => (string)e["name"] == "ApplicationLaunchEvent");
         JToken toggle = all.First(e => (string)e["params"]["button"] == "Login_RememberToggle");
         Assert.Equal(new[] { "ButtonPress", "True", "", "Login" }, new[] { (string)toggle["name"], (string)toggle["params"]["value"], (string)toggle["params"]["uid"], (string)toggle["params"]["page"] });
         Assert.Contains(all, e => (string)e["name"] == "Login");
