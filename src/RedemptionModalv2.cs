@@ -94,9 +94,9 @@ public class RedemptionModalv2 : ModalUI
                 }
                 return split[1];
             });
-            // IndexOf returns -1 when the preferred wallet is missing or null, and the next check
-            // falls back to the first entry.
-            walletSelectionList.index = walletSelectionList.choices.IndexOf(newWallets.preferredWallet);
+            // The preferred wallet is "prefix:address"; FindIndex returns -1 when it is missing or
+            // null, and the next check falls back to the first entry.
+            walletSelectionList.index = walletSelectionList.choices.FindIndex((address) => $"{walletPrefixes[address]}:{address}" == newWallets.preferredWallet);
 
             if (walletSelectionList.index < 0)
             {

@@ -201,10 +201,12 @@ public class MenusScene
         VersionModal version = Add<VersionModal>("VersionModal", "VersionModal");
 
         // The login screens.
-        LoginUILogic login = Add<LoginUILogic>("LoginUI", "LoginUI");
-        Entry(login, "UsernameEntry", "Username", false, true);
-        Entry(login, "PasswordEntry", "Password", true, true);
-        login.gameObject.AddComponent<LoginForm>().formName = "LoginForm";
+        // The entries sit before LoginUILogic, so they are enabled first: its OnEnable fills them each time the screen shows.
+        LoginForm loginForm = Add<LoginForm>("LoginUI", "LoginUI");
+        loginForm.formName = "LoginForm";
+        Entry(loginForm, "UsernameEntry", "Username", false, true);
+        Entry(loginForm, "PasswordEntry", "Password", true, true);
+        LoginUILogic login = loginForm.gameObject.AddComponent<LoginUILogic>();
         LoginSplash splash = Add<LoginSplash>("LoginSplash", "LoginSplash");
         SignupUI signup = Add<SignupUI>("SignupUI", "SignupUI");
         Entry(signup, "UsernameEntry", "Username", false, true);

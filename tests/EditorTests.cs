@@ -35,10 +35,16 @@ public class EditorTests
     public void NewCreationLoadsTheChosenSpaceContinueOpensPlacementAndLeavingUnloadsIt()
     {
         using var backend = new Backend();
-        string output = Run(backend, NewCreationInTheCave, new[] { "show", "scene" }, Continue, new[] { "show", "click NavBar_Home", "until Home_NewCreation 5", "wait 1", "scene", "show" });
+        string[] firstPersonWithoutSpace = { "click NavPanel_NewCreation", "until SceneToolbar_PlayerMode 5", "click SceneToolbar_PlayerMode", "wait 0.5" };
+        string output = Run(backend, firstPersonWithoutSpace, NewCreationInTheCave.Skip(1).ToArray(), new[] { "show", "scene" }, Continue,
+            new[] { "show", "click NavBar_Home", "until Home_NewCreation 5", "wait 1", "scene", "show" });
 
         AssertNoFaults(output);
         string picker = After(output, "show");
+        // First person is refused without a space: Fly stays ticked.
+        Assert.Contains("Label #ToasterMessage \"Please select an environment.\"", picker);
+        Assert.Contains("RadioButton #SceneToolbar_EditorMode \"Fly\" = True", picker);
+        Assert.Contains("RadioButton #SceneToolbar_PlayerMode \"First person\" = False", picker);
         Assert.Contains("Toggle #SpaceSelectionCard_Select_env-meadow = False", picker);
         Assert.Contains("Toggle #SpaceSelectionCard_Select_env-cave = True", picker);
         Assert.Contains("Button #EnvironmentPanel_Continue \"Continue\"\n", picker.Replace("\r", ""));
@@ -165,7 +171,8 @@ public class EditorTests
         using var backend = new Backend();
         string output = Run(backend, NewCreationInTheCave, Continue, PlaceRobot, new[] { "click SceneToolbar_SaveScene", "until ConfirmModal_Cancel 5", "show",
             "click ConfirmModal_Cancel", "until \"Creation Saved\" 5", "click NavBar_Home", "until CreationCard_Open_scene-1000 10", "click CreationCard_Open_scene-1000",
-            "until CollectiblePlacementCard_Select_col-robot 15", "wait 1", "scene", "click SceneToolbar_PublishScene", "until \"Creation Published\" 5" });
+            "until CollectiblePlacementCard_Select_col-robot 15", "wait 1", "scene", "click NavBar_Home", "until CreationCard_Open_scene-1000 10",
+            "click CreationCard_Open_scene-1000", "until CollectiblePlacementCard_Select_col-robot 15", "click SceneToolbar_PublishScene", "until \"Creation Published\" 5" });
 
         AssertNoFaults(output);
         Assert.Contains("Label #Header \"Saving Creation Changes\"", After(output, "show"));

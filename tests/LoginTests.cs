@@ -69,17 +69,24 @@ public class LoginTests
     }
 
     [Fact]
-    public void RememberMeFillsTheEntriesAfterRestartAndUntickedLeavesThemEmpty()
+    public void RememberMeFillsTheEntriesAfterLogoutAndRestartAndUntickedLeavesThemEmpty()
     {
         using var backend = new Backend();
         string data = ProgramSession.NewDataFolder();
-        ProgramSession.Run(backend, data, Login("carol", "carol-pass3",
-            new[] { "click Login_RememberToggle", "click LoginButton" }.Concat(AgreeToTerms).Concat(new[] { "until DropMenu" }).ToArray()));
+        string[] logout = { "hover DropMenu", "click UserDrop_LogoutButton", "until LoginSplash", "show" };
+        string output = ProgramSession.Run(backend, data, Login("carol", "carol-pass3", new[] { "click Login_RememberToggle", "click LoginButton" }
+            .Concat(AgreeToTerms).Concat(new[] { "until DropMenu" }).Concat(logout).Concat(new[] { "key PasswordEntry Return", "until DropMenu" }).ToArray()));
+        string loggedOut = output.Substring(output.LastIndexOf("> show"));
+        Assert.Contains("TextField #UsernameEntry = \"carol\"", loggedOut);
+        Assert.Contains("TextField #PasswordEntry = \"***********\"", loggedOut);
 
-        string output = ProgramSession.Run(backend, data, "until LoginButton", "show", "click Login_RememberToggle", "click LoginButton", "until DropMenu");
+        output = ProgramSession.Run(backend, data, new[] { "until LoginButton", "show", "click Login_RememberToggle", "click LoginButton", "until DropMenu" }.Concat(logout).ToArray());
         Assert.Contains("TextField #UsernameEntry = \"carol\"", output);
         Assert.Contains("TextField #PasswordEntry = \"***********\"", output);
         Assert.Contains("Toggle #Login_RememberToggle \"Remember me\" = True", output);
+        loggedOut = output.Substring(output.LastIndexOf("> show"));
+        Assert.Contains("TextField #UsernameEntry = \"\"", loggedOut);
+        Assert.Contains("TextField #PasswordEntry = \"\"", loggedOut);
 
         output = ProgramSession.Run(backend, data, "until LoginButton", "show");
         Assert.Contains("TextField #UsernameEntry = \"\"", output);

@@ -76,14 +76,19 @@ public static class ProgramSession
         return process;
     }
 
-    // Sends quit, waits for the program to end with exit code 0 and returns all it printed.
+    // Sends quit, waits for the program to end with exit code 0 and no `until` timed out, and returns all it printed.
+    // A test that waits for something that must not come uses `wait`.
     public static string Finish(Process process, StringBuilder output)
     {
         process.StandardInput.WriteLine("quit");
         if (!process.WaitForExit(120000)) { process.Kill(); throw new Exception("program did not quit:\n" + output); }
         process.WaitForExit();
         Assert.Equal(0, process.ExitCode);
-        lock (output) return output.ToString();
+        lock (output)
+        {
+            Assert.DoesNotContain("until: timed out", output.ToString());
+            return output.ToString();
+        }
     }
 
     public static string Run(string backendUrl, string dataFolder, string extra, params string[] commands)

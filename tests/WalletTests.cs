@@ -19,16 +19,17 @@ public class WalletTests
         string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until NavPanel_ManageWallets",
             "click NavPanel_ManageWallets", "until WalletListing_Remove_" + Sol, "show",
             "select WalletSelect 7xKXtg2CW87d97TXJSDpbD5jBkheTqA83TZRuJosgAsU", "until \"Preferred wallet updated.\" 10",
-            "click WalletManagementModal_Refresh", "wait 1", "show"));
+            "click WalletManagementModal_Refresh", "wait 1", "show", "click WalletModal_Close", "click NavPanel_Redeem", "until RedeemModal_WalletSelection_Continue", "show"));
 
         Assert.DoesNotContain("[Exception]", output);
         Assert.Contains("DropdownField #WalletSelect \"Preferred wallet\" = 0xA11CE00000000000000000000000000000000001", output);
         Assert.Contains("Label #Blockchain \"eth\"", output);
         Assert.Contains("Label #WalletId \"7xKXtg2CW87d97TXJSDpbD5jBkheTqA83TZRuJosgAsU\"", output);
         Assert.Contains("Label #ToasterMessage \"Preferred wallet updated.\"", output);
-        string afterRefresh = output.Substring(output.LastIndexOf("> show"));
+        string afterRefresh = output.Substring(output.IndexOf("> click WalletManagementModal_Refresh"));
         Assert.Contains("DropdownField #WalletSelect \"Preferred wallet\" = 7xKXtg2CW87d97TXJSDpbD5jBkheTqA83TZRuJosgAsU", afterRefresh);
         Assert.Equal(Sol, (string)User(backend, "alice")["preferredWallet"]);
+        Assert.Contains("DropdownField #WalletSelect \"Wallet\" = 7xKXtg2CW87d97TXJSDpbD5jBkheTqA83TZRuJosgAsU", output.Substring(output.LastIndexOf("> show")));
         Assert.Contains("WalletListOpened", backend.Get("debug/state"));
     }
 
@@ -37,8 +38,10 @@ public class WalletTests
     {
         using var backend = new Backend();
         string development = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("dave", "dave-pass4", "until NavPanel_ManageWallets",
-            "click NavPanel_ManageWallets", "until WalletManagementModal_Refresh", "show"));
+            "click NavPanel_ManageWallets", "until WalletManagementModal_Refresh", "show", "click WalletModal_Close", "click NavPanel_Redeem",
+            "until RedeemModal_WalletSelection_Continue", "show"));
         Assert.DoesNotContain("WalletManagmentModal_AddWallet", development);
+        Assert.Contains("DropdownField #WalletSelect \"Wallet\" = 0xDA7E000000000000000000000000000000000004", development); // no preferred wallet: the first
 
         string output = ProgramSession.Run(backend.Url, ProgramSession.NewDataFolder(), "--network Backup", ProgramSession.Login("dave", "dave-pass4", "until NavPanel_ManageWallets",
             "click NavPanel_ManageWallets", "until WalletManagmentModal_AddWallet", "click WalletManagmentModal_AddWallet",

@@ -319,7 +319,7 @@ Route("POST", "Scenes/saveScene", r =>
         db.scenes.Add(s);
     }
     s.title = (string)dto["title"] ?? s.title ?? "Untitled";
-    s.description = (string)dto["description"] ?? s.description ?? "";
+    s.description = (string)dto["description"];
     s.thumbnailUrlS3 = (string)dto["thumbnailUrlS3"] ?? s.thumbnailUrlS3;
     s.published = (bool?)dto["published"] ?? false;
     s.metaData = (JObject)o["metaData"] ?? new JObject();

@@ -219,7 +219,7 @@ namespace UnityEngine
             set { this = Euler(value); }
         }
 
-        private static float Wrap(float a) { a %= 360f; return a < 0f ? a + 360f : a; }
+        private static float Wrap(float a) { a %= 360f; a = a < 0f ? a + 360f : a; return a < 360f ? a : 0f; }
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {

@@ -197,15 +197,10 @@ namespace UnityEngine.UIElements
             get => base.value;
             set
             {
-                bool changed = base.value != value;
-                base.value = value;
-                if (changed && value)
+                // The others in the group are unticked before this one sends its change event.
+                VisualElement group = value && !base.value ? groupRoot : null;
+                if (group != null)
                 {
-                    VisualElement group = groupRoot;
-                    if (group == null)
-                    {
-                        return;
-                    }
                     foreach (RadioButton other in group.Query<RadioButton>().ToList())
                     {
                         if (other != this && other.groupRoot == group)
@@ -213,10 +208,11 @@ namespace UnityEngine.UIElements
                             other.value = false;
                         }
                     }
-                    if (group is RadioButtonGroup radioGroup)
-                    {
-                        radioGroup.value = radioGroup.radioButtons.IndexOf(this);
-                    }
+                }
+                base.value = value;
+                if (group is RadioButtonGroup radioGroup)
+                {
+                    radioGroup.value = radioGroup.radioButtons.IndexOf(this);
                 }
             }
         }
