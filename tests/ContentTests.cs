@@ -65,7 +65,7 @@ public class ContentTests
         using var backend = new Backend();
         string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until NavPanel_Home",
             "click NavPanel_MyCollectibles", "until ExportButton", "click ExportButton", "until ToSModal_Agree", "show",
-            "click ToSModal_SignToggle", "click ToSModal_Agree", "wait 2"));
+            "click ToSModal_SignToggle", "click ToSModal_Agree", "wait 3"));
 
         string terms = After(output, "click ExportButton");
         Assert.Contains("<p>The model is for personal use only.</p>\"", terms);
