@@ -53,7 +53,7 @@ public class AssetCRUD : CRUDBase
     {
         byte[] imageData = System.IO.File.ReadAllBytes(filePath);
         System.IO.FileStream file = System.IO.File.OpenRead(filePath);
-        string fileName = file.Name;
+        string fileName = Path.GetFileNameWithoutExtension(file.Name);
         file.Close();
 
         // The 2x2 size is only a placeholder, because LoadImage resizes the texture to the decoded
@@ -81,7 +81,7 @@ public class AssetCRUD : CRUDBase
         req.failureCall = OnFailure;
 
         List<IMultipartFormSection> multipart = new List<IMultipartFormSection> {
-            new MultipartFormFileSection("file",  imageData,  $"{fileName.Split(".")[0]}.jpg", "image/jpeg" ) 
+            new MultipartFormFileSection("file",  imageData,  $"{fileName}.jpg", "image/jpeg" ) 
         };
 
         req.successCall = (NetworkResponse response) => {
@@ -270,9 +270,9 @@ public class AssetCRUD : CRUDBase
             path = Application.persistentDataPath;
 
         string[] locationParts = saveLocation.Replace("\\", "/").Split("/");
-        // The last two segments are never created here. "/a/b/c/tier" splits into ["", "a", "b",
-        // "c", "tier"], so this creates a and then a/b, and the empty first segment is skipped.
-        for (int i = 0; i < locationParts.Length - 2; i++)
+        // The last segment is never created here. "/a/b/c/tier" splits into ["", "a", "b",
+        // "c", "tier"], so this creates a, a/b and then a/b/c, and the empty first segment is skipped.
+        for (int i = 0; i < locationParts.Length - 1; i++)
         {
             string dir = locationParts[i];
             if (dir == null || dir == "") { continue; }
@@ -344,6 +344,7 @@ public class AssetCRUD : CRUDBase
                         if (retried)
                         {
                             ToasterFactory.Instance().GlobalToaster($"Failed To Open Asset Bundle, some items may be missing.", ToasterFactory.AlertLevel.error);
+                            AssetBundleUsageCount[fileKey]--;
                             return;
                         }
                         await ReaquireAssetBundle(bundle, type, instance);
@@ -384,14 +385,13 @@ public class AssetCRUD : CRUDBase
         bool fileAquired = false;
         req.url = $"assets/getS3AssetURL/{bundle.fileName}";
         req.method = "GET";
-        req.failureCall = null;
+        req.failureCall = (resp) => { NetworkManager.Instance().DefaultFailure(resp); fileAquired = true; };
         req.successCall = (resp) =>
         {
-            DownloadFile(resp.textData, bundle, null, () => fileAquired= true, (f, s) => { });
+            DownloadFile(resp.textData, bundle, req.failureCall, () => fileAquired= true, (f, s) => { });
         };
         await NetworkManager.Instance().callHttp(req);
-        // This polls once per second until DownloadFile reports success. No failure handler is
-        // passed, so a failed download never sets the flag.
+        // This polls once per second until DownloadFile reports success or either request fails.
         while (!fileAquired)
         {
             await Task.Delay(1000);

@@ -95,7 +95,7 @@ public class CollectibleDto
   /// </summary>
   public string minDto()
   {
-    return "{\"id\":\"" + id + "\", \"global\":" + global.ToString().ToLower() + "}";
+    return "{\"id\":" + Newtonsoft.Json.JsonConvert.ToString(id) + ", \"global\":" + global.ToString().ToLower() + "}";
   }
 
 }

@@ -79,7 +79,7 @@ public class EnvironmentDto
   /// </summary>
   public string minJson()
   {
-    return "{\"id\":\"" + id + "\", \"global\":" + global.ToString().ToLower() + "}";
+    return "{\"id\":" + Newtonsoft.Json.JsonConvert.ToString(id) + ", \"global\":" + global.ToString().ToLower() + "}";
   }
 
 }

@@ -67,7 +67,7 @@ public class NetworkManager
 
         string developmentUrl = "http://dev-api.service.example/";
         string stagingUrl = "https://staging.service.example/";
-        string backupUrl = "http://backup-api.service.example/";
+        string backupUrl = "https://backup-api.service.example/";
         string prodUrl = "https://api.service.example/";
 
         public string UrlBase = "http://localhost:3000/";
@@ -187,6 +187,8 @@ public class NetworkManager
                     {
                         request.failureCall(fakeResponse);
                     }
+                    call.Dispose();
+                    return fakeResponse;
                 }
             }
             var webOp = call.SendWebRequest();
@@ -220,7 +222,7 @@ public class NetworkManager
             response.responseCode = call.responseCode;
             response.error = call.error;
 
-            if (response.textData != null && response.textData.Contains("message:") && response.textData.Contains("data:") && response.textData.Contains("level"))
+            if (response.textData != null && response.textData.Contains("\"message\"") && response.textData.Contains("\"data\"") && response.textData.Contains("\"level\""))
             {
                 try
                 {
@@ -230,6 +232,8 @@ public class NetworkManager
                     response.error = alertDto.data;
                     if (alertDto.abort)
                     {
+                        _activeOps.Remove(request.lookup ?? "");
+                        call.Dispose();
                         return response;
                     }
                 }
@@ -388,10 +392,7 @@ public class NetworkManager
 
         if (op is UnityWebRequestAsyncOperation webOp)
         {
-            await Task.Run(() =>
-            {
-                webOp.webRequest.Abort();
-            });
+            webOp.webRequest.Abort();
         }
     }
 
@@ -491,9 +492,8 @@ public class NetworkManager
 
 
             _activeOps.Remove(assetId);
-
-            onSuccess();
         }
+        onSuccess();
 
     }
 

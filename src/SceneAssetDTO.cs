@@ -47,12 +47,11 @@ public class SceneAssetDto
   }
 
   /// <summary>
-  /// The hash includes the list references and all dto fields, so it can differ for two objects
-  /// that Equals treats as equal.
+  /// The hash uses sceneAssetId alone, the one field Equals always compares.
   /// </summary>
   public override int GetHashCode()
   {
-    return HashCode.Combine(collectibleDto, environmentDto, sceneAssetId, type, isCollectible, metaData);
+    return HashCode.Combine(sceneAssetId);
   }
 }
 
@@ -167,11 +166,11 @@ public class TinyVector3
   }
 
   /// <summary>
-  /// The hash is based on the reference, so it does not agree with the value-based Equals.
+  /// All vectors share one hash, because approximately equal values cannot be kept in one bucket.
   /// </summary>
   public override int GetHashCode()
   {
-    return base.GetHashCode();
+    return 0;
   }
 
   public override string ToString()
@@ -225,7 +224,7 @@ public class TinyAssetMeta
 
   public override int GetHashCode()
   {
-    return base.GetHashCode();
+    return HashCode.Combine(name);
   }
 
   public override string ToString()

@@ -22,7 +22,7 @@ public class SceneDto
   }
   public override int GetHashCode()
   {
-    return HashCode.Combine(title, id, thumbnailUrlS3, creator, updatedAt, description);
+    return HashCode.Combine(title, id, thumbnailUrlS3, description);
   }
 }
 

@@ -24,6 +24,6 @@ public class UserDto
   }
   public override int GetHashCode()
   {
-    return HashCode.Combine(username, status, icon, id);
+    return HashCode.Combine(username, id);
   }
 }

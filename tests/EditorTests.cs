@@ -229,4 +229,38 @@ public class EditorTests
         Assert.DoesNotContain(state["log"], t => ((string)t).Contains("Scenes/update"));
         Assert.Equal("Fresh Cave", (string)state["scenes"].Single(t => (string)t["id"] == "scene-1000")["title"]);
     }
+
+    // A space loaded from a local file keeps its path as id, so a quote in the path must reach the backend escaped.
+    [Fact]
+    public void ASpaceLoadedFromALocalFileIsSavedWithItsPath()
+    {
+        using var backend = new Backend();
+        string data = ProgramSession.NewDataFolder(), folder = Path.Combine(data, "my\"spaces"), space = Path.Combine(folder, "cave.bundle");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(space, "UnityFS placeholder\nscene Assets/Scenes/localspace.unity\n");
+        string output = RunIn(data, backend, new[] { "click NavPanel_Settings", "until SettingsModal_ResetAll", "click SettingsModal_DebugToggle",
+            "click SettingsModal_LocalFilesToggle", "click SettingsModal_Close", "click NavPanel_NewCreation", "until EnvironmentPanel_LoadFile 5", "file " + space,
+            "click EnvironmentPanel_LoadFile", "wait 4", "click SceneToolbar_SaveScene", "until ConfirmModal_Cancel 5", "click ConfirmModal_Cancel", "until \"Creation Saved\" 5" });
+
+        Assert.DoesNotContain("[Exception]", output);
+        var saved = Newtonsoft.Json.Linq.JObject.Parse(backend.Get("debug/state"))["scenes"].Single(t => (string)t["id"] == "scene-1000");
+        Assert.Equal(space, (string)saved["collectiblesList"].Single()["environmentDto"]["id"]);
+    }
+
+    // An item whose stored file cannot be read and whose download fails reports it, instead of waiting for the file forever.
+    [Fact]
+    public void AnItemThatCannotBeOpenedOrDownloadedAgainIsReported()
+    {
+        using var backend = new Backend();
+        string data = ProgramSession.NewDataFolder(), vase = Path.Combine(data, "col-vase-windows-high", "high");
+        Directory.CreateDirectory(Path.GetDirectoryName(vase));
+        File.WriteAllText(vase, "broken");
+        File.WriteAllText(Path.Combine(data, "PlayerPrefs.json"), new Newtonsoft.Json.Linq.JObject { ["ints"] = new Newtonsoft.Json.Linq.JObject { [vase] = 1 } }.ToString());
+        string output = ProgramSession.Run(backend, data, ProgramSession.Login("dave", "dave-pass4", "until Home_NewCreation 10").Concat(NewCreationInTheCave)
+            .Concat(new[] { "click EnvironmentPanel_Continue", "until CollectiblePlacementCard_Select_col-vase 5", "click CollectiblePlacementCard_Select_col-vase",
+            "until \"Failed To Open Asset Bundle\" 15" }).ToArray());
+
+        Assert.DoesNotContain("[Exception]", output);
+        Assert.Contains("[Warning] ProtocolError 404", After(output, "click CollectiblePlacementCard_Select_col-vase"));
+    }
 }
