@@ -56,6 +56,7 @@ public class AccessoryList : ListViewControls<CollectibleDto>
 
         LoadingOverlay.RemoveStaticLoader(root);
         accessoryPanel = GetComponent<AccessoryPanel>();
+        loadFromFile = root.Q<Button>("PlacementPanel_LoadFile");
     }
 
     protected override VisualElement BuildContentContainer() {

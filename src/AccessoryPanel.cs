@@ -227,8 +227,8 @@ public class AccessoryPanel : ListViewControls<Guid>
             sceneUI.HoldItem(placedId);
             return;
         }
-        // The id stays in LoadingItems until the finish or error callback removes it, which blocks
-        // repeat clicks.
+        // The id stays in LoadingItems until the load check, the finish or the error callback
+        // removes it, which blocks repeat clicks.
         if (LoadingItems.Contains(itemData.id))
         {
             //Should not get double clicks of an item that is loading
@@ -236,10 +236,12 @@ public class AccessoryPanel : ListViewControls<Guid>
         }
         LoadingItems.Add(itemData.id);
         GetComponent<AccessoryList>().BumpList();
-        // If the bundle is not downloaded yet, the id stays in LoadingItems and placement stops
-        // here.
+        // If the bundle is not downloaded yet, placement stops here and the id is freed, so a click
+        // once it has loaded places the item.
         if (NetworkManager.GetRequestStatus(itemData.getAssetBundle().fileName) != 1f)
         {
+            LoadingItems.Remove(itemData.id);
+            GetComponent<AccessoryList>().BumpList();
             return;
         }
 

@@ -688,9 +688,8 @@ public class CardFactories : MonoBehaviour
                 button.style.backgroundImage = new StyleBackground(image);
             }, ToasterFactory.Instance().GlobalErrorToaster);
 
-        // These selection cards call getAssetBundle without a null check, unlike the space and
-        // collectible cards.
-        if (envData.getAssetBundle().platform != Configurations.platform)
+        // As on the space and collectible cards, a missing bundle also gets the warning.
+        if (envData.getAssetBundle() == null || envData.getAssetBundle().platform != Configurations.platform)
         {
             LoadingOverlay.AddWarningOverlay(template);
         }
@@ -717,7 +716,7 @@ public class CardFactories : MonoBehaviour
 
         itemTitle.text = collectibleData.title;
 
-        if (collectibleData.getAssetBundle().platform != Configurations.platform)
+        if (collectibleData.getAssetBundle() == null || collectibleData.getAssetBundle().platform != Configurations.platform)
         {
             LoadingOverlay.AddWarningOverlay(card);
         }
@@ -748,7 +747,7 @@ public class CardFactories : MonoBehaviour
         countVE.style.display = itemCount > 0 ? DisplayStyle.Flex : DisplayStyle.None;
         card.Q<Label>("ItemCount").text = itemCount.ToString();
         
-        if (collectibleData.getAssetBundle().platform != Configurations.platform)
+        if (collectibleData.getAssetBundle() == null || collectibleData.getAssetBundle().platform != Configurations.platform)
         {
             LoadingOverlay.AddWarningOverlay(card);
         }

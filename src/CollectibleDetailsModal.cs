@@ -55,10 +55,9 @@ public class CollectibleDetailsModal : ModalUI
     {
         readMore.style.display = DisplayStyle.Flex; showLess.style.display = DisplayStyle.None;
         int limit = getTextLimit(Screen.width);
-        // Uses the limit for the current screen width. If the window was resized smaller since
-        // Configure, this still cuts to the new limit, but if fulltext is shorter than that limit
-        // Substring throws.
-        description.text = fulltext.Substring(0, limit) + "...";
+        // Uses the limit for the current screen width, which may have changed since Configure; a
+        // fulltext shorter than that limit is kept whole.
+        description.text = fulltext.Substring(0, Math.Min(limit, fulltext.Length)) + "...";
     }
 
     private void displayFullText()
@@ -88,7 +87,7 @@ public class CollectibleDetailsModal : ModalUI
         }
 
         // Global collectibles have no rarity, mint or address info. The early return below skips
-        // all of it, including the view analytics event.
+        // all of it, after sending the view analytics event.
         infoBox.style.display = collectibleDto.global ? DisplayStyle.None : DisplayStyle.Flex;
         if (collectibleDto.urlIconS3 != null)
         {
@@ -99,6 +98,7 @@ public class CollectibleDetailsModal : ModalUI
         }
         if (collectibleDto.global)
         {
+            NetworkManager.Instance()._analyticCRUD.ViewCollectibleEvent(collectibleDto.global, collectibleDto.id);
             return;
         }
 

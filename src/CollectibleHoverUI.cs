@@ -60,8 +60,8 @@ public class CollectibleHoverUI : MonoBehaviour
     private void OnDisable()
     {
         ready = false;
-        // Only the delete handler is detached here; reset clicks and store clicks are handled
-        // elsewhere.
+        // The store click handler is swapped in Configure instead.
+        ResetButton.clicked -= CallResetClicked;
         DeleteButton.clicked -= CallDeleteClicked;
         background.UnregisterCallback<MouseOverEvent>(MouseEntered);
         background.UnregisterCallback<MouseOutEvent>(MouseLeft);
@@ -144,9 +144,8 @@ public class CollectibleHoverUI : MonoBehaviour
             this.mintInformation.style.display = DisplayStyle.Flex;
 
             
-            if(data.collectibleRarity != null) {
-                // Only the first letter is capitalised, so "rare" becomes "Rare"; an empty string
-                // would throw here.
+            if(!string.IsNullOrEmpty(data.collectibleRarity)) {
+                // Only the first letter is capitalised, so "rare" becomes "Rare".
                 this.collectibleRarity.text = data.collectibleRarity.Substring(0,1).ToUpper() + data.collectibleRarity.Substring(1);
             } else {
                 this.collectibleRarity.text = data.collectibleRarity;
@@ -169,8 +168,8 @@ public class CollectibleHoverUI : MonoBehaviour
                 }
             }
 
-            // A mint date that does not parse throws here; a null date leaves the text empty.
-            this.mintInformation.text = data.mintedDate != null ? "Minted on: " + DateTime.Parse(data.mintedDate).ToShortDateString() : "";
+            // A mint date that does not parse throws here; a null or empty date leaves the text empty.
+            this.mintInformation.text = !string.IsNullOrEmpty(data.mintedDate) ? "Minted on: " + DateTime.Parse(data.mintedDate).ToShortDateString() : "";
         } else {
             this.collectibleRarity.style.display = DisplayStyle.None;
             this.collectibleRarityIcon.style.display = DisplayStyle.None;

@@ -78,7 +78,11 @@ public class EnvironmentPickerPanel : ListViewControls<EnvironmentDto>
         // The thumbnail size requested is 188 by 150, and pages hold 20 spaces each.
         searchParameters.width = 188;
         searchParameters.height = 150;
-        NetworkManager.Instance()._environmentCRUD.GetEnvironments(index, 20, searchParameters, finishFetch, ToasterFactory.Instance().GlobalErrorToaster);
+        NetworkManager.Instance()._environmentCRUD.GetEnvironments(index, 20, searchParameters, finishFetch, resp => {
+            ToasterFactory.Instance().GlobalErrorToaster(resp);
+            fetching = false;
+            LoadingOverlay.HideStaticLoader(root);
+        });
 	}
 
     protected void finishFetch(Paginated<EnvironmentDto> items) {
@@ -97,7 +101,7 @@ public class EnvironmentPickerPanel : ListViewControls<EnvironmentDto>
 
         card.Q<Toggle>("SpaceSelectionCard_Select_" + itemData.id).SetValueWithoutNotify(SceneManager.currentEnvironment != null && itemData.id == SceneManager.currentEnvironment.id);
 
-        if (NetworkManager.GetRequestStatus(itemData.getAssetBundle().fileName) != 1)
+        if (NetworkManager.GetRequestStatus(itemData.getAssetBundle()?.fileName) != 1)
         {
             LoadingOverlay.AddSpinner(card);
 

@@ -41,8 +41,8 @@ public class HomePanel : TrackedPage
 
         ScrollView scroll = homeRoot.Q<ScrollView>();
         
-        // Wheel scrolling moves the view sideways: 200 units per wheel step, so a delta.y of 1
-        // shifts the horizontal offset by 200 and the vertical offset is reset to 0. Stopping
+        // Wheel scrolling moves the view down the page: 200 units per wheel step, so a delta.y of 1
+        // shifts the vertical offset by 200 and the horizontal offset is reset to 0. Stopping
         // propagation keeps the wheel event from reaching the default scroll handling.
         scroll.RegisterCallback<WheelEvent>(evt =>{
             scroll.scrollOffset = new Vector2 (0, scroll.scrollOffset.y + (200 * evt.delta.y));

@@ -185,7 +185,7 @@ public class PlacementPanelUI : ListViewControls<CollectibleDto>
                     sceneUI.sceneObjectManager.objectsByDto[itemData].ContainsValue(sceneUI.sceneObjectManager.GetIdByObject(activeCard))
                      );
 
-        var status = NetworkManager.GetRequestStatus(itemData.getAssetBundle().fileName);
+        var status = NetworkManager.GetRequestStatus(itemData.getAssetBundle()?.fileName);
         if (status != 1) //file isnt loaded yet. 
         {
             LoadingOverlay.AddSpinner(card);
@@ -250,7 +250,9 @@ public class PlacementPanelUI : ListViewControls<CollectibleDto>
         //Check if we have finished loading data. 
         if (NetworkManager.GetRequestStatus(itemData.getAssetBundle().fileName) != 1)
         {
-            //if not, cancel this operation.. hopefully triggered again on completion. 
+            //if not, cancel this operation and free the id, so a click once it has loaded places it.
+            LoadingItems.Remove(itemData.id);
+            BumpList();
             return;
         }
         

@@ -173,10 +173,10 @@ public class SceneDetailsModal : ModalUI
     public override void OnDisable()
     {
         base.OnDisable();
-        // ChangeThumbnail and the published callback are not unbound here, so each new enable adds
-        // another subscription to them.
         confirmButton.clicked -= ConfirmSceneDetails;
         deleteButton.clicked -= DeleteClickedCall;
+        UpdateThumbnail.clicked -= ChangeThumbnail;
+        published.UnregisterValueChangedCallback(PublishedChanged);
     }
 
     public void DeleteClickedCall()
@@ -226,6 +226,11 @@ public class SceneDetailsModal : ModalUI
         {
             confirmButton.style.display = DisplayStyle.None;
             deleteButton.style.display = DisplayStyle.None;
+        }
+        else
+        {
+            confirmButton.style.display = DisplayStyle.Flex;
+            deleteButton.style.display = DisplayStyle.Flex;
         }
     }
 

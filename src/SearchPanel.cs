@@ -96,6 +96,7 @@ public class SearchPanel : ListViewControls<object>
         LoadingOverlay.AddStaticLoader(root);
         itemCache.Clear();
         itemList.Rebuild();
+        count = -1;
         currentParameters = searchParameters;
         pageTitleValue = searchParameters.pageTitle;
         cardType = searchParameters.cardType;

@@ -120,7 +120,7 @@ public class ShareModal : ModalUI
 
     internal void Configure(SceneDto scene, Texture2D image)
     {
-        Configure(image, $"{scene.title} by {scene.creator} on MeltaFen Toys Digital", scene.thumbnailUrlS3);
+        Configure(image, $"{scene.title} by {scene.creator.username} on MeltaFen Toys Digital", scene.thumbnailUrlS3);
     }
 
     internal void Configure(CollectibleDto collectible)

@@ -42,8 +42,8 @@ public class TextResize : MonoBehaviour
             newWindowSize.x = minWidthMatchStandardRatio;
         }
 
-        // Ratio of new to previous fitted width; the first call divides by a zero width.
-        lastRatio = newWindowSize.x/lastWindowSize.x;
+        // Ratio of new to previous fitted width; the first call, with no previous width, gives 1.
+        lastRatio = lastWindowSize.x == 0 ? 1 : newWindowSize.x/lastWindowSize.x;
         lastWindowSize = newWindowSize;
     }
 }

@@ -44,7 +44,7 @@ public class ContentTests
         using var backend = new Backend();
         string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until NavPanel_Home",
             "click NavPanel_MyCollectibles", "until CollectibleCard_OpenDetails_col-robot", "click CollectibleCard_OpenDetails_col-robot",
-            "until ReadMore", "show", "click ReadMore", "show"));
+            "until ReadMore", "show", "click ReadMore", "show", "click CollectibleDetailsModal_Close", "click CollectibleCard_OpenDetails_col-cube", "wait 0.5"));
 
         Assert.DoesNotContain("[Exception]", output);
         string details = After(output, "click CollectibleCard_OpenDetails_col-robot");
@@ -57,6 +57,7 @@ public class ContentTests
         string full = After(output, "click ReadMore");
         Assert.Contains("Place it anywhere in your creations.\"\n    Button #ShowLess \"Show less\"", full);
         Assert.Contains(Events(backend, "ViewCollectible"), e => (string)e["params"]["assetId"] == "col-robot");
+        Assert.Contains(Events(backend, "ViewCollectible"), e => (string)e["params"]["assetId"] == "col-cube");
     }
 
     [Fact]
@@ -129,7 +130,12 @@ public class ContentTests
     [Fact]
     public void AHoverCardsStoreLinkInAViewedCreationOpensTheWebViewerOnTheTokensPage()
     {
-        using var backend = new Backend();
+        // The poster comes without a rarity or a mint date.
+        string seed = Path.Combine(ProgramSession.NewDataFolder(), "seed.json");
+        File.WriteAllText(seed, File.ReadAllText(Path.Combine(System.AppContext.BaseDirectory, "seed.json"))
+            .Replace("\"rare\", \"rarityColor\": \"#00FF00\", \"urlIconS3\": \"{base}images/col-poster.png\"", "\"\", \"rarityColor\": \"#00FF00\", \"urlIconS3\": \"{base}images/col-poster.png\"")
+            .Replace("\"mintedDate\": \"2024-05-03T00:00:00Z\"", "\"mintedDate\": \"\""));
+        using var backend = new Backend(seed);
         // Bob's Gallery opens in first person looking down; look up at the poster, free the cursor and point at it.
         string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until CreationCard_Open_scene-gallery",
             "click CreationCard_Open_scene-gallery", "until CursorHint 15", "wait 1", "send Player(Clone) LookSwivel 0,113", "send Player(Clone) CursorToggle",
@@ -138,6 +144,7 @@ public class ContentTests
         Assert.DoesNotContain("[Exception]", output);
         Assert.Contains("Label #CollectibleName \"Retro Poster\"", After(output, "mouse 616 360"));
         Assert.Contains("Button #StoreButton \"View in store\"", After(output, "mouse 616 360"));
+        Assert.Contains("Label #MintInfo\n", After(output, "mouse 616 360"));
         Assert.Contains("UIDocument #WebViewerModal", After(output, "click StoreButton"));
         Assert.Contains("OpenURL: https://collectibles.example/token/eth:0xC011EC7AB1E0000000000000000000000000000B:2", After(output, "click ConfirmModal_Confirm"));
     }

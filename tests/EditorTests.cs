@@ -129,6 +129,20 @@ public class EditorTests
         Assert.Contains("col-robot(Clone)plinth (1.00, 0.00, 2.00)", Scene(After(output, "click ResetButton"), "env-meadow (active)"));
     }
 
+    // Dave's lamp is still downloading when he enters the editor: a click then does nothing, a click once it has arrived places it.
+    [Fact]
+    public void AnItemClickedWhileItsDownloadRunsIsPlacedByAClickOnceItArrives()
+    {
+        using var backend = new Backend();
+        string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("dave", "dave-pass4", "until Home_NewCreation 10",
+            "click NavPanel_NewCreation", "until SpaceSelectionCard_Select_env-meadow 5", "click SpaceSelectionCard_Select_env-meadow",
+            "until SpaceSelectionCard_Select_env-meadow = True 10", "wait 1", "click EnvironmentPanel_Continue", "until CollectiblePlacementCard_Select_col-lamp 5",
+            "click CollectiblePlacementCard_Select_col-lamp", "wait 12", "click CollectiblePlacementCard_Select_col-lamp", "until \"Used\" 10", "scene"));
+
+        AssertNoFaults(output);
+        Assert.Contains("col-lamp(Clone)plinth", Scene(After(output, "scene"), "env-meadow (active)"));
+    }
+
     [Fact]
     public void AccessoryPanelAddsRenamesAndRemovesCopies()
     {
