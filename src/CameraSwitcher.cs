@@ -46,7 +46,8 @@ public class CameraSwitcher : MonoBehaviour
     }
     private void OnDestroy()
     {
-        instance = null;
+        if (instance == this)
+            instance = null;
     }
 
     public bool SetCameraSpawn()
@@ -100,6 +101,7 @@ public class CameraSwitcher : MonoBehaviour
             newController.skinWidth = basecontroller.skinWidth;
         }
         camera.cullingMask = baseCamera.cullingMask;
+        camera.enabled = true;
         baseCamera.enabled = false;
         if(gizmo)
         gizmo.enabled = false;

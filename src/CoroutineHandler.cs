@@ -63,6 +63,8 @@ public class CoroutineHandler : MonoBehaviour
         // Reads from RenderTexture.active, which must be set before this call.
         resizedTexture.ReadPixels(new Rect(0, 0, newWidth, newHeight), 0, 0);
         resizedTexture.Apply();
+        RenderTexture.active = null;
+        renderTexture.Release();
         return resizedTexture;
     }
 }

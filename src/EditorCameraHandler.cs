@@ -25,7 +25,8 @@ public class EditorCameraHandler : MonoBehaviour
     public bool isActive = false;
     private void OnDestroy()
     {
-        instance = null;
+        if (instance == this)
+            instance = null;
     }
     public void Awake()
     {

@@ -44,15 +44,24 @@ public class GrabAndPlace : MonoBehaviour
         if (Physics.Raycast(transform.position, transform.TransformDirection(Vector3.forward), out hit))
         {
             Moveable possibleTarget = hit.collider.gameObject.GetComponent<Moveable>();
-            if (possibleTarget && possibleTarget.gameObject != targetObject)
+            // The same target keeps its highlight.
+            if (possibleTarget && possibleTarget == targetObject)
             {
+                return;
+            }
+            if (possibleTarget)
+            {
+                if (targetObject)
+                {
+                    targetObject.RemoveHighlight();
+                }
                 possibleTarget.AddTargetingHighlight();
                 targetObject = possibleTarget;
                 return;
             }
         }
-        // Reached whenever no new Moveable was highlighted, so the previous target loses its
-        // highlight and is dropped.
+        // Reached whenever the ray hits no Moveable, so the previous target loses its highlight
+        // and is dropped.
         if (targetObject)
         {
             targetObject.RemoveHighlight();
@@ -102,7 +111,7 @@ public class GrabAndPlace : MonoBehaviour
         Debug.Log("Grab");
 
         heldObject = grabbedObject;
-        heldObject.gameObject.layer = 4;
+        heldObject.gameObject.layer = LayerMask.NameToLayer("Ignore Raycast");
 
         // Forces a preview on the next frame even if this transform stays still.
         shouldUpdate = true;

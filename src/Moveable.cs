@@ -2,7 +2,7 @@ using UnityEngine;
 
 public class Moveable : MonoBehaviour
 {
-    bool overlapping = false;
+    int overlapping = 0;
     public bool poster = false;
 
     public bool canPlace = true;
@@ -43,12 +43,12 @@ public class Moveable : MonoBehaviour
 
     void OnCollisionEnter(Collision c)
     {
-        overlapping = true;
+        overlapping++;
     }
 
     void OnCollisionExit(Collision c)
     {
-        overlapping = false;
+        overlapping--;
     }
 
     internal void MoveToLocation(Vector3 point, Vector3 normal)
@@ -61,7 +61,7 @@ public class Moveable : MonoBehaviour
 
         // Placement is allowed when not overlapping and the surface is either floor-like (unit
         // normal y > 0.5, under 60° tilt) or, for posters, a wall.
-        AddPreviewHighlight(!overlapping && (normal.y > 0.5f || (onWall && poster)));
+        AddPreviewHighlight(overlapping == 0 && (normal.y > 0.5f || (onWall && poster)));
     }
 
     internal void RemoveHighlight()

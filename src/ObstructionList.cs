@@ -41,11 +41,12 @@ public class ObstructionList : MonoBehaviour
     {
         var sphere = GetComponent<SphereCollider>();
 
-        var results = Physics.SphereCastAll(sphere.center, sphere.radius, Vector3.forward, 0);
+        var center = transform.TransformPoint(sphere.center);
+        var results = Physics.OverlapSphere(center, sphere.radius);
         RTC.obstructions.Clear();
         foreach (var nextResult in results)
         {
-            RTC.obstructions.Add(nextResult.point);
+            RTC.obstructions.Add(nextResult.ClosestPoint(center));
         }
     }
 

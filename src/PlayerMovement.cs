@@ -35,7 +35,7 @@ public class PlayerMovement : MonoBehaviour
         jumpForce = PlayerPrefs.GetFloat("jumpStrength", 2.0f);
         maxJumps = PlayerPrefs.GetInt("maxJumps", 1);
 
-        controller.slopeLimit = PlayerPrefs.GetFloat("maxSlope", 0.45f);
+        controller.slopeLimit = PlayerPrefs.GetFloat("maxSlope", 0.45f) * 100;
         moveSpeed = PlayerPrefs.GetFloat("walkSpeed", 5);
         controller.stepOffset = PlayerPrefs.GetFloat("stepHeight", 1.0f);
         controller.height = PlayerPrefs.GetFloat("playerHeight", 1.5f);
@@ -160,11 +160,11 @@ public class PlayerMovement : MonoBehaviour
         var original = controller.enabled;
         controller.enabled = false;
         
-        var yPlanarPoint = transform.InverseTransformPoint(rot);
+        var yPlanarPoint = rot;
         yPlanarPoint.y = 0;
-        yPlanarPoint = transform.TransformPoint(yPlanarPoint);
+        yPlanarPoint = transform.position + yPlanarPoint;
         transform.LookAt(yPlanarPoint, Vector3.up);
-        cameraHolder.transform.LookAt(rot, Vector3.up);
+        cameraHolder.transform.LookAt(cameraHolder.transform.position + rot, Vector3.up);
         await Task.Yield();
         controller.enabled = original;
     }

@@ -96,7 +96,7 @@ public class QualitySwitcher : MonoBehaviour
             
             if (blur)
             {
-                blur.intensity = (newValue ? new UnityEngine.Rendering.MinFloatParameter(1f, 0, false) : new UnityEngine.Rendering.MinFloatParameter(0, 0, false));
+                blur.intensity.Override(newValue ? 1f : 0);
             }
         }
     }

@@ -215,9 +215,8 @@ public class SceneManager : TrackedPage
 
         StartLoadingScene();
 
-        // This reads newSceneDto.sceneDto.creator before the null check below. So that check runs
-        // only after these members have already been read.
-        editMode = newSceneDto.sceneDto.creator.id == NetworkManager.Instance().currentUser.id;
+        // A scene with no creator yet is a new one of the current user; GenerateVitalFields sets it.
+        editMode = newSceneDto != null && (newSceneDto.sceneDto?.creator == null || newSceneDto.sceneDto.creator.id == NetworkManager.Instance().currentUser.id);
 
         if (newSceneDto == null && !editMode)
         {
@@ -265,7 +264,7 @@ public class SceneManager : TrackedPage
             return;
         }
 
-        preloadAssets();
+        await preloadAssets();
 
         // This polling waits for the preloads started just above. If it stops early,
         // LoadSceneEnvironment opens bundles that are still downloading. Application.isPlaying
@@ -279,7 +278,7 @@ public class SceneManager : TrackedPage
         LoadSceneEnvironment();
     }
 
-    public async void preloadAssets()
+    public async Task preloadAssets()
     {
         foreach (var asset in LoadedScene.collectiblesList)
         {
@@ -348,10 +347,12 @@ public class SceneManager : TrackedPage
     {
         if (collectible.type == "Environment") return;
 
-        // A copy already registered under the same dto and index is skipped. In that case the
-        // counter is not lowered for it.
+        // A copy already registered under the same dto and index is skipped, and its count is
+        // handed back.
         if (sceneObjectManager.GetIdByDto(collectible.collectibleDto, index) != Guid.Empty)
         {
+            LoadingSplashManager.ItemsLoading--;
+            busy = false;
             return; //Dont double-load items
         }
 
@@ -672,6 +673,7 @@ public class SceneManager : TrackedPage
             saved =>
             {
                 LoadedScene = saved;
+                sceneObjectManager.NumberSlotsAsSaved();
 
                 string message = publish ? "Creation Published" : "Creation Saved. Other users will not be able to see the creation until you publish it.";
                 // Adds the asset-bundle preload for every non-null entry, 50 ms apart, and does
@@ -838,11 +840,10 @@ public class SceneManager : TrackedPage
 
         var pos = Camera.main.WorldToScreenPoint(hitTarget.transform.position);
         // Divides the screen position by the panel scale. For example, with scale 2, x = 800 maps
-        // to 400. Note that the y value is Screen.height minus pos.y divided by the scale; only
-        // pos.y is divided.
+        // to 400. The y value is Screen.height minus pos.y, divided by the scale.
         hoverCard.GetComponent<UIDocument>().rootVisualElement.style.translate = new StyleTranslate(new Translate(
             pos.x / Configurations.instance.panelSettings.scale,
-            Screen.height - pos.y / Configurations.instance.panelSettings.scale
+            (Screen.height - pos.y) / Configurations.instance.panelSettings.scale
         ));
     }
 

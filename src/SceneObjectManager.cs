@@ -146,11 +146,12 @@ public class SceneObjectManager : MonoBehaviour
         {
             if (obj) Destroy(obj);
         }
-        // Only three of the maps are cleared here; objectIds, ids_names and id_index keep their
-        // entries.
         sceneObjects.Clear();
         objectDtos.Clear();
         objectsByDto.Clear();
+        objectIds.Clear();
+        ids_names.Clear();
+        id_index.Clear();
     }
 
     // Get a spawn position in front of the user's view, on top of the ground.
@@ -246,8 +247,27 @@ public class SceneObjectManager : MonoBehaviour
             Debug.LogWarning("Could not find object");
             return;
         }
-        // The slot number is used directly as the position in the saved list.
+        // The slot number is used directly as the position in the saved list; a save renumbers
+        // the slots to match it.
         UpdateItem(id, savedObject.metaData[index]);
+    }
+
+    /// <summary>
+    /// Numbers each collectible's items in the order GetSceneObjects saved them, so that after a
+    /// save the slot is again the position in the saved list that resetSceneAsset reads.
+    /// </summary>
+    internal void NumberSlotsAsSaved()
+    {
+        foreach (var slots in objectsByDto.Values)
+        {
+            var ids = new List<Guid>(slots.Values);
+            slots.Clear();
+            for (int i = 0; i < ids.Count; i++)
+            {
+                slots.Add(i, ids[i]);
+                id_index[ids[i]] = i;
+            }
+        }
     }
 
     #endregion

@@ -375,7 +375,7 @@ public class SettingsModal : ModalUI
         var player = GameObject.FindObjectOfType<PlayerMovement>();
         if (player != null)
         {
-            player.GetComponent<CharacterController>().slopeLimit = newValue;
+            player.GetComponent<CharacterController>().slopeLimit = newValue * 100;
         }
     }
 

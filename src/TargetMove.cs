@@ -143,7 +143,7 @@ public class TargetMove : MonoBehaviour
                     if (Physics.OverlapBox(box1, mesh.bounds.extents / 2, c.transform.rotation, (int)mask, QueryTriggerInteraction.Ignore).Length > 0)
                     {
                         retry = true;
-                        adjustment += BoxAdjust1d(box1 + adjustment, c.transform.rotation, mesh.bounds);
+                        adjustment += BoxAdjust1d(box1, c.transform.rotation, mesh.bounds);
                     }
                 }
                 else if (c is BoxCollider box)
@@ -152,7 +152,7 @@ public class TargetMove : MonoBehaviour
                     if (Physics.OverlapBox(box2, box.bounds.extents / 2, c.transform.rotation, (int)mask, QueryTriggerInteraction.Ignore).Length > 0)
                     {
                         retry = true;
-                        adjustment += BoxAdjust1d(box2 + adjustment, c.transform.rotation, box.bounds);
+                        adjustment += BoxAdjust1d(box2, c.transform.rotation, box.bounds);
                         // A box hit ends this pass early so the next pass re-tests every collider
                         // from the new adjustment; mesh hits do not break and keep accumulating
                         // within the pass.
@@ -183,34 +183,34 @@ public class TargetMove : MonoBehaviour
         Vector3 localZ = QuadCast(start, rotation, halfX, mask, Vector3.forward);
         // QuadCast signals "nothing hit" with positiveInfinity, whose magnitude is infinite.
         if (localZ.magnitude != Mathf.Infinity)
-            list.Add(localZ.magnitude, localZ);
+            list[localZ.magnitude] = localZ;
 
         Vector3 localNZ = QuadCast(start, rotation, halfX, mask, Vector3.back);
         if (localNZ.magnitude != Mathf.Infinity)
-            list.Add(localNZ.magnitude, localNZ);
+            list[localNZ.magnitude] = localNZ;
 
         Vector3 localX = QuadCast(start, rotation, halfX, mask, Vector3.right);
         if (localX.magnitude != Mathf.Infinity)
-            list.Add(localX.magnitude, localX);
+            list[localX.magnitude] = localX;
 
         Vector3 localNX = QuadCast(start, rotation, halfX, mask, Vector3.left);
         if (localNX.magnitude != Mathf.Infinity)
-            list.Add(localNX.magnitude, localNX);
+            list[localNX.magnitude] = localNX;
 
         Vector3 localY = QuadCast(start, rotation, halfX, mask, Vector3.up);
         if (localY.magnitude != Mathf.Infinity)
-            list.Add(localY.magnitude, localY);
+            list[localY.magnitude] = localY;
 
         Vector3 localNY = QuadCast(start, rotation, halfX, mask, Vector3.down);
         if (localNY.magnitude != Mathf.Infinity)
-            list.Add(localNY.magnitude, localNY);
+            list[localNY.magnitude] = localNY;
 
 
         Vector3 towardCameraAmount = MoveTowardCamera(bounds, start);
         // The camera push is only a candidate if the box would sit fully clear there.
         if (Physics.OverlapBox(start + towardCameraAmount, halfX, rotation, mask, QueryTriggerInteraction.Ignore).Length == 0)
         {
-            list.Add(towardCameraAmount.magnitude, towardCameraAmount);
+            list[towardCameraAmount.magnitude] = towardCameraAmount;
         }
 
         if (list.Count == 0)
@@ -230,12 +230,12 @@ public class TargetMove : MonoBehaviour
         distanceOffsetVector.Scale(noScaleDirection);
         Vector3 scaledHalfX = halfX;
         // The cast box is flattened to zero thickness along the cast axis, and cast as far as the
-        // half-size on that axis; e.g. halfX.z 0.5 and a hit at 0.2 gives a push of 0.3 along
-        // direction.
+        // half-size on that axis; e.g. halfX.z 0.5 and a hit at 0.2 gives a push of 0.3 against
+        // the rotated direction, away from the hit.
         scaledHalfX.Scale(Vector3.one - noScaleDirection);
         float distance = distanceOffsetVector.x + distanceOffsetVector.y + distanceOffsetVector.z;
         if (Physics.BoxCast(start, scaledHalfX, rotation * direction, out collided, rotation, distance, mask, QueryTriggerInteraction.Ignore))
-            return ((distance - collided.distance) * direction);
+            return ((distance - collided.distance) * -(rotation * direction));
         else
             return Vector3.positiveInfinity;
     }

@@ -187,8 +187,10 @@ public class ToolbarFunctions : MonoBehaviour
         RenderTexture.active = null;
         byte[] bytes = Image.EncodeToPNG();
         System.IO.File.WriteAllBytes(path, bytes);
+        Destroy(Image);
         Debug.Log("Took Photo");
         camera.targetTexture = rendered;
+        renderTexture.Release();
         camera.targetDisplay = targetDisplay;
         camera.Render();
     }

@@ -80,6 +80,24 @@ public class EditorTests
         Assert.DoesNotContain("UIDocument #PlacementPanel", other);
     }
 
+    // A collectible that the saved list holds twice is loaded once, and the load still finishes.
+    [Fact]
+    public void CollectibleListedTwiceInASavedCreationLoadsOnce()
+    {
+        string seed = Path.Combine(ProgramSession.NewDataFolder(), "seed.json");
+        var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")));
+        var items = (Newtonsoft.Json.Linq.JArray)json["scenes"].Single(t => (string)t["id"] == "scene-garden")["collectiblesList"];
+        var copy = items.Single(t => (string)t["sceneAssetId"] == "sa-2").DeepClone();
+        copy["sceneAssetId"] = "sa-2b";
+        items.Add(copy);
+        File.WriteAllText(seed, json.ToString());
+        using var backend = new Backend(seed);
+        string output = Run(backend, new[] { "click CreationCard_Open_scene-garden", "until CollectiblePlacementCard_Select_col-robot 15", "wait 1", "scene" });
+
+        AssertNoFaults(output);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(Scene(After(output, "scene"), "env-meadow (active)"), "col-robot\\(Clone\\)plinth"));
+    }
+
     [Fact]
     public void LeavingWithUnsavedChangesAsksFirst()
     {
@@ -108,7 +126,7 @@ public class EditorTests
         Assert.Contains("col-robot(Clone)plinth (0.00, 0.00, 0.33)", Scene(After(output, "scene"), "env-cave (active)"));
         Assert.Contains("Toggle #CollectiblePlacementCard_Select_col-robot = True", After(output, "show"));
         Assert.Contains("RadioButton #SceneToolbar_RotateToolToggle \"Rotate\" = True", After(output, "show"));
-        Assert.Contains("col-robot(Clone)plinth (0.00, -0.03, 0.80)", After(output, "send SceneToolbar Grab"));
+        Assert.Contains("col-robot(Clone)plinth (0.00, 0.12, 0.80)", After(output, "send SceneToolbar Grab"));
         Assert.Contains("Label #CollectibleName \"Golden Robot\"", After(output, "mouse 616 295"));
         Assert.Contains("Button #ResetButton \"Reset\" [disabled]", After(output, "mouse 616 295")); // not in the loaded creation
         Assert.DoesNotContain("col-robot(Clone)", After(output, "click DeleteButton"));
@@ -125,7 +143,7 @@ public class EditorTests
             "send SceneToolbar PlacementHold false", "scene", "mouse 616 295", "until CollectibleName 5", "click ResetButton", "wait 1", "scene" });
 
         AssertNoFaults(output);
-        Assert.Contains("col-robot(Clone)plinth (0.00, -0.09, 0.80)", Scene(After(output, "send SceneToolbar PlacementHold false"), "env-meadow (active)"));
+        Assert.Contains("col-robot(Clone)plinth (0.00, 0.25, 0.80)", Scene(After(output, "send SceneToolbar PlacementHold false"), "env-meadow (active)"));
         Assert.Contains("col-robot(Clone)plinth (1.00, 0.00, 2.00)", Scene(After(output, "click ResetButton"), "env-meadow (active)"));
     }
 
@@ -135,7 +153,8 @@ public class EditorTests
         using var backend = new Backend();
         string output = Run(backend, NewCreationInTheCave, Continue, new[] { "click AccessoryPlacementCard_Select_acc-balloon", "click AccessoryPanel_Add",
             "until \"Placed (1)\" 5", "click AccessoryPanel_Add", "until \"Placed (2)\" 5", "click AccessoryInstance_Rename", "type RenameEntry Left balloon",
-            "blur RenameEntry", "show", "click AccessoryInstance_Delete", "wait 1", "show", "scene" });
+            "blur RenameEntry", "show", "click AccessoryInstance_Delete", "wait 1", "show", "scene", "click SceneToolbar_SaveScene", "until ConfirmModal_Cancel 5",
+            "click ConfirmModal_Cancel", "until \"Creation Saved\" 5", "mouse 616 295", "until CollectibleName 5", "show" });
 
         AssertNoFaults(output);
         string two = After(output, "show");
@@ -146,6 +165,8 @@ public class EditorTests
         Assert.Contains("Label #AccessoryEntriesLabel \"Placed (1)\"", one);
         Assert.DoesNotContain("Left balloon", one);
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(Scene(one, "env-cave"), "acc-balloon\\(Clone\\)plinth"));
+        // Saved with the first copy gone, the one left is the saved list's only entry, so it can be reset.
+        Assert.Contains("Button #ResetButton \"Reset\"\n", After(output, "mouse 616 295").Replace("\r", ""));
     }
 
     [Fact]

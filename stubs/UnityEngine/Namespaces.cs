@@ -59,6 +59,8 @@ namespace UnityEngine.Rendering
     {
         public T value;
         public bool overrideState;
+
+        public void Override(T x) { overrideState = true; value = x; }
     }
 
     public class MinFloatParameter : VolumeParameter<float>

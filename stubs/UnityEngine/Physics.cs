@@ -100,6 +100,9 @@ namespace UnityEngine
             }
         }
 
+        // The point of the collider's bounds nearest to position.
+        public Vector3 ClosestPoint(Vector3 position) { return Vector3.Min(Vector3.Max(position, bounds.min), bounds.max); }
+
     }
 
     public class BoxCollider : Collider
@@ -286,6 +289,11 @@ namespace UnityEngine
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return CastAll(origin, Vector3.one * radius, direction, maxDistance, layerMask, queryTriggerInteraction, null).ToArray();
+        }
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return Colliders(layerMask, queryTriggerInteraction).Where(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
         }
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

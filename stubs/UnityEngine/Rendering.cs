@@ -383,6 +383,9 @@ namespace UnityEngine
 
         public static RenderTexture active { get; set; }
         public int antiAliasing { get; set; } = 1;
+
+        // Frees what it shows; the object itself stays.
+        public void Release() { source = null; }
     }
 
     public static class Graphics
