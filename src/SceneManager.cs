@@ -446,7 +446,7 @@ public class SceneManager : TrackedPage
 
     /// <summary>
     /// Adds the metaData count of every asset to ItemsLoading before loading it, one for each
-    /// placed copy. loadAsset lowers the counter once for each copy it opens, so the final wait
+    /// placed copy. loadAsset lowers the counter once for each copy it opens or skips, so the final wait
     /// ends once every copy has reported back.
     /// </summary>
     private async void LoadSceneAssets()
