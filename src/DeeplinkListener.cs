@@ -77,7 +77,10 @@ public class DeeplinkListener : MonoBehaviour
 
                         loggedin = await NetworkManager.Instance()._userCRUD.RedeemLogin(username, deepLinkCall.QueryString["code"]);
                         if (loggedin != null) uiManager.resolveLogin(loggedin);
+                        else uiManager.loginUI.SetLogin(username);
                     });
+                    // The login runs only once the user confirms, so its result is checked there.
+                    return;
                 }
                 else
                 {

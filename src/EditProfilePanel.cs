@@ -59,13 +59,16 @@ public class EditProfilePanel : TrackedPage
         removeStoreEmail = root.Q<Button>("StoreEmailRemoval");
         verifyEmail = root.Q<Button>("StoreEmailValidation");
 
-        // Picking a preset banner rebuilds the whole page from the cached profile. skipNextRecord
-        // keeps that re-render from being recorded as a new navigation step.
+        // Picking a preset banner loads only the banner image, so fields typed but not yet saved
+        // are kept. skipNextRecord keeps that change from being recorded as a new navigation step.
         Action<string> updateBanner = (url) =>
         {
             userProfile.splashCard = url;
             NavHistoryManager.skipNextRecord = true;
-            Configure(userProfile);
+            NetworkManager.Instance()._assetCRUD.GetImage(url, (image) =>
+            {
+                userSplash.style.backgroundImage = new StyleBackground(image);
+            }, ToasterFactory.Instance().GlobalErrorToaster);
         };
         banner1 = root.Q<Button>("EditProfile_UseBanner1");
         banner2 = root.Q<Button>("EditProfile_UseBanner2");
@@ -257,7 +260,7 @@ public class EditProfilePanel : TrackedPage
         Texture2D imageValue = new Texture2D(2, 2);
         try
         {
-            imageValue.LoadImage(imageBytes);
+            if (!imageValue.LoadImage(imageBytes)) throw new Exception("The image could not be read.");
             imageValue = CoroutineHandler._instance.Resize(imageValue);
         }
         catch (Exception e)

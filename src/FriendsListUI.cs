@@ -104,7 +104,7 @@ public class FriendsListUI : ListViewControls<UserDto>
 
     /// <summary>
     /// The reentry guard drops a refresh while one is already being built. instantiating is cleared
-    /// in finishFetch.
+    /// in finishFetch and failFetch.
     /// </summary>
     internal void Refresh()
     {
@@ -136,12 +136,20 @@ public class FriendsListUI : ListViewControls<UserDto>
         if (pollingFollowers)
         {
             // Both queries are paged 20 at a time starting at index.
-            NetworkManager.Instance()._userCRUD.GetFollowers(index, 20, NetworkManager.Instance().currentUser.id, parameters, (items) => finishFetch(items, index), ToasterFactory.Instance().GlobalErrorToaster);
+            NetworkManager.Instance()._userCRUD.GetFollowers(index, 20, NetworkManager.Instance().currentUser.id, parameters, (items) => finishFetch(items, index), failFetch);
         }
         else
         {
-            NetworkManager.Instance()._userCRUD.GetFriends(index, 20, parameters, (items) => finishFetch(items, index), ToasterFactory.Instance().GlobalErrorToaster);
+            NetworkManager.Instance()._userCRUD.GetFriends(index, 20, parameters, (items) => finishFetch(items, index), failFetch);
         }
+    }
+
+    // A failed fetch ends the fetch too, so later refreshes and mode switches fetch again.
+    void failFetch(NetworkResponse response)
+    {
+        fetching = false;
+        instantiating = false;
+        ToasterFactory.Instance().GlobalErrorToaster(response);
     }
 
     public void finishFetch(Paginated<UserDto> items, int offset)

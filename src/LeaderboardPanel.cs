@@ -63,8 +63,13 @@ public class LeaderboardPanel : ListViewControls<UserDetailsDto>
         }
         LoadingOverlay.AddStaticLoader(root);
         SearchParameters searchParameters = new SearchParameters();
-        // Requests 100 users at offset 0; errors go to the global toaster.
-        NetworkManager.Instance()._userCRUD.GetLeaders(index, 100, searchParameters, finishFetch, ToasterFactory.Instance().GlobalErrorToaster);
+        // Requests 100 users at offset 0; errors go to the global toaster and remove the loader.
+        NetworkManager.Instance()._userCRUD.GetLeaders(index, 100, searchParameters, finishFetch, (NetworkResponse response) =>
+        {
+            fetching = false;
+            LoadingOverlay.RemoveStaticLoader(root);
+            ToasterFactory.Instance().GlobalErrorToaster(response);
+        });
 
     }
     /// <summary>

@@ -126,8 +126,9 @@ public class NavHistoryManager : MonoBehaviour
             page.userDetails = UserPanel.lastUserPage;
         }
         // Replaces the entry at the current location without moving it or trimming the forward
-        // history.
-        history[currentHistoryLocation] = page;
+        // history; an empty history gets the page as its first entry.
+        if (history.Count == 0) AddPage(page);
+        else history[currentHistoryLocation] = page;
         updatePage = false;
     }
     private void RecordPage()

@@ -137,10 +137,11 @@ public class NavigationUI : MonoBehaviour
         MarketplaceButton.SetValueWithoutNotify(false);
         webViewerModal.Configure("https://collectibles-market.example/");    }
 
-    private void OnDisabled()
+    private void OnDisable()
     {
         newSceneButton.clicked -= newSceneClicked;
         ManageWallets.clicked -= ManageWalletsClicked;
+        settingsButton.clicked -= settingsClicked;
 
         HomeButton.UnregisterValueChangedCallback(HomeValueChanged);
         MyScenesButton.UnregisterValueChangedCallback(MyScenesValueChanged);

@@ -138,6 +138,7 @@ public class SettingsModal : ModalUI
         }
 
         resetAll = root.Q<Button>("SettingsModal_ResetAll");
+        resetAll.clicked -= ResetAllSettings;
         resetAll.clicked += ResetAllSettings;
 
         qualitySetting = root.Q<DropdownField>("SettingsModal_QualityLevelSelection");
@@ -182,6 +183,7 @@ public class SettingsModal : ModalUI
         NetworkManager.Instance()._analyticCRUD.SettingsViewedEvent();
 
         clearCache = root.Q<Button>("SettingsModal_ClearCache");
+        clearCache.clicked -= clearCacheAction;
         clearCache.clicked += clearCacheAction;
     }
 

@@ -33,7 +33,7 @@ public class SignupForm : FormBehavior
             }
         }
         //check if email is Valid via regular exp
-        if (!Regex.IsMatch( formData["EmailEntry"], @"^[a-zA-Z0-9]+(?:\.[a-zA-Z0-9]+)*@[a-zA-Z0-9]+(?:\.[a-zA-Z0-9]+)*$")) return false;
+        if (!Regex.IsMatch( formData["EmailEntry"], @"^[a-zA-Z0-9_+-]+(?:\.[a-zA-Z0-9_+-]+)*@[a-zA-Z0-9-]+(?:\.[a-zA-Z0-9-]+)*$")) return false;
         return true;
     }
 

@@ -96,10 +96,10 @@ public class ToasterFactory : MonoBehaviour
         label.text = message;
         
         var closeButton = toaster.Q<Button>("CloseButton");
-        // Closing pops the top of the stack, which is only this toast when it was the most recent
-        // one pushed.
+        // Closing pops the top of the stack only when it is this toast; a buried one is removed by
+        // the Peek loop in Update later.
         closeButton.clicked += () => {
-            displayOrder.Pop();
+            if (displayOrder.Peek() == toaster) displayOrder.Pop();
             fadePaused = true;
             toasterList.Remove(toaster);
             toaster.RemoveFromHierarchy();

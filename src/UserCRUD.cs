@@ -561,13 +561,12 @@ public class UserCRUD : CRUDBase
 
     internal async void verifyEmail(string emailToVerify)
     {
-        // The pattern is matched case-sensitively, so the local part must start with a lowercase
-        // letter or digit. An address with capitals in it is rejected before any request is made.
+        // The pattern is matched ignoring case, so an address with capitals in it passes too.
         string pattern = @"^(?("")("".+?(?<!\\)""@)|(([0-9a-z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`{}|~\w])*)(?<=[0-9a-z])@))" +
            @"(?([)([(\d{1,3}.){3}\d{1,3}])|(([0-9a-z][-0-9a-z]*[0-9a-z]*.)+[a-z0-9][-a-z0-9]{0,22}[a-z0-9]))$";
         // Null and empty are checked first so that Regex.IsMatch is never called with null. On any
         // of these three failures the user gets a warning toast and no request is sent.
-        if (emailToVerify == null || emailToVerify == "" || !Regex.IsMatch(emailToVerify, pattern))
+        if (emailToVerify == null || emailToVerify == "" || !Regex.IsMatch(emailToVerify, pattern, RegexOptions.IgnoreCase))
         {
             ToasterFactory.Instance().GlobalToaster("Please enter a valid email before attempting verification.",
                 ToasterFactory.AlertLevel.warn);

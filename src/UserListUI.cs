@@ -52,7 +52,7 @@ public class UserListUI : ListViewControls<UserDto>
     }
 
     /// <summary>
-    /// Re-entrant calls return early; the flag clears only once a fetch completes.
+    /// Re-entrant calls return early; the flag clears once a fetch completes or fails.
     /// </summary>
     internal void Refresh()
     {
@@ -84,7 +84,12 @@ public class UserListUI : ListViewControls<UserDto>
 
     protected override void fetchData(int index)
     {
-        NetworkManager.Instance()._userCRUD.GetFriends(index, 20, parameters, finishFetch, ToasterFactory.Instance().GlobalErrorToaster);
+        NetworkManager.Instance()._userCRUD.GetFriends(index, 20, parameters, finishFetch, (NetworkResponse response) =>
+        {
+            fetching = false;
+            instantiating = false;
+            ToasterFactory.Instance().GlobalErrorToaster(response);
+        });
     }
 
     /// <summary>

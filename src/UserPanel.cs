@@ -84,20 +84,20 @@ public class UserPanel : TrackedPage
     }
 
     /// <summary>
-    /// Shows the loader now. The loader is removed only at the end of Configure(UserPageDto), so on
-    /// a network failure it stays up after the error toast.
+    /// Shows the loader now. The loader is removed at the end of Configure(UserPageDto), or with the
+    /// error toast on a network failure.
     /// </summary>
     internal void Configure(UserDto user)
     {
         LoadingOverlay.AddStaticLoader(root);
         NetworkManager.Instance()._userCRUD.GetUserPage(user.id, (UserPageDto a) => { Configure(a); }, (NetworkResponse failure) =>
-        { ToasterFactory.Instance().GlobalToaster(failure.error, ToasterFactory.AlertLevel.error); });
+        { LoadingOverlay.RemoveStaticLoader(root); ToasterFactory.Instance().GlobalToaster(failure.error, ToasterFactory.AlertLevel.error); });
     }
     internal void Configure(string username)
     {
         LoadingOverlay.AddStaticLoader(root);
         NetworkManager.Instance()._userCRUD.GetUserPage(username, (UserPageDto user) => { Configure(user); }, (NetworkResponse failure) =>
-        { ToasterFactory.Instance().GlobalToaster(failure.error, ToasterFactory.AlertLevel.error); });
+        { LoadingOverlay.RemoveStaticLoader(root); ToasterFactory.Instance().GlobalToaster(failure.error, ToasterFactory.AlertLevel.error); });
     }
     /// <summary>
     /// Async void, so callers cannot await it. Activating the object triggers OnEnable, and the

@@ -3,7 +3,7 @@ using UnityEngine.UIElements;
 using Vuplex.WebView;
 
 /// <summary>
-/// In-app browser: URLs containing the app's own site prefix load inside; any other URL needs
+/// In-app browser: URLs starting with the app's own site prefix load inside; any other URL needs
 /// confirmation and then opens in the system browser.
 /// </summary>
 public class WebViewerModal : ModalUI
@@ -69,7 +69,7 @@ public class WebViewerModal : ModalUI
 
     private void CheckURL(object sender, UrlChangedEventArgs e)
     {
-        if (e.Url.Contains("https://app.example/"))
+        if (e.Url.StartsWith("https://app.example/"))
         {
             // The last in-site URL is remembered so Cancel can return to it.
             lastURL = e.Url;

@@ -25,7 +25,7 @@ public class ProfileTests
         using var backend = new Backend();
         string data = ProgramSession.NewDataFolder();
         string output = ProgramSession.Run(backend, data, OpenProfile("alice", "alice-pass1", true,
-            "show", "click EditProfile_UseBanner2", "type StatusEntry Painting skies", "click EditProfile_SaveChanges", "until Profile Updated", "show",
+            "show", "type StatusEntry Painting skies", "click EditProfile_UseBanner2", "wait 0.5", "click EditProfile_SaveChanges", "until Profile Updated", "show",
             "type PasswordEntry alice-pass1", "type NewPassword new-pass9", "type PasswordConfirm new-pass9", "key PasswordConfirm Return", "wait 1"));
 
         Assert.DoesNotContain("[Exception]", output);
@@ -78,8 +78,9 @@ public class ProfileTests
         string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), OpenProfile("alice", "alice-pass1", true,
             "type PasswordEntry alice-pass1", "type NewPassword one-pass1", "type PasswordConfirm two-pass2", "click EditProfile_SaveChanges", "wait 0.5", "show",
             "click StoreEmailRemoval", "until ConfirmModal_Confirm", "show", "click ConfirmModal_Confirm", "until Store email removed.", "show",
-            "type StoreEmailEntry Not An Email", "click StoreEmailValidation", "until Please enter a valid email", "show",
-            "type StoreEmailEntry shop@example.com", "click StoreEmailValidation", "until Verification email sent", "show"));
+            "type StoreEmailEntry Not An Email", "click StoreEmailValidation", "click CloseButton", "until Please enter a valid email", "show",
+            "type StoreEmailEntry shop@example.com", "click StoreEmailValidation", "until Verification email sent", "show",
+            "type StoreEmailEntry Shop@Example.com", "click StoreEmailValidation", "until Verification email sent to Shop", "show"));
 
         Assert.DoesNotContain("[Exception]", output);
         Assert.Contains("TextField #NewPassword = \"*********\"\n        Label #DynamicErrorText \"Passwords Must Match.\"", output);
@@ -91,9 +92,9 @@ public class ProfileTests
         Assert.Contains("Label #ToasterMessage \"Verification email sent to shop@example.com.\"", output);
         JObject state = JObject.Parse(backend.Get("debug/state"));
         Assert.DoesNotContain("POST /users/profile/update", state["log"].Values<string>());
-        Assert.Equal(new[] { "GET /users/profile/removeEmail", "POST /users/requestVerificationEmail" },
+        Assert.Equal(new[] { "GET /users/profile/removeEmail", "POST /users/requestVerificationEmail", "POST /users/requestVerificationEmail" },
             state["log"].Values<string>().Where(l => l.Contains("Email")).ToArray());
-        Assert.Equal("shop@example.com", (string)state["outbox"].Single()["to"]);
+        Assert.Equal(new[] { "shop@example.com", "Shop@Example.com" }, state["outbox"].Select(m => (string)m["to"]));
         Assert.Equal("alice-pass1", (string)User(backend, "alice")["password"]);
     }
 

@@ -96,7 +96,7 @@ public class SettingsTests
         using var backend = new Backend();
         string data = ProgramSession.NewDataFolder();
         string output = ProgramSession.Run(backend, data, Login(true, "click NavPanel_Settings", "until SettingsModal_ResetAll",
-            "type WalkSpeed 9", "blur WalkSpeed", "click SettingsModal_ResetAll", "wait 0.5", "show",
+            "type WalkSpeed 9", "blur WalkSpeed", "click SettingsModal_ResetAll", "wait 0.5", "click SettingsModal_ResetAll", "wait 0.5", "show",
             "click SettingsModal_ClearCache", "until ConfirmModal_Confirm", "show", "click ConfirmModal_Confirm", "wait 0.5"));
 
         Assert.DoesNotContain("[Exception]", output);
@@ -104,6 +104,8 @@ public class SettingsTests
         Assert.Contains("Label #SliderLabel \"Walk speed\"\n        Button #Decrement \"-\"\n        Slider #SliderBar = 5\n", output);
         Assert.Contains("Label #Header \"Are you sure you want to delete your Asset Cache?\"", LastShow(output));
         Assert.Contains("Asset URL Obtained", output);
+        // Opening, then each reset once.
+        Assert.Equal(3, JObject.Parse(backend.Get("debug/state"))["analytics"].Count(e => e.ToString().Contains("SettingsOpened")));
         Assert.Equal(new[] { "PlayerPrefs.json" }, Directory.GetFileSystemEntries(data).Select(Path.GetFileName));
     }
 }

@@ -36,7 +36,7 @@ public class SignupTests
     {
         using var backend = new Backend();
         string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(),
-            Signup("erin", "erin-pass5", "erin-pass5", "erin@example.org", "click SubmitNewAccount").Concat(new[] {
+            Signup("erin", "erin-pass5", "erin-pass5", "erin_e-s+1@my-example.org", "click SubmitNewAccount").Concat(new[] {
             "until ToasterMessage", "show", "type UsernameEntry erin", "type PasswordEntry erin-pass5", "click LoginButton",
             "until ToSModal_Agree", "click ToSModal_SignToggle", "click ToSModal_Agree", "until DropMenu", "show" }).ToArray());
 
@@ -46,7 +46,7 @@ public class SignupTests
         Assert.DoesNotContain("UIDocument #SignupUI", back);
         Assert.Contains("Foldout #DropMenu \"erin\"", After(output, "show"));
         JToken erin = JObject.Parse(backend.Get("debug/state"))["users"].Single(u => (string)u["username"] == "erin");
-        Assert.Equal("erin@example.org", (string)erin["email"]);
+        Assert.Equal("erin_e-s+1@my-example.org", (string)erin["email"]);
     }
 
     [Fact]

@@ -61,6 +61,7 @@ public class WindowTests
             "link meltafentoysdigital://open?type=viewUser&id=u-alice", "until EditProfilePanel", "show",
             "link meltafentoysdigital://open?type=viewNotif&id=gn-maint", "until Maintenance", "show",
             "link meltafentoysdigital://open?type=linkWallet", "wait 0.5",
+            "link meltafentoysdigital://open?type=viewUser&id=u-gone", "until HTTP/1.1 404 Not Found", "wait 0.3", "show",
             "link meltafentoysdigital://open?type=viewScene&id=scene-gallery", "wait 1"));
 
         Assert.DoesNotContain("[Exception]", output);
@@ -71,6 +72,8 @@ public class WindowTests
         var log = JObject.Parse(backend.Get("debug/state"))["log"].Select(l => (string)l).ToList();
         Assert.Single(log, l => l.StartsWith("GET /users/profile/wallets"));
         Assert.Contains("GET /Scenes/LoadScene/scene-gallery", log);
+        // A user who is not there shows the error and leaves no loader over the page.
+        Assert.DoesNotContain("LoadingOverlay", MenuTests.Doc(Between(output, "link meltafentoysdigital://open?type=viewUser&id=u-gone", "link meltafentoysdigital://open?type=viewScene"), "UserPanel"));
     }
 
     [Fact]
@@ -79,13 +82,20 @@ public class WindowTests
         using var backend = new Backend();
         string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("bob", "bob-pass2", "until NavPanel_Home", "wait 0.5",
             "link meltafentoysdigital://open?user=alice&code=246810", "until ConfirmModal_Confirm", "show",
-            "click ConfirmModal_Confirm", "until NavPanel_Home", "wait 0.5", "show"));
+            "click ConfirmModal_Confirm", "until NavPanel_Home", "wait 0.5", "show",
+            "link meltafentoysdigital://open?user=carol&code=000000", "until ConfirmModal_Confirm", "wait 0.5", "show",
+            "click ConfirmModal_Confirm", "until Invalid verification code.", "show"));
 
         string asked = Between(output, "until ConfirmModal_Confirm", "click ConfirmModal_Confirm");
         Assert.Contains("Foldout #DropMenu \"bob\"", asked);
         Assert.Contains("Label #Header \"You are being logged out.\"", asked);
-        Assert.Contains("Foldout #DropMenu \"alice\"", output.Substring(output.LastIndexOf("> show")));
+        Assert.Contains("Foldout #DropMenu \"alice\"", Between(output, "click ConfirmModal_Confirm", "link meltafentoysdigital://open?user=carol"));
         Assert.Contains("POST /users/verifyPreauthorizedLogin", backend.Get("debug/state"));
+        // A wrong code is tried only once the user confirms; the login screen then holds the link's user.
+        string failed = output.Substring(output.IndexOf("> link meltafentoysdigital://open?user=carol"));
+        Assert.DoesNotContain("login Failed", failed.Substring(0, failed.IndexOf("> click ConfirmModal_Confirm")));
+        Assert.Contains("Foldout #DropMenu \"alice\"", failed.Substring(0, failed.IndexOf("> click ConfirmModal_Confirm")));
+        Assert.Contains("TextField #UsernameEntry = \"carol\"", failed.Substring(failed.LastIndexOf("> show")));
     }
 
     [Fact]
