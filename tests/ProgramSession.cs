@@ -17,12 +17,12 @@ public sealed class Backend : IDisposable
     readonly Process process;
     readonly HttpClient http = new HttpClient();
 
-    // seed: another seed file than the backend's own.
-    public Backend(string seed = null)
+    // seed: another seed file than the backend's own; port: a given port (e.g. a stopped backend's) instead of a free one.
+    public Backend(string seed = null, int port = 0)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
+        var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         Url = "http://localhost:" + port + "/";
         string dll = Path.Combine(AppContext.BaseDirectory, "Backend.dll");

@@ -84,6 +84,32 @@ public class UserTests
     }
 
     [Fact]
+    public void WhileTheBackendIsDownTheLeaderboardDropsItsLoaderAndTheFriendsListsFetchAgainOnceItIsBack()
+    {
+        var backend = new Backend();
+        int port = new System.Uri(backend.Url).Port;
+        var output = new System.Text.StringBuilder();
+        using var process = ProgramSession.Start(backend.Url, ProgramSession.NewDataFolder(), "", output, MenuTests.LoggedIn("alice", "alice-pass1", "wait 1"));
+        for (int i = 0; i < 600 && !output.ToString().Contains("> wait 1\n"); i++) Thread.Sleep(100);
+        Thread.Sleep(1500);
+        backend.Dispose();
+        foreach (var command in new[] { "click NavPanel_Leaderboard", "click NavBar_Refresh", "wait 2", "show", "type SearchBar car", "blur SearchBar", "wait 2" })
+            process.StandardInput.WriteLine(command);
+        for (int i = 0; i < 600 && !output.ToString().Contains("> wait 2\n"); i++) Thread.Sleep(100);
+        Thread.Sleep(3000);
+        using var again = new Backend(null, port);
+        foreach (var command in new[] { "click FriendsPanel_DisplayFollowers", "wait 1", "type SearchBar carol", "blur SearchBar", "until UserCard_OpenProfile_u-carol", "show" })
+            process.StandardInput.WriteLine(command);
+        string done = ProgramSession.Finish(process, output);
+
+        Assert.DoesNotContain("[Exception]", done);
+        Assert.Contains("Cannot connect to destination host", done);
+        Assert.DoesNotContain("LoadingOverlay", MenuTests.Doc(MenuTests.Shows(done)[0], "LeaderboardPanel"));
+        Assert.Contains("GET /users/u-alice/followers", JObject.Parse(again.Get("debug/state"))["log"].Select(l => (string)l).Select(l => l.Split('?')[0]));
+        Assert.Contains("Button #UserCard_OpenProfile_u-carol", MenuTests.Doc(MenuTests.Shows(done)[1], "FriendsListUI"));
+    }
+
+    [Fact]
     public void TheLeaderboardOrdersUsersByXpAndACardOpensThatUsersPage()
     {
         using var backend = new Backend();
