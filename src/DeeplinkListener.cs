@@ -79,8 +79,6 @@ public class DeeplinkListener : MonoBehaviour
                         if (loggedin != null) uiManager.resolveLogin(loggedin);
                         else uiManager.loginUI.SetLogin(username);
                     });
-                    // The login runs only once the user confirms, so its result is checked there.
-                    return;
                 }
                 else
                 {
@@ -88,12 +86,13 @@ public class DeeplinkListener : MonoBehaviour
                     loggedin = loggedinTemp;
                 }
 
+                // While someone is logged in, the login runs only once the user confirms, so its result is checked there.
                 if (loggedin != null)
                 {
                     UnityEngine.Debug.Log("Login Success");
                     uiManager.resolveLogin(loggedin);
                 }
-                else
+                else if (NetworkManager.Instance().currentUser == null)
                 {
                     UnityEngine.Debug.Log("login Failed");
                     uiManager.loginUI.SetLogin(username);

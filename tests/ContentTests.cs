@@ -136,9 +136,9 @@ public class ContentTests
             .Replace("\"rare\", \"rarityColor\": \"#00FF00\", \"urlIconS3\": \"{base}images/col-poster.png\"", "\"\", \"rarityColor\": \"#00FF00\", \"urlIconS3\": \"{base}images/col-poster.png\"")
             .Replace("\"mintedDate\": \"2024-05-03T00:00:00Z\"", "\"mintedDate\": \"\""));
         using var backend = new Backend(seed);
-        // Bob's Gallery opens in first person looking down; look up at the poster, free the cursor and point at it.
+        // Bob's Gallery opens in first person facing the spawn's heading, the poster; free the cursor and point at it.
         string output = ProgramSession.Run(backend, ProgramSession.NewDataFolder(), ProgramSession.Login("alice", "alice-pass1", "until CreationCard_Open_scene-gallery",
-            "click CreationCard_Open_scene-gallery", "until CursorHint 15", "wait 1", "send Player(Clone) LookSwivel 0,113", "send Player(Clone) CursorToggle",
+            "click CreationCard_Open_scene-gallery", "until CursorHint 15", "wait 1", "send Player(Clone) CursorToggle",
             "mouse 616 360", "until StoreButton 3", "show", "click StoreButton", "until ConfirmModal_Confirm", "show", "click ConfirmModal_Confirm", "wait 0.3"));
 
         Assert.DoesNotContain("[Exception]", output);
