@@ -70,11 +70,11 @@ public class CollectibleCRUD : CRUDBase
         };
 
 
-        // Filters are appended without URL encoding, so values containing & or = would corrupt the
-        // query; searchParameters must not be null.
+        // Filter values are URL encoded, so values containing & or = stay one value;
+        // searchParameters must not be null.
         foreach (var filter in searchParameters.filters)
         {
-            request.url += "&" + filter.Key.ToString() + "=" + filter.Value;
+            request.url += "&" + filter.Key.ToString() + "=" + Uri.EscapeDataString(filter.Value);
         }
 
         UnityEngine.Debug.Log(request.url);

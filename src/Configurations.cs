@@ -78,6 +78,7 @@ public class Configurations : MonoBehaviour
         if (instance != null)
         {
             Destroy(gameObject);
+            return;
         }
         else
         {

@@ -26,10 +26,10 @@ public class EnvironmentCRUD : CRUDBase
             url = $"gallery?type=Environment&limit={count}&offset={index}",
         };
 
-        // Filter keys and values are appended unencoded, and parameters must not be null.
+        // Filter values are appended URL encoded, and parameters must not be null.
         foreach (var filter in parameters.filters)
         {
-            request.url += "&" + filter.Key.ToString() + "=" + filter.Value;
+            request.url += "&" + filter.Key.ToString() + "=" + Uri.EscapeDataString(filter.Value);
         }
 
         request.failureCall = (NetworkResponse response) =>

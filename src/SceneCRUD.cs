@@ -24,7 +24,7 @@ public class SceneCRUD : CRUDBase
 
         foreach (var filter in parameters.filters)
         {
-            request.url += "&" + filter.Key.ToString() + "=" + filter.Value;
+            request.url += "&" + filter.Key.ToString() + "=" + Uri.EscapeDataString(filter.Value);
         }
         request.failureCall = (NetworkResponse response) =>
          {

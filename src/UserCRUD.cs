@@ -127,10 +127,9 @@ public class UserCRUD : CRUDBase
         };
         foreach (var filter in searchParameters.filters)
         {
-            // Each filter is appended as key=value exactly as given, with no URL encoding. Values
-            // containing '&', '=' or spaces change the query. With an empty filter set, only the
-            // base paging query is sent.
-            request.url += "&" + filter.Key.ToString() + "=" + filter.Value;
+            // Each filter is appended as key=value, the value URL encoded, so '&', '=' or spaces
+            // in it stay one value. With an empty filter set, only the base paging query is sent.
+            request.url += "&" + filter.Key.ToString() + "=" + Uri.EscapeDataString(filter.Value);
         }
         request.failureCall = (NetworkResponse response) =>
         {
@@ -320,7 +319,7 @@ public class UserCRUD : CRUDBase
         };
         foreach (var filter in searchParameters.filters)
         {
-            request.url += "&" + filter.Key.ToString() + "=" + filter.Value;
+            request.url += "&" + filter.Key.ToString() + "=" + Uri.EscapeDataString(filter.Value);
         }
         request.failureCall = (NetworkResponse response) =>
         {
@@ -354,7 +353,7 @@ public class UserCRUD : CRUDBase
         };
         foreach (var filter in searchParameters.filters)
         {
-            request.url += "&" + filter.Key.ToString() + "=" + filter.Value;
+            request.url += "&" + filter.Key.ToString() + "=" + Uri.EscapeDataString(filter.Value);
         }
         request.failureCall = (NetworkResponse response) =>
         {
